@@ -1,0 +1,100 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using RALNOVIA.UpdateAssistant.Helpers;
+
+namespace RALNOVIA.UpdateAssistant.Base
+{
+    /// <summary>
+    /// Parses a checksum table made of a 64-byte header followed by 128-byte entries, each holding
+    /// a file name and a 32-bit checksum.
+    /// </summary>
+    internal class CRCFile
+    {
+        public CRCFile(byte[] info)
+        {
+            try
+            {
+                // Header layout: bytes 0-7 are UTF-8 text, bytes 8-9 are a ushort, then bytes
+                // 10-14. For example, bytes 8-9 giving 2023 with 5,6,7,8,9 produce "…2023-5-6
+                // 7:8:9". Any length other than 64 leaves CRCInfo null.
+                if (info != null && info.Length == 64)
+                {
+                    this.CRCInfo = System.Text.Encoding.UTF8.GetString(info.Take(8).ToArray())
+                        + string.Format($"{ByteHelper.BytesToUshort(info.Skip(8).Take(2).ToArray())}-{info[10]}-{info[11]} {info[12]}:{info[13]}:{info[14]}");
+                }
+            }
+            catch (Exception ex)
+            {
+                LogHelper.Instance.LogError("CRCFile初始化", ex);
+            }
+        }
+
+        /// <summary>
+        /// 添加CRC文件数据
+        /// </summary>
+        /// <param name="data">一个Byte[] 存储一个文件信息，包括文件名和ChecksumData</param>
+        /// <returns></returns>
+        public bool AddFileData(IEnumerable<byte> data)
+        {
+            try
+            {
+                // A null input or a length that is not a multiple of 128 is rejected as a whole.
+                // An empty input returns true and leaves FileData null.
+                if (data != null && data.Count() % 128 == 0)
+                {
+                    var byteDatas = data.ToList();
+                    while (byteDatas.Count != 0)
+                    {
+                        byte[] temp = new byte[128];
+                        // Each entry copies the whole remaining list into a new array, so the cost
+                        // grows quadratically with the entry count.
+                        Array.Copy(byteDatas.ToArray(), 0, temp, 0, 128);
+
+                        // Byte 0 is the name length in characters after decoding. If it is greater
+                        // than the decoded text, Substring throws and the whole call returns
+                        // false. Entries added before that point stay in FileData.
+                        var length = temp[0];
+                        // GB2312 is not built into .NET Framework, so it needs no provider
+                        // registration there.
+                        var name = System.Text.Encoding.GetEncoding("GB2312").GetString(temp, 1, 123).Substring(0, length);
+                        foreach (var c in Path.GetInvalidPathChars())
+                        {
+                            name = name.Replace(c.ToString(), String.Empty);
+                        }
+                        byte[] checksumData = { temp[124], temp[125], temp[126], temp[127] };
+
+                        if (this.FileData == null)
+                        {
+                            this.FileData = new Dictionary<string, uint>();
+                        }
+
+                        // If a name repeats, the first checksum wins and later ones are ignored.
+                        if (!this.FileData.ContainsKey(name))
+                        {
+                            // Bytes 124-127 are read in machine byte order, which is little-endian
+                            // on x86 and x64.
+                            this.FileData.Add(name, BitConverter.ToUInt32(checksumData, 0));
+                        }
+                        byteDatas.RemoveRange(0, 128);
+                    }
+                    return true;
+                }
+                return false;
+            }
+            catch (Exception ex)
+            {
+                LogHelper.Instance.LogError("CRCFile添加文件内容", ex);
+                return false;
+            }
+        }
+
+        public string CRCInfo { get; set; }
+        /// <summary>
+        /// 文件名:ChecksumData
+        /// </summary>
+        public Dictionary<string, uint> FileData { get; set; }
+    }
+}
