@@ -57,8 +57,8 @@ namespace RALNOVIA.UpdateAssistant.Base
                         // than the decoded text, Substring throws and the whole call returns
                         // false. Entries added before that point stay in FileData.
                         var length = temp[0];
-                        // GB2312 is not built into .NET Framework, so it needs no provider
-                        // registration there.
+                        // GB2312 is not built into .NET: it needs the code-pages provider.
+                        System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
                         var name = System.Text.Encoding.GetEncoding("GB2312").GetString(temp, 1, 123).Substring(0, length);
                         foreach (var c in Path.GetInvalidPathChars())
                         {

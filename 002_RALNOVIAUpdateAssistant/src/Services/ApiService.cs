@@ -78,7 +78,7 @@ namespace RALNOVIA.UpdateAssistant.Services
       }
       // Callers receive an anonymous object; isSuccess is true whenever the request completed,
       // even if the body is an error reply.
-      var result = new { isSuccess, tip };
+      var result = new { status = isSuccess, data = tip };
       return result;
     }
 

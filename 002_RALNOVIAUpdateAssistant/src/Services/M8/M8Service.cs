@@ -193,7 +193,7 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
             {
                 try
                 {
-                    byte[] sendData = M8ClientDataHelper.BuildSendData((byte)M8CMD.ReadTestRecord, new byte[] { 0x1f, 0xf1, 0xb9, 0x9b, 0xaa });
+                    byte[] sendData = M8ClientDataHelper.BuildSendData((byte)M8CMD.ReadAllData, new byte[] { 0x1f, 0xf1, 0xb9, 0x9b, 0xaa });
                     bool isSend = this._m8Client.SendData(sendData);
                     if (!isSend)
                     {
@@ -203,7 +203,7 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
                     PacketData = null;
                     this.manualResetEvent.Reset();
                     this.manualResetEvent.WaitOne(5000);
-                    if (PacketData != null && M8ClientDataHelper.CheckPacket(PacketData, (byte)M8CMD.ReadTestRecord))
+                    if (PacketData != null && M8ClientDataHelper.CheckPacket(PacketData, (byte)M8CMD.ReadAllData))
                     {
                         // Byte 7 is read as the record count, and for each record the code waits
                         // up to 5 s for another frame.
@@ -306,7 +306,7 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
             byte[] result = await Task.Run(() =>
              {
                  // The chunk length is sent as two big-endian bytes.
-                 byte[] sendData2 = M8ClientDataHelper.BuildSendData((byte)M8CMD.ReadCRCFile, new byte[] { (byte)((len >> 8) & 0xFF), (byte)(len & 0xFF) });
+                 byte[] sendData2 = M8ClientDataHelper.BuildSendData((byte)M8CMD.ReadCRCLen, new byte[] { (byte)((len >> 8) & 0xFF), (byte)(len & 0xFF) });
                  bool isSend2 = this._m8Client.SendData(sendData2);
                  if (!isSend2)
                  {
@@ -316,7 +316,7 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
                  PacketData = null;
                  this.manualResetEvent.Reset();
                  this.manualResetEvent.WaitOne(1000);
-                 if (PacketData != null && M8ClientDataHelper.CheckPacket(PacketData, (byte)M8CMD.ReadCRCFile))
+                 if (PacketData != null && M8ClientDataHelper.CheckPacket(PacketData, (byte)M8CMD.ReadCRCLen))
                  {
                      // Returns the whole payload after the 7-byte header, whatever length was
                      // asked for.
@@ -353,7 +353,7 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
                     packetData.Add((byte)(allSize & 0xFF));
                     packetData.AddRange(upDateTime);
                     packetData.AddRange(filePathData);
-                    byte[] sendData = M8ClientDataHelper.BuildSendData((byte)M8CMD.UpdateFile, packetData.ToArray());
+                    byte[] sendData = M8ClientDataHelper.BuildSendData((byte)M8CMD.WriteFile, packetData.ToArray());
                     var isSend = _m8Client.SendData(sendData);
                     if (!isSend)
                     {
@@ -363,7 +363,7 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
                     PacketData = null;
                     this.manualResetEvent.Reset();
                     this.manualResetEvent.WaitOne(1000);
-                    if (PacketData != null && M8ClientDataHelper.CheckPacket(PacketData, (byte)M8CMD.UpdateFile))
+                    if (PacketData != null && M8ClientDataHelper.CheckPacket(PacketData, (byte)M8CMD.WriteFile))
                     {
                         // The transfer starts only if the device answers 0x01. Any other answer
                         // returns false without logging.
@@ -416,7 +416,7 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
                  bool isSend = false;
                  // The reply must echo the same command byte, and byte 7 must be 0x01 for the
                  // chunk to count as accepted.
-                 byte cmd = isNoEnd ? (byte)M8CMD.UpdateFileNoEnd : (byte)M8CMD.UpdateFileEnd;
+                 byte cmd = isNoEnd ? (byte)M8CMD.WriteFileLen : (byte)M8CMD.WriteFileFinally;
                  byte[] sendData = M8ClientDataHelper.BuildSendData(cmd, data);
                  isSend = _m8Client.SendData(sendData);
                  if (isSend)
@@ -512,7 +512,7 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
                     packetData.Add((byte)(allSize >> 8 & 0xFF));
                     packetData.Add((byte)(allSize & 0xFF));
                     packetData.AddRange(upDateTime);
-                    byte[] sendData = M8ClientDataHelper.BuildSendData((byte)M8CMD.UpdateCRCFile, packetData.ToArray());
+                    byte[] sendData = M8ClientDataHelper.BuildSendData((byte)M8CMD.WriteCRC, packetData.ToArray());
                     result = _m8Client.SendData(sendData);
                     if (result)
                     {
@@ -520,7 +520,7 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
                         PacketData = null;
                         this.manualResetEvent.Reset();
                         this.manualResetEvent.WaitOne(1000);
-                        if (PacketData != null && M8ClientDataHelper.CheckPacket(PacketData, (byte)M8CMD.UpdateCRCFile))
+                        if (PacketData != null && M8ClientDataHelper.CheckPacket(PacketData, (byte)M8CMD.WriteCRC))
                         {
                             if (PacketData[7] == 0x01)
                             {
@@ -570,8 +570,8 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
             var result = await Task.Run(() =>
             {
                 bool isSend = false;
-                byte cmd = isNoEnd ? (byte)M8CMD.UpdateCRCFileData : (byte)M8CMD.UpdateCRCFileEnd;
-                byte[] sendData = M8ClientDataHelper.BuildSendData(isNoEnd ? (byte)M8CMD.UpdateCRCFileData : (byte)M8CMD.UpdateCRCFileEnd, data);
+                byte cmd = isNoEnd ? (byte)M8CMD.WriteCRCLen : (byte)M8CMD.WriteCRCFinally;
+                byte[] sendData = M8ClientDataHelper.BuildSendData(isNoEnd ? (byte)M8CMD.WriteCRCLen : (byte)M8CMD.WriteCRCFinally, data);
                 isSend = _m8Client.SendData(sendData);
                 if (isSend)
                 {
@@ -579,7 +579,7 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
                     PacketData = null;
                     manualResetEvent.Reset();
                     manualResetEvent.WaitOne(1000);
-                    if (PacketData != null && M8ClientDataHelper.CheckPacket(PacketData, isNoEnd ? (byte)M8CMD.UpdateCRCFileData : (byte)M8CMD.UpdateCRCFileEnd))
+                    if (PacketData != null && M8ClientDataHelper.CheckPacket(PacketData, isNoEnd ? (byte)M8CMD.WriteCRCLen : (byte)M8CMD.WriteCRCFinally))
                     {
                         if (PacketData[7] == 0x01)
                         {
@@ -613,7 +613,7 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
                 {
 
                     // Any reply other than 0x01 returns false without a log line.
-                    byte[] sendData = M8ClientDataHelper.BuildSendData((byte)M8CMD.DeleteTestRecord, new byte[] { 0x73, 0x37, 0xD6, 0x6D, 0x55 });
+                    byte[] sendData = M8ClientDataHelper.BuildSendData((byte)M8CMD.DeleteAllTestData, new byte[] { 0x73, 0x37, 0xD6, 0x6D, 0x55 });
                     isSend = _m8Client.SendData(sendData);
                     if (isSend)
                     {
@@ -621,7 +621,7 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
                         PacketData = null;
                         this.manualResetEvent.Reset();
                         this.manualResetEvent.WaitOne(10 * 1000);
-                        if (PacketData != null && M8ClientDataHelper.CheckPacket(PacketData, (byte)M8CMD.DeleteTestRecord))
+                        if (PacketData != null && M8ClientDataHelper.CheckPacket(PacketData, (byte)M8CMD.DeleteAllTestData))
                         {
                             var SP = PacketData[7];
                             if (SP == 0x01)

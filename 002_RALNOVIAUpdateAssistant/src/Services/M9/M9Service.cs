@@ -28,7 +28,7 @@ namespace RALNOVIA.UpdateAssistant.Services.M9
         /// larger payload is cut to its first 503 bytes, making 512 in all, while the length field
         /// still gives the full length.
         /// </summary>
-        public static byte[] BuildSendData(byte cmd, byte[] sendData)
+        public static byte[] BuildSendData(byte cmd, params byte[] sendData)
         {
             int packetSize = 512;
             var list = new List<byte>();

@@ -14,7 +14,6 @@ using NPOI.XSSF.UserModel;
 using Prism.Commands;
 using RALNOVIA.UpdateAssistant.Base;
 using RALNOVIA.UpdateAssistant.Helpers;
-using RALNOVIA.UpdateAssistant.Helpers.DevicesHelpers;
 using RALNOVIA.UpdateAssistant.Modules.ModuleModelType.Entities;
 using RALNOVIA.UpdateAssistant.Modules.ModuleModelType.Models;
 using RALNOVIA.UpdateAssistant.Services;
@@ -234,7 +233,7 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleModelType.ViewModels
         /// if one exists, otherwise it parses the sheet and writes that cache. Any error is logged
         /// and yields the items built so far.
         /// </summary>
-        List<ProductModelItem> GetProductModelListNew(string fileName)
+        internal List<ProductModelItem> GetProductModelListNew(string fileName)
         {
             List<ProductModelItem> Items = [];
             try

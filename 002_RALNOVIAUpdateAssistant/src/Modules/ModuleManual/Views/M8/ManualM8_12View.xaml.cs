@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+
+namespace RALNOVIA.UpdateAssistant.Modules.ModuleManual.Views.M8
+{
+    /// <summary>
+    /// ManualM8_12View.xaml 的交互逻辑
+    /// </summary>
+    public partial class ManualM8_12View : UserControl
+    {
+        public ManualM8_12View()
+        {
+            InitializeComponent();
+        }
+    }
+}

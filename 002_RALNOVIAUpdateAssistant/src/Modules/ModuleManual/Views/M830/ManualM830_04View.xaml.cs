@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+
+namespace RALNOVIA.UpdateAssistant.Modules.ModuleManual.Views.M830
+{
+    /// <summary>
+    /// ManualM830_04View.xaml 的交互逻辑
+    /// </summary>
+    public partial class ManualM830_04View : UserControl
+    {
+        public ManualM830_04View()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,20 @@
+// Part of a stand-in for the Prism library (not the real Prism), written from its callers in this repository.
+using System;
+
+namespace Prism.Ioc
+{
+    /// <summary>
+    /// Resolves objects from the application's container.
+    /// </summary>
+    public interface IContainerProvider
+    {
+        T Resolve<T>();
+
+        object Resolve(Type type);
+
+        /// <summary>Resolves a named registration (navigation views and dialogs are registered by name as object).</summary>
+        object Resolve(Type type, string name);
+
+        bool IsRegistered(Type type, string name);
+    }
+}

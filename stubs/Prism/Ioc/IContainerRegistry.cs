@@ -1,0 +1,45 @@
+// Part of a stand-in for the Prism library (not the real Prism), written from its callers in this repository.
+using Prism.Services.Dialogs;
+
+namespace Prism.Ioc
+{
+    /// <summary>
+    /// Registrations made in PrismApplication.RegisterTypes. Each method returns the registry, so calls can be chained.
+    /// </summary>
+    public interface IContainerRegistry
+    {
+        /// <summary>A new T on every resolve.</summary>
+        IContainerRegistry Register<T>();
+
+        /// <summary>A new TTo on every resolve of TFrom.</summary>
+        IContainerRegistry Register<TFrom, TTo>() where TTo : TFrom;
+
+        /// <summary>One T for the container's lifetime.</summary>
+        IContainerRegistry RegisterSingleton<T>();
+
+        /// <summary>One TTo for the container's lifetime, handed out for TFrom.</summary>
+        IContainerRegistry RegisterSingleton<TFrom, TTo>() where TTo : TFrom;
+
+        /// <summary>The given instance for every resolve of T.</summary>
+        IContainerRegistry RegisterInstance<T>(T instance);
+
+        /// <summary>TView for RequestNavigate under the name (default: the type's name).</summary>
+        IContainerRegistry RegisterForNavigation<TView>(string name = null);
+
+        /// <summary>As RegisterForNavigation with a view type only, plus TViewModel as the view's DataContext.</summary>
+        IContainerRegistry RegisterForNavigation<TView, TViewModel>(string name = null);
+
+        /// <summary>TView for IDialogService.ShowDialog under the name (default: the type's name).</summary>
+        IContainerRegistry RegisterDialog<TView>(string name = null);
+
+        /// <summary>As RegisterDialog with a view type only, plus TViewModel as the view's DataContext.</summary>
+        IContainerRegistry RegisterDialog<TView, TViewModel>(string name = null);
+
+        /// <summary>
+        /// The window hosting dialogs shown with this windowName; without a name, the window for dialogs shown without one.
+        /// </summary>
+        IContainerRegistry RegisterDialogWindow<TWindow>(string name = null) where TWindow : IDialogWindow;
+
+        bool IsRegistered<T>(string name = null);
+    }
+}

@@ -1,0 +1,122 @@
+// Part of a stand-in for the Prism library (not the real Prism), written from its callers in this repository.
+using System;
+using Prism.Ioc;
+using Prism.Mvvm;
+using Prism.Services.Dialogs;
+using Unity;
+using Unity.Lifetime;
+
+namespace Prism.Unity
+{
+    /// <summary>
+    /// IContainerRegistry and IContainerProvider handed on to a Unity container.
+    /// Navigation views and dialog views are named registrations of object; dialog windows are named registrations of IDialogWindow.
+    /// </summary>
+    public class UnityContainerExtension : IContainerRegistry, IContainerProvider
+    {
+        public UnityContainerExtension()
+            : this(new UnityContainer())
+        {
+        }
+
+        public UnityContainerExtension(IUnityContainer container)
+        {
+            Instance = container;
+        }
+
+        public IUnityContainer Instance { get; }
+
+        #region IContainerRegistry
+
+        public IContainerRegistry Register<T>()
+        {
+            Instance.RegisterType<T>();
+            return this;
+        }
+
+        public IContainerRegistry Register<TFrom, TTo>() where TTo : TFrom
+        {
+            Instance.RegisterType<TFrom, TTo>();
+            return this;
+        }
+
+        public IContainerRegistry RegisterSingleton<T>()
+        {
+            Instance.RegisterSingleton<T>();
+            return this;
+        }
+
+        public IContainerRegistry RegisterSingleton<TFrom, TTo>() where TTo : TFrom
+        {
+            Instance.RegisterSingleton<TFrom, TTo>();
+            return this;
+        }
+
+        public IContainerRegistry RegisterInstance<T>(T instance)
+        {
+            Instance.RegisterInstance(typeof(T), null, instance, new ContainerControlledLifetimeManager());
+            return this;
+        }
+
+        public IContainerRegistry RegisterForNavigation<TView>(string name = null)
+        {
+            Instance.RegisterType(typeof(object), typeof(TView), name ?? typeof(TView).Name);
+            return this;
+        }
+
+        public IContainerRegistry RegisterForNavigation<TView, TViewModel>(string name = null)
+        {
+            ViewModelLocator.Register(typeof(TView), typeof(TViewModel));
+            return RegisterForNavigation<TView>(name);
+        }
+
+        public IContainerRegistry RegisterDialog<TView>(string name = null)
+        {
+            Instance.RegisterType(typeof(object), typeof(TView), name ?? typeof(TView).Name);
+            return this;
+        }
+
+        public IContainerRegistry RegisterDialog<TView, TViewModel>(string name = null)
+        {
+            ViewModelLocator.Register(typeof(TView), typeof(TViewModel));
+            return RegisterDialog<TView>(name);
+        }
+
+        public IContainerRegistry RegisterDialogWindow<TWindow>(string name = null) where TWindow : IDialogWindow
+        {
+            Instance.RegisterType(typeof(IDialogWindow), typeof(TWindow), name);
+            return this;
+        }
+
+        public bool IsRegistered<T>(string name = null)
+        {
+            return IsRegistered(typeof(T), name);
+        }
+
+        #endregion
+
+        #region IContainerProvider
+
+        public T Resolve<T>()
+        {
+            return Instance.Resolve<T>();
+        }
+
+        public object Resolve(Type type)
+        {
+            return Instance.Resolve(type);
+        }
+
+        public object Resolve(Type type, string name)
+        {
+            return Instance.Resolve(type, name);
+        }
+
+        public bool IsRegistered(Type type, string name)
+        {
+            return Instance.IsRegistered(type, name);
+        }
+
+        #endregion
+    }
+}
