@@ -145,6 +145,11 @@ namespace Prism.Regions
 
             if (!region.Views.TryGetValue(viewName, out var view) || !IsNavigationTarget(view, context))
             {
+                // Unity would hand out a plain object for a name nobody registered.
+                if (!_container.IsRegistered(typeof(object), viewName))
+                {
+                    throw new InvalidOperationException($"No view is registered for navigation under '{viewName}'.");
+                }
                 view = _container.Resolve(typeof(object), viewName);
                 if (view is FrameworkElement element && element.DataContext == null)
                 {

@@ -44,6 +44,11 @@ namespace Prism.Services.Dialogs
 
         private void Show(string name, IDialogParameters parameters, Action<IDialogResult> callback, string windowName)
         {
+            // Unity would hand out a plain object for a name nobody registered.
+            if (!_container.IsRegistered(typeof(object), name))
+            {
+                throw new InvalidOperationException($"No dialog is registered under '{name}'.");
+            }
             var content = _container.Resolve(typeof(object), name);
             var view = content as FrameworkElement;
             if (view != null && view.DataContext == null)
