@@ -7,6 +7,8 @@ using System.Windows;
 using RALNOVIA.SelfUpdateTool.Views;
 using RALNOVIA.SelfUpdateTool.Services;
 using RALNOVIA.SelfUpdateTool.Base;
+using RALNOVIA.SelfUpdateTool.ViewModels.Dialogs;
+using RALNOVIA.SelfUpdateTool.Views.Dialogs;
 
 namespace RALNOVIA.SelfUpdateTool
 {
@@ -16,6 +18,16 @@ namespace RALNOVIA.SelfUpdateTool
     public partial class App : PrismApplication
     {
         ClientDialogService _dialogService;
+
+        protected override void RegisterTypes(IContainerRegistry containerRegistry)
+        {
+            containerRegistry.RegisterDialog<MessageDialogView, MessageDialogViewModel>(ControlNames.MessageDialog);
+            containerRegistry.RegisterSingleton<ClientDialogService>();
+            containerRegistry.RegisterSingleton<RichLogService>();
+            containerRegistry.RegisterSingleton<OssService>();
+            // OssService 首次调用前须初始化
+            Container.Resolve<OssService>().Init();
+        }
 
         protected override Window CreateShell()
         {
