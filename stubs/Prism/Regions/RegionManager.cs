@@ -180,16 +180,11 @@ namespace Prism.Regions
             }
         }
 
+        // A view kept under this name is reused unless its INavigationAware parts all decline.
         private static bool IsNavigationTarget(object view, NavigationContext context)
         {
-            foreach (var aware in NavigationAwares(view))
-            {
-                if (aware.IsNavigationTarget(context))
-                {
-                    return true;
-                }
-            }
-            return false;
+            var awares = NavigationAwares(view);
+            return awares.Count == 0 || awares.Exists(aware => aware.IsNavigationTarget(context));
         }
 
         // The view's view model (DataContext) and the view itself, where they are INavigationAware.

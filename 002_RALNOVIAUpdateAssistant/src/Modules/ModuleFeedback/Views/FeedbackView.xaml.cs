@@ -8,7 +8,7 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleFeedback.Views
     public partial class FeedbackView : UserControl
     {
         /// <summary>
-        /// Code-behind only loads the XAML. The view defines no content of its own.
+        /// Code-behind only loads the XAML; the form (type, content, contact, address, images, submit) is defined there.
         /// </summary>
         public FeedbackView()
         {
