@@ -111,16 +111,16 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
                 try
                 {
                     byte[] sendData = M8ClientDataHelper.BuildSendData((byte)M8CMD.GetSerial, new byte[1]);
+                    // The slot and event are cleared before sending, so that a reply arriving
+                    // right after Write is kept. ReadTestRecord and the later requests do the same.
+                    PacketData = null;
+                    this.manualResetEvent.Reset();
                     bool isSend = this._m8Client.SendData(sendData);
                     if (!isSend)
                     {
                         LogHelper.Instance.LogInfo($"[M8][0x01]发送失败");
                         return;
                     }
-                    // The slot and event are cleared after sending, not before. A reply that
-                    // arrives between Write and these lines is dropped, and the request times out.
-                    PacketData = null;
-                    this.manualResetEvent.Reset();
                     this.manualResetEvent.WaitOne(30);
                     if (PacketData != null && M8ClientDataHelper.CheckPacket(PacketData, (byte)M8CMD.GetSerial))
                     {
@@ -194,14 +194,14 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
                 try
                 {
                     byte[] sendData = M8ClientDataHelper.BuildSendData((byte)M8CMD.ReadAllData, new byte[] { 0x1f, 0xf1, 0xb9, 0x9b, 0xaa });
+                    PacketData = null;
+                    this.manualResetEvent.Reset();
                     bool isSend = this._m8Client.SendData(sendData);
                     if (!isSend)
                     {
                         LogHelper.Instance.LogInfo($"[M8][0x6D]发送失败");
                         return;
                     }
-                    PacketData = null;
-                    this.manualResetEvent.Reset();
                     this.manualResetEvent.WaitOne(5000);
                     if (PacketData != null && M8ClientDataHelper.CheckPacket(PacketData, (byte)M8CMD.ReadAllData))
                     {
@@ -247,14 +247,14 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
                 try
                 {
                     byte[] sendData = M8ClientDataHelper.BuildSendData((byte)M8CMD.ReadCRC, new byte[] { 64, });
+                    PacketData = null;
+                    this.manualResetEvent.Reset();
                     var isSend = _m8Client.SendData(sendData);
                     if (!isSend)
                     {
                         LogHelper.Instance.LogInfo($"[M8][0x71]发送失败");
                         return;
                     }
-                    PacketData = null;
-                    this.manualResetEvent.Reset();
                     this.manualResetEvent.WaitOne(5000);
                     if (PacketData != null && M8ClientDataHelper.CheckPacket(PacketData, (byte)M8CMD.ReadCRC))
                     {
@@ -307,14 +307,14 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
              {
                  // The chunk length is sent as two big-endian bytes.
                  byte[] sendData2 = M8ClientDataHelper.BuildSendData((byte)M8CMD.ReadCRCLen, new byte[] { (byte)((len >> 8) & 0xFF), (byte)(len & 0xFF) });
+                 PacketData = null;
+                 this.manualResetEvent.Reset();
                  bool isSend2 = this._m8Client.SendData(sendData2);
                  if (!isSend2)
                  {
                      LogHelper.Instance.LogInfo($"[M8][0x72]发送失败");
                      return null;
                  }
-                 PacketData = null;
-                 this.manualResetEvent.Reset();
                  this.manualResetEvent.WaitOne(1000);
                  if (PacketData != null && M8ClientDataHelper.CheckPacket(PacketData, (byte)M8CMD.ReadCRCLen))
                  {
@@ -354,14 +354,14 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
                     packetData.AddRange(upDateTime);
                     packetData.AddRange(filePathData);
                     byte[] sendData = M8ClientDataHelper.BuildSendData((byte)M8CMD.WriteFile, packetData.ToArray());
+                    PacketData = null;
+                    this.manualResetEvent.Reset();
                     var isSend = _m8Client.SendData(sendData);
                     if (!isSend)
                     {
                         LogHelper.Instance.LogInfo($"[M8][0x6E]发送失败");
                         return false;
                     }
-                    PacketData = null;
-                    this.manualResetEvent.Reset();
                     this.manualResetEvent.WaitOne(1000);
                     if (PacketData != null && M8ClientDataHelper.CheckPacket(PacketData, (byte)M8CMD.WriteFile))
                     {
@@ -418,12 +418,12 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
                  // chunk to count as accepted.
                  byte cmd = isNoEnd ? (byte)M8CMD.WriteFileLen : (byte)M8CMD.WriteFileFinally;
                  byte[] sendData = M8ClientDataHelper.BuildSendData(cmd, data);
+                 PacketData = null;
+                 manualResetEvent.Reset();
                  isSend = _m8Client.SendData(sendData);
                  if (isSend)
                  {
                      isSend = false;
-                     PacketData = null;
-                     manualResetEvent.Reset();
                      manualResetEvent.WaitOne(1000);
                      if (PacketData != null && M8ClientDataHelper.CheckPacket(PacketData, cmd))
                      {
@@ -460,12 +460,12 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
                  {
                      var pathData = Encoding.UTF8.GetBytes(filePath);
                      byte[] sendData = M8ClientDataHelper.BuildSendData((byte)M8CMD.DeleteFile, pathData);
+                     PacketData = null;
+                     this.manualResetEvent.Reset();
                      isSend = _m8Client.SendData(sendData);
                      if (isSend)
                      {
                          isSend = false;
-                         PacketData = null;
-                         this.manualResetEvent.Reset();
                          // Deletion gets a 15 s wait. Any matching reply counts as success, and
                          // the status byte in the reply is not checked.
                          this.manualResetEvent.WaitOne(15000);
@@ -513,12 +513,12 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
                     packetData.Add((byte)(allSize & 0xFF));
                     packetData.AddRange(upDateTime);
                     byte[] sendData = M8ClientDataHelper.BuildSendData((byte)M8CMD.WriteCRC, packetData.ToArray());
+                    PacketData = null;
+                    this.manualResetEvent.Reset();
                     result = _m8Client.SendData(sendData);
                     if (result)
                     {
                         result = false;
-                        PacketData = null;
-                        this.manualResetEvent.Reset();
                         this.manualResetEvent.WaitOne(1000);
                         if (PacketData != null && M8ClientDataHelper.CheckPacket(PacketData, (byte)M8CMD.WriteCRC))
                         {
@@ -572,12 +572,12 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
                 bool isSend = false;
                 byte cmd = isNoEnd ? (byte)M8CMD.WriteCRCLen : (byte)M8CMD.WriteCRCFinally;
                 byte[] sendData = M8ClientDataHelper.BuildSendData(isNoEnd ? (byte)M8CMD.WriteCRCLen : (byte)M8CMD.WriteCRCFinally, data);
+                PacketData = null;
+                manualResetEvent.Reset();
                 isSend = _m8Client.SendData(sendData);
                 if (isSend)
                 {
                     isSend = false;
-                    PacketData = null;
-                    manualResetEvent.Reset();
                     manualResetEvent.WaitOne(1000);
                     if (PacketData != null && M8ClientDataHelper.CheckPacket(PacketData, isNoEnd ? (byte)M8CMD.WriteCRCLen : (byte)M8CMD.WriteCRCFinally))
                     {
@@ -614,12 +614,12 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
 
                     // Any reply other than 0x01 returns false without a log line.
                     byte[] sendData = M8ClientDataHelper.BuildSendData((byte)M8CMD.DeleteAllTestData, new byte[] { 0x73, 0x37, 0xD6, 0x6D, 0x55 });
+                    PacketData = null;
+                    this.manualResetEvent.Reset();
                     isSend = _m8Client.SendData(sendData);
                     if (isSend)
                     {
                         isSend = false;
-                        PacketData = null;
-                        this.manualResetEvent.Reset();
                         this.manualResetEvent.WaitOne(10 * 1000);
                         if (PacketData != null && M8ClientDataHelper.CheckPacket(PacketData, (byte)M8CMD.DeleteAllTestData))
                         {
