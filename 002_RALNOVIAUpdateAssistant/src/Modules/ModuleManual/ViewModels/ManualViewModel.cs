@@ -16,6 +16,8 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleManual.ViewModels
                 if (SetProperty(ref _modelType, value))
                 {
                     MenuIndex = -1;
+                    RaisePropertyChanged(nameof(CurrentPage));
+                    RaisePropertyChanged(nameof(PageTitle));
                 }
             }
             get => _modelType;
@@ -55,7 +57,7 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleManual.ViewModels
                     }
                     else
                     {
-                       return Styles.Langs.LanguageHelper.FindLangValue("Manual_M8_00_S01");
+                       return Styles.Langs.LanguageHelper.FindLangValue("Manual_M830_00_S01");
                     }
                 }
                 else

@@ -274,8 +274,8 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleModelType.ViewModels
                                     viewModel.Cells.Add(null);
                                 }
                             }
-                            // Column 21 on M3 sheets and column 30 on the others is dropped but
-                            // left as a null slot, so column positions stay the same.
+                            // Column 21 on M3 sheets and column 30 on the others is dropped: the
+                            // columns after it move one place left, so the last block lines up.
                             if (cell.ColumnIndex == (isM3File ? 21 : 30) )
                             {
                                 previousIndex = cell.ColumnIndex + 1;
