@@ -190,14 +190,14 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleHome.ViewModels
                 {
                     DeviceStatus = -1;
                 }
-                // Stop is reached only on the normal path. An exception thrown after Start leaves
-                // the port service running.
                 _m8ApiService.Stop();
             }
             catch (Exception ex)
             {
                 DeviceStatus = -1;
                 LogHelper.Instance.LogError($"[M8][升级M8设备异常]", ex);
+                // The port is closed on this path too, so the next upgrade can open it again.
+                _m8ApiService.Stop();
             }
             if (string.IsNullOrEmpty(Global.TestRecord.DeviceId))
             {
@@ -235,7 +235,7 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleHome.ViewModels
             }
             bool result = false;
             string ossFwPath = "firmware/m8";
-            string bucketName = "example-bucket";
+            string bucketName = "mx-cn-sz";
 
             string localPath = Path.Combine(Global.BurnFileSavePath, "M8");
             if (!Directory.Exists(localPath))
@@ -327,9 +327,8 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleHome.ViewModels
                         else
                         {
                             LogHelper.Instance.LogInfo($"[M8][OSS文件不存在]{osskey}");
-                            // A key missing from storage stops the loop. result keeps the value
-                            // from the previous file (or from the list download), so the check can
-                            // still report success with files left unchecked.
+                            // A key missing from storage stops the loop and fails the whole check.
+                            result = false;
                             break;
                         }
                         CurrentProgressValue = ((double)index / (double)Count) * 100;
