@@ -1,7 +1,6 @@
 // Part of a stand-in for the Prism library (not the real Prism), written from its callers in this repository.
 // Touches no WPF type (ICommand lives in System.ObjectModel), so commands run without WPF.
 using System;
-using System.Globalization;
 using System.Windows.Input;
 
 namespace Prism.Commands
@@ -12,63 +11,24 @@ namespace Prism.Commands
     public class DelegateCommand<T> : ICommand
     {
         private readonly Action<T> _executeMethod;
-        private readonly Func<T, bool> _canExecuteMethod;
 
         public DelegateCommand(Action<T> executeMethod)
-            : this(executeMethod, null)
-        {
-        }
-
-        public DelegateCommand(Action<T> executeMethod, Func<T, bool> canExecuteMethod)
         {
             _executeMethod = executeMethod ?? throw new ArgumentNullException(nameof(executeMethod));
-            _canExecuteMethod = canExecuteMethod;
         }
 
-        public event EventHandler CanExecuteChanged;
+        // Required by ICommand; these commands can always run.
+        public event EventHandler CanExecuteChanged { add { } remove { } }
 
-        public bool CanExecute(T parameter)
+        public bool CanExecute(object parameter)
         {
-            return _canExecuteMethod == null || _canExecuteMethod(parameter);
+            return true;
         }
 
-        public void Execute(T parameter)
+        // XAML hands over strings for literal parameters, e.g. CommandParameter="1".
+        public void Execute(object parameter)
         {
-            _executeMethod(parameter);
-        }
-
-        public void RaiseCanExecuteChanged()
-        {
-            CanExecuteChanged?.Invoke(this, EventArgs.Empty);
-        }
-
-        bool ICommand.CanExecute(object parameter)
-        {
-            return CanExecute(Convert(parameter));
-        }
-
-        void ICommand.Execute(object parameter)
-        {
-            Execute(Convert(parameter));
-        }
-
-        private static T Convert(object parameter)
-        {
-            if (parameter == null)
-            {
-                return default;
-            }
-            if (parameter is T value)
-            {
-                return value;
-            }
-            // XAML hands over strings for literal parameters, e.g. CommandParameter="1".
-            var target = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
-            if (target.IsEnum)
-            {
-                return (T)Enum.Parse(target, parameter.ToString());
-            }
-            return (T)System.Convert.ChangeType(parameter, target, CultureInfo.InvariantCulture);
+            _executeMethod(ParameterValue.Convert<T>(parameter));
         }
     }
 }

@@ -6,44 +6,18 @@ using System.Collections.Generic;
 namespace Prism.Events
 {
     /// <summary>
-    /// An event with a payload of type TPayload. Subscribers are held until they unsubscribe.
+    /// An event with a payload of type TPayload. Subscribers are held for the event's lifetime.
     /// </summary>
     public class PubSubEvent<TPayload> : EventBase
     {
-        private readonly List<(SubscriptionToken Token, Action<TPayload> Action)> _subscriptions = new();
+        private readonly List<Action<TPayload>> _subscriptions = new();
         private readonly object _lock = new();
 
-        public SubscriptionToken Subscribe(Action<TPayload> action)
-        {
-            if (action == null)
-            {
-                throw new ArgumentNullException(nameof(action));
-            }
-            var token = new SubscriptionToken(Unsubscribe);
-            lock (_lock)
-            {
-                _subscriptions.Add((token, action));
-            }
-            return token;
-        }
-
-        public void Unsubscribe(SubscriptionToken token)
+        public void Subscribe(Action<TPayload> action)
         {
             lock (_lock)
             {
-                _subscriptions.RemoveAll(s => s.Token == token);
-            }
-        }
-
-        public void Unsubscribe(Action<TPayload> subscriber)
-        {
-            lock (_lock)
-            {
-                int index = _subscriptions.FindIndex(s => s.Action == subscriber);
-                if (index >= 0)
-                {
-                    _subscriptions.RemoveAt(index);
-                }
+                _subscriptions.Add(action ?? throw new ArgumentNullException(nameof(action)));
             }
         }
 
@@ -55,7 +29,7 @@ namespace Prism.Events
             Action<TPayload>[] actions;
             lock (_lock)
             {
-                actions = _subscriptions.ConvertAll(s => s.Action).ToArray();
+                actions = _subscriptions.ToArray();
             }
             foreach (var action in actions)
             {

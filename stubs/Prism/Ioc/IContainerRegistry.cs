@@ -8,12 +8,6 @@ namespace Prism.Ioc
     /// </summary>
     public interface IContainerRegistry
     {
-        /// <summary>A new T on every resolve.</summary>
-        IContainerRegistry Register<T>();
-
-        /// <summary>A new TTo on every resolve of TFrom.</summary>
-        IContainerRegistry Register<TFrom, TTo>() where TTo : TFrom;
-
         /// <summary>One T for the container's lifetime.</summary>
         IContainerRegistry RegisterSingleton<T>();
 
@@ -26,20 +20,12 @@ namespace Prism.Ioc
         /// <summary>TView for RequestNavigate under the name (default: the type's name).</summary>
         IContainerRegistry RegisterForNavigation<TView>(string name = null);
 
-        /// <summary>As RegisterForNavigation with a view type only, plus TViewModel as the view's DataContext.</summary>
-        IContainerRegistry RegisterForNavigation<TView, TViewModel>(string name = null);
-
-        /// <summary>TView for IDialogService.ShowDialog under the name (default: the type's name).</summary>
-        IContainerRegistry RegisterDialog<TView>(string name = null);
-
-        /// <summary>As RegisterDialog with a view type only, plus TViewModel as the view's DataContext.</summary>
+        /// <summary>TView for IDialogService.ShowDialog under the name, with TViewModel as the view's DataContext.</summary>
         IContainerRegistry RegisterDialog<TView, TViewModel>(string name = null);
 
         /// <summary>
         /// The window hosting dialogs shown with this windowName; without a name, the window for dialogs shown without one.
         /// </summary>
         IContainerRegistry RegisterDialogWindow<TWindow>(string name = null) where TWindow : IDialogWindow;
-
-        bool IsRegistered<T>(string name = null);
     }
 }

@@ -28,18 +28,6 @@ namespace Prism.Unity
 
         #region IContainerRegistry
 
-        public IContainerRegistry Register<T>()
-        {
-            Instance.RegisterType<T>();
-            return this;
-        }
-
-        public IContainerRegistry Register<TFrom, TTo>() where TTo : TFrom
-        {
-            Instance.RegisterType<TFrom, TTo>();
-            return this;
-        }
-
         public IContainerRegistry RegisterSingleton<T>()
         {
             Instance.RegisterSingleton<T>();
@@ -64,33 +52,16 @@ namespace Prism.Unity
             return this;
         }
 
-        public IContainerRegistry RegisterForNavigation<TView, TViewModel>(string name = null)
-        {
-            ViewModelLocator.Register(typeof(TView), typeof(TViewModel));
-            return RegisterForNavigation<TView>(name);
-        }
-
-        public IContainerRegistry RegisterDialog<TView>(string name = null)
-        {
-            Instance.RegisterType(typeof(object), typeof(TView), name ?? typeof(TView).Name);
-            return this;
-        }
-
         public IContainerRegistry RegisterDialog<TView, TViewModel>(string name = null)
         {
             ViewModelLocator.Register(typeof(TView), typeof(TViewModel));
-            return RegisterDialog<TView>(name);
+            return RegisterForNavigation<TView>(name);
         }
 
         public IContainerRegistry RegisterDialogWindow<TWindow>(string name = null) where TWindow : IDialogWindow
         {
             Instance.RegisterType(typeof(IDialogWindow), typeof(TWindow), name);
             return this;
-        }
-
-        public bool IsRegistered<T>(string name = null)
-        {
-            return IsRegistered(typeof(T), name);
         }
 
         #endregion
