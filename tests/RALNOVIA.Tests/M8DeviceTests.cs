@@ -94,6 +94,7 @@ namespace RALNOVIA.Tests
             Assert.Equal(localFiles.OrderBy(x => x.Key), _device.Files.OrderBy(x => x.Key));
             Assert.Equal(File.ReadAllBytes(localCrcPath), _device.Table);
             Assert.Empty(_device.Records);
+            Assert.InRange(_device.FileTime, DateTime.Now.AddMinutes(-5), DateTime.Now);
         }
 
         [Fact]
@@ -193,6 +194,7 @@ namespace RALNOVIA.Tests
             public byte[] Table = CRCFileTests.Header();
             public byte Rejected;
             public volatile int Resets;
+            public DateTime FileTime;
             private readonly FileStream _port;
             private readonly Thread _thread;
             private int _tableOffset, _size;
@@ -284,6 +286,9 @@ namespace RALNOVIA.Tests
                     case 0x75:
                         _size = data[0] << 24 | data[1] << 16 | data[2] << 8 | data[3];
                         _path = Encoding.UTF8.GetString(data, 8, data.Length - 8);
+                        // Bytes 4 to 7: the file time in FAT form, as FatFs keeps it.
+                        int fat = data[4] << 24 | data[5] << 16 | data[6] << 8 | data[7];
+                        FileTime = new DateTime((fat >> 25 & 0x7F) + 1980, fat >> 21 & 0xF, fat >> 16 & 0x1F, fat >> 11 & 0x1F, fat >> 5 & 0x3F, (fat & 0x1F) * 2);
                         _incoming = new List<byte>();
                         break;
                     case 0x6F:
