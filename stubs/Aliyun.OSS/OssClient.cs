@@ -1,5 +1,5 @@
 // Stand-in for the Aliyun OSS SDK's OssClient (not the real library). It keeps objects in a
-// folder instead of the cloud: <root>/<endpoint host>/<bucket>/<key>, where root is the
+// folder instead of the cloud: <root>/<endpoint>/<bucket>/<key>, where root is the
 // environment variable OSS_STUB_ROOT, or else the folder "oss" beside the program.
 
 using System;
@@ -19,16 +19,12 @@ namespace Aliyun.OSS
 
         public OssClient(string endpoint, string accessKeyId, string accessKeySecret, ClientConfiguration configuration)
         {
-            if (string.IsNullOrWhiteSpace(endpoint))
-            {
-                throw new ArgumentException("The endpoint is empty.", nameof(endpoint));
-            }
             var root = Environment.GetEnvironmentVariable("OSS_STUB_ROOT");
             if (string.IsNullOrEmpty(root))
             {
                 root = Path.Combine(AppContext.BaseDirectory, "oss");
             }
-            _endpointFolder = Path.Combine(root, HostName(endpoint));
+            _endpointFolder = Path.Combine(root, endpoint);
         }
 
         // The folder needs no region; the call is accepted and does nothing.
@@ -91,33 +87,8 @@ namespace Aliyun.OSS
             return new OssObject(bucketName, key, stream);
         }
 
-        private static string HostName(string endpoint)
-        {
-            var host = endpoint.Trim();
-            var schemeEnd = host.IndexOf("://", StringComparison.Ordinal);
-            if (schemeEnd >= 0)
-            {
-                host = host.Substring(schemeEnd + 3);
-            }
-            var slash = host.IndexOf('/');
-            if (slash >= 0)
-            {
-                host = host.Substring(0, slash);
-            }
-            var colon = host.IndexOf(':');
-            if (colon >= 0)
-            {
-                host = host.Substring(0, colon);
-            }
-            return host;
-        }
-
         private string BucketFolder(string bucketName)
         {
-            if (string.IsNullOrEmpty(bucketName) || bucketName.IndexOfAny(new[] { '/', '\\' }) >= 0 || bucketName == "." || bucketName == "..")
-            {
-                throw new ArgumentException($"Invalid bucket name '{bucketName}'.", nameof(bucketName));
-            }
             var folder = Path.Combine(_endpointFolder, bucketName);
             if (!Directory.Exists(folder))
             {
@@ -128,17 +99,7 @@ namespace Aliyun.OSS
 
         private static string ObjectPath(string bucketFolder, string key)
         {
-            if (string.IsNullOrEmpty(key))
-            {
-                throw new ArgumentException("The object key is empty.", nameof(key));
-            }
-            var path = Path.GetFullPath(Path.Combine(bucketFolder, key.Replace('/', Path.DirectorySeparatorChar)));
-            var folder = Path.GetFullPath(bucketFolder) + Path.DirectorySeparatorChar;
-            if (!path.StartsWith(folder, StringComparison.Ordinal))
-            {
-                throw new ArgumentException($"Invalid object key '{key}'.", nameof(key));
-            }
-            return path;
+            return Path.Combine(bucketFolder, key.Replace('/', Path.DirectorySeparatorChar));
         }
 
         private static string Md5Hex(string path)
