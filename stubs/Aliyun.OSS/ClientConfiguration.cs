@@ -5,12 +5,11 @@ namespace Aliyun.OSS.Common
 {
     public enum SignatureVersion
     {
-        V1,
         V4
     }
 
     public class ClientConfiguration
     {
-        public SignatureVersion SignatureVersion { get; set; } = SignatureVersion.V1;
+        public SignatureVersion SignatureVersion { get; set; }
     }
 }

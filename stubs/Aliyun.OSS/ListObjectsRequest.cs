@@ -16,8 +16,5 @@ namespace Aliyun.OSS
 
         // Only keys ordinally greater than Marker are listed.
         public string Marker { get; set; }
-
-        // Keys per page; null means 100.
-        public int? MaxKeys { get; set; }
     }
 }

@@ -9,16 +9,6 @@ namespace Aliyun.OSS
     {
         private readonly List<OssObjectSummary> _summaries = new List<OssObjectSummary>();
 
-        public ObjectListing(string bucketName)
-        {
-            BucketName = bucketName;
-        }
-
-        public string BucketName { get; }
-        public string Prefix { get; internal set; }
-        public string Marker { get; internal set; }
-        public int MaxKeys { get; internal set; }
-
         // True when more keys follow this page; the next page starts after NextMarker.
         public bool IsTruncated { get; internal set; }
         public string NextMarker { get; internal set; }
@@ -33,17 +23,10 @@ namespace Aliyun.OSS
 
     public class OssObjectSummary
     {
-        public string BucketName { get; internal set; }
         public string Key { get; internal set; }
 
         // MD5 of the object in upper-case hex, as for a plain upload.
         public string ETag { get; internal set; }
-        public long Size { get; internal set; }
         public DateTime LastModified { get; internal set; }
-
-        public override string ToString()
-        {
-            return $"OssObjectSummary [Key={Key}, Bucket={BucketName}, Size={Size}]";
-        }
     }
 }

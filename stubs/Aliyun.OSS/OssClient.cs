@@ -13,7 +13,8 @@ namespace Aliyun.OSS
 {
     public class OssClient
     {
-        private const int DefaultMaxKeys = 100;
+        // Keys per page.
+        private const int MaxKeys = 100;
 
         private readonly string _endpointFolder;
 
@@ -42,7 +43,6 @@ namespace Aliyun.OSS
             var bucketFolder = BucketFolder(request.BucketName);
             var prefix = request.Prefix ?? "";
             var marker = request.Marker ?? "";
-            var maxKeys = request.MaxKeys ?? DefaultMaxKeys;
 
             var keys = Directory.EnumerateFiles(bucketFolder, "*", SearchOption.AllDirectories)
                 .Select(path => Path.GetRelativePath(bucketFolder, path).Replace(Path.DirectorySeparatorChar, '/'))
@@ -51,24 +51,16 @@ namespace Aliyun.OSS
                 .OrderBy(key => key, StringComparer.Ordinal)
                 .ToList();
 
-            var page = keys.Take(maxKeys).ToList();
-            var listing = new ObjectListing(request.BucketName)
-            {
-                Prefix = prefix,
-                Marker = marker,
-                MaxKeys = maxKeys,
-                IsTruncated = keys.Count > page.Count
-            };
+            var page = keys.Take(MaxKeys).ToList();
+            var listing = new ObjectListing { IsTruncated = keys.Count > page.Count };
             listing.NextMarker = listing.IsTruncated ? page[page.Count - 1] : null;
             foreach (var key in page)
             {
                 var file = new FileInfo(ObjectPath(bucketFolder, key));
                 listing.AddSummary(new OssObjectSummary
                 {
-                    BucketName = request.BucketName,
                     Key = key,
                     ETag = Md5Hex(file.FullName),
-                    Size = file.Length,
                     LastModified = file.LastWriteTime
                 });
             }
@@ -84,7 +76,7 @@ namespace Aliyun.OSS
                 throw new FileNotFoundException($"NoSuchKey: the object '{key}' is not in bucket '{bucketName}'.", path);
             }
             var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
-            return new OssObject(bucketName, key, stream);
+            return new OssObject(stream);
         }
 
         private string BucketFolder(string bucketName)

@@ -7,16 +7,12 @@ namespace Aliyun.OSS
 {
     public class OssObject
     {
-        internal OssObject(string bucketName, string key, Stream content)
+        internal OssObject(Stream content)
         {
-            BucketName = bucketName;
-            Key = key;
             Content = content;
             ContentLength = content.Length;
         }
 
-        public string BucketName { get; }
-        public string Key { get; }
         public Stream Content { get; }
         public long ContentLength { get; }
     }

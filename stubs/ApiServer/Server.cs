@@ -29,20 +29,15 @@ namespace ApiServer
 
         private readonly JObject _data;
 
+        // Feedback goes to <store folder>/feedback, test records to <store folder>/records, one file per request.
+        private readonly string _storeFolder;
+
         private Server(int port, string dataFile, string storeFolder)
         {
             _data = JObject.Parse(File.ReadAllText(dataFile));
-            Port = port;
-            StoreFolder = storeFolder;
+            _storeFolder = storeFolder;
             _listener.Prefixes.Add($"http://localhost:{port}/");
         }
-
-        public int Port { get; }
-
-        /// <summary>
-        /// Feedback goes to StoreFolder/feedback, test records to StoreFolder/records, one file per request.
-        /// </summary>
-        public string StoreFolder { get; }
 
         /// <summary>
         /// Called with one line for each request answered.
@@ -250,7 +245,7 @@ namespace ApiServer
         // One file per request, named by time and a random part so that parallel requests never share one.
         private void Keep(string kind, string body)
         {
-            string folder = Path.Combine(StoreFolder, kind);
+            string folder = Path.Combine(_storeFolder, kind);
             Directory.CreateDirectory(folder);
             File.WriteAllText(Path.Combine(folder, $"{DateTime.Now:yyyyMMdd-HHmmssfff}-{Guid.NewGuid():N}.json"), body, Encoding.UTF8);
         }

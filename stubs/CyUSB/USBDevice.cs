@@ -40,7 +40,7 @@ namespace CyUSB
         }
 
         // Milliseconds an IN transfer waits for the device's reply.
-        public int TimeOut { get; set; } = 1000;
+        public int TimeOut { get; } = 1000;
 
         // OUT: hands the first len bytes of buf to the device. IN: fills buf with up to len bytes
         // of the device's next reply and sets len to the count, or returns false with len 0 when

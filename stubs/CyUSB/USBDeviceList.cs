@@ -20,10 +20,6 @@ namespace CyUSB
             }
         }
 
-        public int Count => _devices.Count;
-
-        public USBDevice this[int index] => _devices[index];
-
         public IEnumerator<USBDevice> GetEnumerator()
         {
             return _devices.GetEnumerator();

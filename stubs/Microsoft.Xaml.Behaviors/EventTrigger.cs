@@ -21,15 +21,6 @@ namespace Microsoft.Xaml.Behaviors
         private EventInfo _event;
         private Delegate _handler;
 
-        public EventTrigger()
-        {
-        }
-
-        public EventTrigger(string eventName)
-        {
-            EventName = eventName;
-        }
-
         public string EventName
         {
             get { return (string)GetValue(EventNameProperty); }

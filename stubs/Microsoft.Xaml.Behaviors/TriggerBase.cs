@@ -30,7 +30,7 @@ namespace Microsoft.Xaml.Behaviors
             }
         }
 
-        public DependencyObject AssociatedObject { get; private set; }
+        internal DependencyObject AssociatedObject { get; private set; }
 
         internal void Attach(DependencyObject associatedObject)
         {

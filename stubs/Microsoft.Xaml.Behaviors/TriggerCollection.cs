@@ -15,7 +15,7 @@ namespace Microsoft.Xaml.Behaviors
             ((INotifyCollectionChanged)this).CollectionChanged += OnCollectionChanged;
         }
 
-        public DependencyObject AssociatedObject { get; private set; }
+        internal DependencyObject AssociatedObject { get; private set; }
 
         internal void Attach(DependencyObject associatedObject)
         {

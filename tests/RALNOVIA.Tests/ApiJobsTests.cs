@@ -128,6 +128,16 @@ namespace RALNOVIA.Tests
 
             vm.CountryIndex = 2;
             Assert.Equal("新加坡", vm.FeedbackAddress);
+
+            // The region keeps the view, so showing the page again runs OnLoaded again.
+            vm.LoadedCommand.Execute(null);
+            for (int i = 0; i < 200 && vm.CityIndex != 1; i++)
+            {
+                await Task.Delay(50);
+            }
+
+            Assert.Equal(new[] { "泰国", "中国", "新加坡" }, vm.CountryList.Select(c => c.Title));
+            Assert.Equal("中国-广东省-深圳市", vm.FeedbackAddress);
         }
 
         [Fact]

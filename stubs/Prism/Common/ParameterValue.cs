@@ -20,10 +20,6 @@ namespace Prism
                 return typed;
             }
             var target = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
-            if (target.IsEnum)
-            {
-                return (T)(value is string text ? Enum.Parse(target, text) : Enum.ToObject(target, value));
-            }
             if (target == typeof(string))
             {
                 return (T)(object)System.Convert.ToString(value, CultureInfo.InvariantCulture);

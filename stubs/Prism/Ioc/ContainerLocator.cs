@@ -4,7 +4,7 @@ namespace Prism.Ioc
     /// <summary>
     /// The application's container, set by PrismApplication; read by ViewModelLocator, whose attached property has no other way to reach it.
     /// </summary>
-    public static class ContainerLocator
+    internal static class ContainerLocator
     {
         public static IContainerProvider Container { get; set; }
     }

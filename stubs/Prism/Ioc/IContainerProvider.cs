@@ -10,11 +10,11 @@ namespace Prism.Ioc
     {
         T Resolve<T>();
 
-        object Resolve(Type type);
+        internal object Resolve(Type type);
 
         /// <summary>Resolves a named registration (navigation views and dialogs are registered by name as object).</summary>
-        object Resolve(Type type, string name);
+        internal object Resolve(Type type, string name);
 
-        bool IsRegistered(Type type, string name);
+        internal bool IsRegistered(Type type, string name);
     }
 }

@@ -12,10 +12,10 @@ namespace Prism.Ioc
         IContainerRegistry RegisterSingleton<T>();
 
         /// <summary>One TTo for the container's lifetime, handed out for TFrom.</summary>
-        IContainerRegistry RegisterSingleton<TFrom, TTo>() where TTo : TFrom;
+        internal IContainerRegistry RegisterSingleton<TFrom, TTo>() where TTo : TFrom;
 
         /// <summary>The given instance for every resolve of T.</summary>
-        IContainerRegistry RegisterInstance<T>(T instance);
+        internal IContainerRegistry RegisterInstance<T>(T instance);
 
         /// <summary>TView for RequestNavigate under the name (default: the type's name).</summary>
         IContainerRegistry RegisterForNavigation<TView>(string name = null);

@@ -21,11 +21,11 @@ namespace Prism.Unity
             // The Startup event handlers run first, so what they store is there for RegisterTypes and the shell.
             base.OnStartup(e);
 
-            var container = new UnityContainerExtension();
-            Container = container;
-            ContainerLocator.Container = container;
-            container.RegisterInstance<IContainerRegistry>(container);
-            container.RegisterInstance<IContainerProvider>(container);
+            var extension = new UnityContainerExtension();
+            IContainerRegistry container = extension;
+            Container = extension;
+            ContainerLocator.Container = extension;
+            container.RegisterInstance<IContainerProvider>(extension);
             container.RegisterSingleton<IEventAggregator, EventAggregator>();
             container.RegisterSingleton<IRegionManager, RegionManager>();
             container.RegisterSingleton<IDialogService, DialogService>();
@@ -36,7 +36,7 @@ namespace Prism.Unity
             {
                 InitializeShell(shell);
             }
-            OnInitialized();
+            MainWindow?.Show();
         }
 
         protected abstract void RegisterTypes(IContainerRegistry containerRegistry);
@@ -46,11 +46,6 @@ namespace Prism.Unity
         protected virtual void InitializeShell(Window shell)
         {
             MainWindow = shell;
-        }
-
-        protected virtual void OnInitialized()
-        {
-            MainWindow?.Show();
         }
     }
 }

@@ -14,17 +14,7 @@ namespace Prism.Unity
     /// </summary>
     public class UnityContainerExtension : IContainerRegistry, IContainerProvider
     {
-        public UnityContainerExtension()
-            : this(new UnityContainer())
-        {
-        }
-
-        public UnityContainerExtension(IUnityContainer container)
-        {
-            Instance = container;
-        }
-
-        public IUnityContainer Instance { get; }
+        private IUnityContainer Instance { get; } = new UnityContainer();
 
         #region IContainerRegistry
 
@@ -34,13 +24,13 @@ namespace Prism.Unity
             return this;
         }
 
-        public IContainerRegistry RegisterSingleton<TFrom, TTo>() where TTo : TFrom
+        IContainerRegistry IContainerRegistry.RegisterSingleton<TFrom, TTo>()
         {
             Instance.RegisterSingleton<TFrom, TTo>();
             return this;
         }
 
-        public IContainerRegistry RegisterInstance<T>(T instance)
+        IContainerRegistry IContainerRegistry.RegisterInstance<T>(T instance)
         {
             Instance.RegisterInstance(typeof(T), null, instance, new ContainerControlledLifetimeManager());
             return this;
@@ -73,17 +63,17 @@ namespace Prism.Unity
             return Instance.Resolve<T>();
         }
 
-        public object Resolve(Type type)
+        object IContainerProvider.Resolve(Type type)
         {
             return Instance.Resolve(type);
         }
 
-        public object Resolve(Type type, string name)
+        object IContainerProvider.Resolve(Type type, string name)
         {
             return Instance.Resolve(type, name);
         }
 
-        public bool IsRegistered(Type type, string name)
+        bool IContainerProvider.IsRegistered(Type type, string name)
         {
             return Instance.IsRegistered(type, name);
         }

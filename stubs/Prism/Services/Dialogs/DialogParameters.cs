@@ -36,8 +36,6 @@ namespace Prism.Services.Dialogs
             return _values.TryGetValue(key, out var value) ? ParameterValue.Convert<T>(value) : default;
         }
 
-        public int Count => _values.Count;
-
         public IEnumerator<KeyValuePair<string, object>> GetEnumerator()
         {
             return _values.GetEnumerator();

@@ -98,7 +98,7 @@ namespace Prism.Services.Dialogs
                 window.Closed -= closed;
                 viewModel.RequestClose -= requestClose;
                 viewModel.OnDialogClosed();
-                callback?.Invoke(window.Result ?? new DialogResult());
+                callback?.Invoke(window.Result ?? new DialogResult(ButtonResult.None));
             };
             viewModel.RequestClose += requestClose;
             window.Closing += closing;

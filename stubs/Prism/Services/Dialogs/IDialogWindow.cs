@@ -23,8 +23,6 @@ namespace Prism.Services.Dialogs
 
         void Close();
 
-        event RoutedEventHandler Loaded;
-
         event CancelEventHandler Closing;
 
         event EventHandler Closed;

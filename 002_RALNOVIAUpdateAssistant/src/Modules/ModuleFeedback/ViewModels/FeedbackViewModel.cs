@@ -178,6 +178,9 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleFeedback.ViewModels
                 return;
             }
             JObject jobject = JObject.Parse(result.data);
+            CountryList.Clear();
+            AreaSource.Clear();
+            CitySource.Clear();
             foreach (var item in jobject)
             {
                 AddressModel countryItem = new AddressModel();
