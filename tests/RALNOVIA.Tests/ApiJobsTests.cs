@@ -114,11 +114,16 @@ namespace RALNOVIA.Tests
             var vm = new FeedbackViewModel(_api, null);
 
             // OnLoaded is async void: wait until its last step, the city selection, has run.
-            vm.LoadedCommand.Execute(null);
-            for (int i = 0; i < 200 && vm.CityIndex != 1; i++)
+            async Task Load()
             {
-                await Task.Delay(50);
+                vm.LoadedCommand.Execute(null);
+                for (int i = 0; i < 200 && vm.CityIndex != 1; i++)
+                {
+                    await Task.Delay(50);
+                }
             }
+
+            await Load();
 
             Assert.Equal(new[] { "泰国", "中国", "新加坡" }, vm.CountryList.Select(c => c.Title));
             Assert.Equal(new[] { "北京市", "广东省", "浙江省" }, vm.AreaList.Select(c => c.Title));
@@ -130,11 +135,7 @@ namespace RALNOVIA.Tests
             Assert.Equal("新加坡", vm.FeedbackAddress);
 
             // The region keeps the view, so showing the page again runs OnLoaded again.
-            vm.LoadedCommand.Execute(null);
-            for (int i = 0; i < 200 && vm.CityIndex != 1; i++)
-            {
-                await Task.Delay(50);
-            }
+            await Load();
 
             Assert.Equal(new[] { "泰国", "中国", "新加坡" }, vm.CountryList.Select(c => c.Title));
             Assert.Equal("中国-广东省-深圳市", vm.FeedbackAddress);
