@@ -142,6 +142,53 @@ namespace RALNOVIA.Tests
         }
 
         [Fact]
+        public async Task FeedbackAddressTakesNamesWithSpacesAndIsEmptyWithoutList()
+        {
+            var data = JObject.Parse(File.ReadAllText(DataFile));
+            data["countries"] = JObject.Parse("{'United States': {'New York': ['New York City']}}");
+            Directory.CreateDirectory(_folder);
+            string file = Path.Combine(_folder, "data-spaces.json");
+            File.WriteAllText(file, data.ToString());
+            StartServer(file);
+            Global.Token = await LoginToken();
+            Global.LocalAddress = "";
+            var vm = new FeedbackViewModel(_api, null);
+
+            vm.LoadedCommand.Execute(null);
+            for (int i = 0; i < 200 && vm.CityList.Count == 0; i++)
+            {
+                await Task.Delay(50);
+            }
+
+            Assert.Equal("United States-New York-New York City", vm.FeedbackAddress);
+            // The address request failed or has not run: the submit still reads the address.
+            Assert.Equal("", new FeedbackViewModel(_api, null).FeedbackAddress);
+        }
+
+        [Fact]
+        public async Task EmptyReplyFailsLoginAndTestRecordUpload()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            using var http = new HttpListener();
+            http.Prefixes.Add($"http://localhost:{port}/");
+            http.Start();
+            _ = Task.Run(async () =>
+            {
+                while (http.IsListening)
+                {
+                    (await http.GetContextAsync()).Response.Close();
+                }
+            });
+            Settings.Default.ServiceAPI = $"http://localhost:{port}/api";
+
+            Assert.False((await _api.Login(Settings.Default.ApiUserName, Settings.Default.ApiPassWord)).Success);
+            Assert.False(await _api.UploadTestReport(new TestRecordDto(), "token"));
+        }
+
+        [Fact]
         public async Task FeedbackIsKeptWithTokenAndThrowsWithout()
         {
             StartServer();

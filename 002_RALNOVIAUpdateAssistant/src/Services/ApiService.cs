@@ -50,9 +50,9 @@ namespace RALNOVIA.UpdateAssistant.Services
         var json = JsonConvert.SerializeObject(data);
         string url = Properties.Settings.Default.ServiceAPI + "/LoginAndQueryVersion";
         string response = await HttpHelper.PostWebRequestAsync(url, json, null);
-        // On success the default result built above is replaced by the server's reply; on failure
-        // only its Message is set.
-        res = JsonConvert.DeserializeObject<ApiResult<LogingApiResult>>(response);
+        // On success the default result built above is replaced by the server's reply (kept for an
+        // empty reply); on failure only its Message is set.
+        res = JsonConvert.DeserializeObject<ApiResult<LogingApiResult>>(response) ?? res;
       }
       catch (Exception ex)
       {
@@ -103,14 +103,14 @@ namespace RALNOVIA.UpdateAssistant.Services
         // The endpoint takes a list, so the single record is wrapped in a one-element list.
         string json = JsonConvert.SerializeObject(new List<TestRecordDto>() { dto });
         string response = await HttpHelper.PostWebRequestAsync(url, json, token);
-        res = JsonConvert.DeserializeObject<ApiResult>(response);
+        res = JsonConvert.DeserializeObject<ApiResult>(response) ?? res;
       }
       catch (Exception ex)
       {
         LogHelper.Instance.LogError("上传测试报告接口", ex);
       }
-      // If the request or parsing fails, the default ApiResult is returned, so Success keeps its
-      // default value.
+      // If the request or parsing fails or the reply is empty, the default ApiResult is returned,
+      // so Success keeps its default value.
       return res.Success;
     }
 

@@ -39,6 +39,7 @@ namespace RALNOVIA.UpdateAssistant.Services
             }
             catch (Exception ex)
             {
+                LogHelper.Instance.LogError("初始化OSS", ex);
             }
         }
 

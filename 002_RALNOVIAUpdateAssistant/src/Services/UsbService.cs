@@ -145,8 +145,9 @@ namespace RALNOVIA.UpdateAssistant.Services
             try
             {
                 var queryStr = "SELECT * FROM Win32_PnPEntity WHERE Status LIKE '%OK%'";
-                ManagementObjectSearcher mos = new ManagementObjectSearcher(queryStr);
-                foreach (var obj in mos.Get())
+                using ManagementObjectSearcher mos = new ManagementObjectSearcher(queryStr);
+                using var objs = mos.Get();
+                foreach (var obj in objs)
                 {
                     deviceInfo = GetDeviceInfo(obj);
                     // The None and Bad variants do not stop the search.
@@ -257,8 +258,9 @@ namespace RALNOVIA.UpdateAssistant.Services
                     queryStr = "SELECT * FROM Win32_PnPEntity WHERE DeviceID LIKE 'USB%VID_04B4&PID_1004%' AND Status LIKE '%OK%'";
                     break;
             }
-            ManagementObjectSearcher mos = new ManagementObjectSearcher(queryStr);
-            foreach (ManagementObject obj in mos.Get())
+            using ManagementObjectSearcher mos = new ManagementObjectSearcher(queryStr);
+            using var objs = mos.Get();
+            foreach (ManagementObject obj in objs)
             {
                 var deviceName = string.Format("{0}", obj["Name"]).ToLower();
 

@@ -336,6 +336,7 @@ namespace RALNOVIA.UpdateAssistant.ViewModels
                     if (crcModel == null)
                     {
                         LogHelper.Instance.LogInfo($"[M8][读取CRC文件失败]");
+                        IsProgressShow = false;
                         return false;
                     }
 
@@ -400,8 +401,8 @@ namespace RALNOVIA.UpdateAssistant.ViewModels
                         else
                         {
                             LogHelper.Instance.LogInfo($"[M8][OSS文件不存在]{osskey}");
-                            // One missing object ends the loop, but result keeps the value from
-                            // the previous file.
+                            // One missing object ends the loop and fails the sync.
+                            result = false;
                             break;
                         }
                         // Progress is a percentage of CRC entries processed, e.g. 3 of 12 gives

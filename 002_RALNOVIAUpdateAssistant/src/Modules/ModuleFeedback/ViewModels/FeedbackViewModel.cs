@@ -61,9 +61,8 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleFeedback.ViewModels
         {
             get
             {
-                // Throws if CountryList is empty or CountryIndex is out of range, so this must
-                // only be read after OnLoaded has filled the lists.
-                string text3 = CountryList[CountryIndex].Title;
+                // Empty while CountryList is empty, e.g. when the address request failed.
+                string text3 = CountryList.ElementAtOrDefault(CountryIndex)?.Title ?? "";
 
                 string text2 = AreaList.Any() ? "-" + AreaList[AreaIndex].Title : "";
                 string text = CityList.Any() ? "-" + CityList[CityIndex].Title : "";
@@ -214,9 +213,8 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleFeedback.ViewModels
                     {
                         AddressModel areaItem = new AddressModel();
                         areaItem.Id = AreaSource.Count;
-                        // The JSON path of an area token is "<country>.<area>", so index 1 is the
-                        // area name; a key containing a dot would split differently.
-                        areaItem.Title = item1.Path.Split('.')[1];
+                        // Each area is a property of the country object, named after the area.
+                        areaItem.Title = ((JProperty)item1).Name;
                         areaItem.ParentId = countryItem.Id;
                         AreaSource.Add(areaItem);
 

@@ -152,7 +152,7 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleHome.ViewModels
                 {
                 }
             }
-            else
+            else if (!IsConnected)
             {
                 if (type == DeviceType.M3 || type == DeviceType.M8 || type == DeviceType.M9)
                 {

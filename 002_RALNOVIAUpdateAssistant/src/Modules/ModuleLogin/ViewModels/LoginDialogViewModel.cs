@@ -89,6 +89,8 @@ internal class LoginDialogViewModel : RALNOVIAViewBase, IDialogAware
             //检查更新，是否需要更新固件
             try
             {
+              try
+              {
                 _ossService.Init();
                 //请求更新固件
                 Global.LocalAddress = await _apiService.GetLocalAddress();
@@ -123,8 +125,10 @@ internal class LoginDialogViewModel : RALNOVIAViewBase, IDialogAware
                         {
                             File.Delete(appPath);
                         }
-                        issuccess = await _ossService.DownloadFileAsync(ossObjectSummary2.Key, appPath, "update-files-bucket");
-                        Application.Current.Dispatcher.Invoke(() =>
+                        //下载成功且MD5与ETag一致才运行更新工具
+                        issuccess = ossObjectSummary2 != null && await _ossService.DownloadFileAsync(ossObjectSummary2.Key, appPath, "update-files-bucket")
+                            && HashHelper.GetFileMD5(appPath) == ossObjectSummary2.ETag;
+                        if (issuccess) Application.Current.Dispatcher.Invoke(() =>
                         {
                             issuccess = _dialogService.Show($"内容：{jObject["updateLogs"]}", "更新", "更新", "", false);
                             if (issuccess)
@@ -146,6 +150,11 @@ internal class LoginDialogViewModel : RALNOVIAViewBase, IDialogAware
                         });
                     }
                 }
+              }
+              catch (System.Exception exception)
+              {
+                LogHelper.Instance.LogInfo($"[检查更新异常]{exception.Message}");
+              }
                 //设置固件文件保存目录
                 string savepath = RegistryHelper.GetRalnoviaPath();
                 if (string.IsNullOrEmpty(savepath))

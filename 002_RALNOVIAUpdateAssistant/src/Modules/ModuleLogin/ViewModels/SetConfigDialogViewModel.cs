@@ -78,12 +78,17 @@ internal class SetConfigDialogViewModel : RALNOVIAViewBase, IDialogAware
                 {
                     Directory.Move(dir, Path.Combine(FileName, Path.GetFileName(dir)!));
                 }
+                foreach (string file in Directory.GetFiles(Global.BurnFileSavePath))
+                {
+                    File.Move(file, Path.Combine(FileName, Path.GetFileName(file)));
+                }
                 Directory.Delete(Global.BurnFileSavePath, true);
             }
         }
-        catch (Exception)
+        catch (Exception exception)
         {
-            //移动失败不处理了
+            //移动失败，提示用户
+            _clientDialogService.Show(exception.Message, "错误", "确定", "", false, 3);
         }
         Global.BurnFileSavePath = FileName;
         RequestClose?.Invoke(new Prism.Services.Dialogs.DialogResult(ButtonResult.OK));
