@@ -83,6 +83,26 @@ namespace RALNOVIA.Tests
         }
 
         [Fact]
+        public async Task ProgressThatThrowsFailsUpdate()
+        {
+            string path = Path.Combine(_dir, "a.bin");
+            File.WriteAllBytes(path, Data(1500, 8));
+
+            Assert.False(await _service.UpdateFile(@"\a.bin", path, _ => throw new IOException("progress")));
+        }
+
+        [Fact]
+        public async Task TableInOnePacketIsAnsweredBeforeNextCommand()
+        {
+            // Three entries and the header fit in the first packet.
+            string path = WriteLocal(_dir, Firmware(1).Local);
+
+            Assert.True(await _service.UpdateCRCFile(path));
+            Assert.Equal(File.ReadAllBytes(path), _device.Table);
+            Assert.Equal("12AB007F", await _service.Reset());
+        }
+
+        [Fact]
         public async Task WithoutDeviceEveryCallFails()
         {
             UsbStandIn.Detach();

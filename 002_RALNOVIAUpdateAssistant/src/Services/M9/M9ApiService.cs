@@ -392,8 +392,8 @@ namespace RALNOVIA.UpdateAssistant.Services.M9
                 catch (Exception ex)
                 {
                     LogHelper.Instance.LogError("[M9][更新文件异常]" + sourcePath, ex);
+                    ret = false;
                 }
-                // After an exception this returns whatever ret last held, which can be true.
                 return ret;
             });
             return result;
@@ -401,7 +401,7 @@ namespace RALNOVIA.UpdateAssistant.Services.M9
 
         /// <summary>
         /// filePath is sent unchanged: there is no "0:" prefix or slash conversion as in
-        /// UpdateFile. The result of the send is overwritten by the result of the read.
+        /// UpdateFile.
         /// </summary>
         public async Task<bool> DeleteFile(string filePath)
         {
@@ -415,11 +415,16 @@ namespace RALNOVIA.UpdateAssistant.Services.M9
                     var bytes = Encoding.UTF8.GetBytes(filePath);
                     var txBuf = M9ClientDataHelper.BuildSendData(0x7C, bytes);
                     var success = _m9Client.SendData(txBuf);
+                    if (!success)
+                    {
+                        LogHelper.Instance.LogInfo("[M9][0x7C][发送指令失败]" + filePath);
+                        return false;
+                    }
                     var recvBuf = new byte[512];
                     success = _m9Client.ReadData(ref recvBuf);
                     if (!success)
                     {
-                        LogHelper.Instance.LogInfo("[M9][0x7C][发送指令失败]" + filePath);
+                        LogHelper.Instance.LogInfo("[M9][0x7C][读取指令失败]" + filePath);
                         return false;
                     }
                     success = M9ClientDataHelper.CheckPacket(recvBuf, 0x7C);
@@ -441,8 +446,8 @@ namespace RALNOVIA.UpdateAssistant.Services.M9
 
         /// <summary>
         /// The header is command 0x75, message length (8 plus the file length), file length, then
-        /// four zero bytes. A file that fits in the first packet returns true right after sending,
-        /// without reading a reply.
+        /// four zero bytes. Whether or not the file fits in the first packet, the device's 0x75
+        /// reply is read and checked.
         /// </summary>
         public async Task<bool> UpdateCRCFile(string crcFile)
         {
@@ -480,6 +485,12 @@ namespace RALNOVIA.UpdateAssistant.Services.M9
                         if (!status)
                         {
                             LogHelper.Instance.LogInfo("[M9][0x75][发送指令失败]");
+                            return false;
+                        }
+                        var recvBuf = new byte[512];
+                        if (!_m9Client.ReadData(ref recvBuf) || !M9ClientDataHelper.CheckPacket(recvBuf, 0x75))
+                        {
+                            LogHelper.Instance.LogInfo("[M9]更新CRC文件错误, 读取或校验应答失败");
                             return false;
                         }
                         LogHelper.Instance.LogInfo("[M9]更新CRC文件完成");

@@ -230,14 +230,14 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleHome.ViewModels
                 LogHelper.Instance.LogError("[M9][升级M9设备失败]", ex);
             }
 
-            //弹窗提示
-            if (string.IsNullOrEmpty(Global.TestRecord.DeviceId))
+            //弹窗提示: 文件校验未通过时不提示重连设备
+            if (isCheckedUpdateFile && string.IsNullOrEmpty(Global.TestRecord.DeviceId))
             {
                 _dialogService.Show(LanguageHelper.FindLangValue("Lan_Home_TipsReconnectDevice"), "", "", "", false, (int)ClientDialogEnum.Error);
             }
             else
             {
-                _dialogService.Show(AllProgressTitle, "", "", "", false, (int)ClientDialogEnum.Error);
+                _dialogService.Show(AllProgressTitle, "", "", "", false, DeviceStatus == 3 ? 0 : (int)ClientDialogEnum.Error);
             }
 
             IsProgressShow = false;
@@ -287,13 +287,15 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleHome.ViewModels
                     string localCrcPath = Path.Combine(Global.TempPath, "M9FileCrc.crc");
 
                     // The checksum list is downloaded to a temp path first and copied into the
-                    // firmware folder only if the download succeeded. A failed download still
-                    // parses any earlier temp copy.
+                    // firmware folder only if the download succeeded. A failed download fails the
+                    // check, so an earlier temp copy is never used.
                     result = await _ossService.DownloadFileAsync(ossFwPath + "/FileCrc.crc", localCrcPath, bucketName);
-                    if (result)
+                    if (!result)
                     {
-                        File.Copy(localCrcPath, Path.Combine(localPath, "FileCrc.crc"), true);
+                        LogHelper.Instance.LogInfo("[M9][下载CRC文件失败]");
+                        return false;
                     }
+                    File.Copy(localCrcPath, Path.Combine(localPath, "FileCrc.crc"), true);
 
                     //读取OSS中的CRC文件
                     var crcFile = CRCFileHelper.GetCRCByFile(localCrcPath);
@@ -382,9 +384,8 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleHome.ViewModels
             }
             catch (Exception ex)
             {
-                // An exception leaves result at whatever value it last had, so a throw after one
-                // success can still count as passed.
                 LogHelper.Instance.LogError("[M9]校验M9本地更新文件", ex);
+                result = false;
             }
 
             isCheckedUpdateFile = result;
@@ -481,10 +482,10 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleHome.ViewModels
                     burnFilePath = Path.Combine(Global.BurnFileSavePath, "M9" + filePath);
                     ProgressMsg = $"{LanguageHelper.FindLangValue("Lan_Home_Updating")} [{Count}:{(i + 1)}] {filePath}";
 
-                    // This skips sys.bin without touching result, so a skip at the end keeps the
-                    // previous file's result.
+                    // sys.bin is not pushed here; skipping it counts as done.
                     if (filePath == "\\sys.bin")
                     {
+                        result = true;
                         continue; //跳过sys.bin文件
                     }
 
