@@ -108,6 +108,25 @@ namespace RALNOVIA.Tests
             Assert.Empty(_device.Files);
         }
 
+        [Fact]
+        public async Task MissingRecordFrameGivesNoRecord()
+        {
+            _device.Records.Add([1, 2, 10, 3, 0x01, 0x02, 0x03]);
+            _device.RecordCount = 2;
+
+            var records = await _service.ReadTestRecord();
+            Assert.Equal(new[] { "12103:66051" }, records.Select(x => $"{x.ProductType}:{x.Count}"));
+        }
+
+        [Fact]
+        public async Task MissingTableChunkGivesNoTable()
+        {
+            _device.Table = Table(Firmware(6).Device);
+            _device.TableCut = 64 + 128;
+
+            Assert.Null(await _service.ReadCRCFile(null));
+        }
+
         #region 共用：升级数据
         /// <summary>
         /// Files of a device and the local files that replace them: kept files alike on both,
@@ -193,6 +212,12 @@ namespace RALNOVIA.Tests
             public readonly List<byte[]> Records = new List<byte[]>();
             public byte[] Table = CRCFileTests.Header();
             public byte Rejected;
+            /// <summary>
+            /// The record count sent instead of the real one, and the table offset from which
+            /// chunk requests go unanswered.
+            /// </summary>
+            public byte? RecordCount;
+            public int TableCut = int.MaxValue;
             public volatile int Resets;
             public DateTime FileTime;
             private readonly FileStream _port;
@@ -264,7 +289,7 @@ namespace RALNOVIA.Tests
                         Send(cmd, 0x12, 0xAB, 0x00, 0x7F);
                         return;
                     case 0x6D:
-                        Send(cmd, (byte)Records.Count);
+                        Send(cmd, RecordCount ?? (byte)Records.Count);
                         foreach (var record in Records)
                         {
                             // A record at a time: the service keeps one frame in its slot and
@@ -278,6 +303,10 @@ namespace RALNOVIA.Tests
                         Send(cmd, [0x01, .. BigEndian(Table.Length), .. Table.Take(64)]);
                         return;
                     case 0x72:
+                        if (_tableOffset >= TableCut)
+                        {
+                            return;
+                        }
                         int length = data[0] << 8 | data[1];
                         Send(cmd, Table.Skip(_tableOffset).Take(length).ToArray());
                         _tableOffset += length;

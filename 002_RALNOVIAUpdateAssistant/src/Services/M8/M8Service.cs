@@ -155,14 +155,14 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
                 try
                 {
                     byte[] sendData = M8ClientDataHelper.BuildSendData((byte)M8CMD.GetModel, new byte[1]);
+                    PacketData = null;
+                    this.manualResetEvent.Reset();
                     bool isSend = this._m8Client.SendData(sendData);
                     if (!isSend)
                     {
                         LogHelper.Instance.LogInfo($"[M8][0x78]发送失败");
                         return;
                     }
-                    PacketData = null;
-                    this.manualResetEvent.Reset();
                     this.manualResetEvent.WaitOne(3000);
                     if (PacketData != null && M8ClientDataHelper.CheckPacket(PacketData, (byte)M8CMD.GetModel))
                     {
@@ -210,10 +210,14 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
                         int pieCount = PacketData[7];
                         for (int index = 0; index < pieCount; index++)
                         {
-                            // Fields are read from PacketData whether or not a new frame came in.
-                            // After a timeout the record is built from the last frame received.
+                            // A record frame that does not come in time ends the reading, so no
+                            // record is built from the last frame received.
                             this.manualResetEvent.Reset();
-                            this.manualResetEvent.WaitOne(5000);
+                            if (!this.manualResetEvent.WaitOne(5000))
+                            {
+                                LogHelper.Instance.LogInfo($"[M8][0x6D]接收失败");
+                                break;
+                            }
                             // Bytes 11 to 13 form a 24-bit big-endian count, padded with a leading
                             // zero byte to make an int.
                             int count = new byte[] { 0, PacketData[11], PacketData[12], PacketData[13] }.BytesToInt();
@@ -274,11 +278,11 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
                                 len = 128;
                             }
                             var data2 = await GetCRCFile(len);
-                            // On a failed chunk the loop stops and returns the partly filled
-                            // CRCFile rather than null. Callers cannot tell it apart from a
-                            // complete file.
+                            // On a failed chunk the loop stops and returns null, as for a file
+                            // that could not be read.
                             if (data2 == null)
                             {
+                                crc = null;
                                 break;
                             }
                             crc.AddFileData(data2);
@@ -370,6 +374,11 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
                         if (PacketData[7] == 0x01)
                         {
                             int sendSize = 0;
+                            // 空文件只发送结束命令
+                            if (allSize == 0)
+                            {
+                                result = await WriteFile(fileData, false);
+                            }
                             while (sendSize < allSize)
                             {
                                 int len = allSize - sendSize;
@@ -466,13 +475,13 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
                      if (isSend)
                      {
                          isSend = false;
-                         // Deletion gets a 15 s wait. Any matching reply counts as success, and
-                         // the status byte in the reply is not checked.
+                         // Deletion gets a 15 s wait. The reply's status byte must be 0x01 for
+                         // success.
                          this.manualResetEvent.WaitOne(15000);
                          if (PacketData != null && M8ClientDataHelper.CheckPacket(PacketData, (byte)M8CMD.DeleteFile))
                          {
                              var SP = PacketData[7];
-                             isSend = true;
+                             isSend = SP == 0x01;
                          }
                          else
                          {

@@ -275,10 +275,9 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleHome.ViewModels
                         {
                             // Turns an absolute local path into the key form, for example
                             // "\sub\a.bin", by removing the folder prefix and lowering the case.
-                            // The Contains test means a file is kept when its key is a substring
-                            // of any listed key.
+                            // A file is kept only when its key is listed.
                             string file = localFiles[i].Replace(localPath, "").ToLower();
-                            if (crcAllFiles.Any(x => x.Contains(file)) == false)
+                            if (crcAllFiles.Contains(file) == false)
                             {
                                 File.Delete(localFiles[i]);
                             }
@@ -345,6 +344,7 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleHome.ViewModels
             catch (Exception ex)
             {
                 LogHelper.Instance.LogError("[M8][校验本地更新文件异常]", ex);
+                result = false;
             }
 
             // Caches success only. After a failure the next upgrade repeats the whole check and
@@ -496,6 +496,11 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleHome.ViewModels
                                 await Task.Delay(rd.Next(1, 8) * 100);
                             }
                         }
+                    }
+                    else
+                    {
+                        // \sys.bin 不发送，跳过不算失败
+                        result = true;
                     }
                 }
 
