@@ -323,15 +323,16 @@ namespace RALNOVIA.UpdateAssistant.ViewModels
                     string localCrcPath = Path.Combine(Global.TempPath, "M8FileCrc.crc");
 
                     // The CRC list is first saved to the temp folder and copied into the firmware
-                    // folder only after a successful download.
+                    // folder only after a successful download; a failed download fails the sync.
                     result = await _ossService.DownloadFileAsync(ossFwPath + "/FileCrc.crc", localCrcPath, bucketName);
-                    if (result)
+                    if (!result)
                     {
-                        File.Copy(localCrcPath, Path.Combine(localPath, "FileCrc.crc"), true);
+                        LogHelper.Instance.LogInfo($"[M8][下载CRC文件失败]");
+                        IsProgressShow = false;
+                        return false;
                     }
+                    File.Copy(localCrcPath, Path.Combine(localPath, "FileCrc.crc"), true);
 
-                    // If the download failed, this still reads whatever copy was left in the temp
-                    // folder from an earlier run.
                     var crcModel = CRCFileHelper.GetCRCByFile(localCrcPath);
                     if (crcModel == null)
                     {
@@ -350,9 +351,8 @@ namespace RALNOVIA.UpdateAssistant.ViewModels
                         if (files[i].Contains("FileCrc.crc")) continue;
                         //移除与本地的无关路径减少匹配出错
                         string file = files[i].Replace(localPath, "").ToLower();
-                        // The match is a substring test on lower-cased paths, so a local file is
-                        // kept when its relative path appears anywhere inside a CRC key.
-                        if (!crcList.Any(x => x.Contains(file)))
+                        // A local file is kept only when its lower-cased relative path is a CRC key.
+                        if (!crcList.Contains(file))
                         {
                             System.IO.File.Delete(files[i]);
                         }

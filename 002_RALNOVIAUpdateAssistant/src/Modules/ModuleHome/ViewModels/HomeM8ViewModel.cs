@@ -254,13 +254,15 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleHome.ViewModels
                     //下载最新CRC文件
                     string localCrcPath = Path.Combine(Global.TempPath, "M8FileCrc.crc");
                     // The list is downloaded into the temp folder first and copied into the
-                    // firmware folder only on success. If the download fails, the temp copy left
-                    // from an earlier run is still parsed below.
+                    // firmware folder only on success. A failed download fails the check, so a
+                    // temp copy left from an earlier run is never used.
                     result = await _ossService.DownloadFileAsync(ossFwPath + "/FileCrc.crc", localCrcPath, bucketName, null);
-                    if (result)
+                    if (!result)
                     {
-                        File.Copy(localCrcPath, Path.Combine(localPath, "FileCrc.crc"), true);
+                        LogHelper.Instance.LogInfo($"[M8][下载CRC文件失败]");
+                        return false;
                     }
+                    File.Copy(localCrcPath, Path.Combine(localPath, "FileCrc.crc"), true);
                     CRCFile crcFile = CRCFileHelper.GetCRCByFile(localCrcPath);
                     if (crcFile == null)
                     {

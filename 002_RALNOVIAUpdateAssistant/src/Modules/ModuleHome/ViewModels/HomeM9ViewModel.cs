@@ -311,11 +311,10 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleHome.ViewModels
                     {
                         if (!localFiles[i].Contains("FileCrc.crc"))
                         {
-                            // This is a substring match on the path relative to the local folder,
-                            // so a local file is kept if any listed key contains its relative
-                            // path.
+                            // A local file is kept only if its path relative to the local folder
+                            // is a listed key.
                             string b = localFiles[i].Replace(localPath, "").ToLower();
-                            var isHave = fFiles.Any(x => x.Contains(b));
+                            var isHave = fFiles.Contains(b);
                             if (!isHave)
                             {
                                 File.Delete(localFiles[i]);
