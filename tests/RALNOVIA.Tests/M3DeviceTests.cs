@@ -181,6 +181,19 @@ namespace RALNOVIA.Tests
         }
 
         [Fact]
+        public async Task QueryAndDeleteTakeANameWithASpaceWhole()
+        {
+            Put(OnDevice("PIC/my logo.bmp"), "logo");
+            var adb = new M3AdbApiService();
+
+            Assert.Equal(Succeed, (await adb.Query("PIC/my logo.bmp")).Code);
+            Put(OnDevice("PIC/my"), "another picture");
+            Assert.Equal(Succeed, (await adb.Delete("PIC/my logo.bmp")).Code);
+            Assert.Null(Read("PIC/my logo.bmp"));
+            Assert.Equal("another picture", Read("PIC/my"));
+        }
+
+        [Fact]
         public async Task OtaWritesLoaderAndImagesInLoaderMode()
         {
             var ota = Local("OTA", "V2.0");
@@ -207,6 +220,19 @@ namespace RALNOVIA.Tests
             Assert.Equal("recovery image", File.ReadAllText(Path.Combine(_device, "parts", "recovery.img")));
             Assert.Equal("M3A1B2C3", await adb.GetSerial());
             Assert.DoesNotContain("loader", (await burner.QueryDevice()).Data.ToLower());
+        }
+
+        [Fact]
+        public async Task BurnerReturnsWhenTheToolFillsStderrBeforeClosingStdout()
+        {
+            // A tool that writes more error text than a pipe holds, then its output.
+            Put(Path.Combine(_root, "ThirdPartyTools", "upgrade_tool.exe"),
+                "#!/usr/bin/env python3\nimport sys\nsys.stderr.write('e' * 200000)\nprint('done')\n");
+
+            var result = await new M3BurnerApiService().QueryDevice().WaitAsync(TimeSpan.FromSeconds(30));
+
+            Assert.Equal(CmdErrCode.Failed, result.Code);
+            Assert.Equal("done", result.Data.Trim());
         }
 
         [Fact]

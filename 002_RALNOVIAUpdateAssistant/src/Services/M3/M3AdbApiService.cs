@@ -84,9 +84,9 @@ namespace RALNOVIA.UpdateAssistant.Services.M3
         public async Task<CmdResult> Query(string devicePath)
         {
             LogHelper.Instance.LogInfo("[M3][查询文件名]" + devicePath);
-            // The path is not quoted here, so SafeDevicePath strips shell separators before it
-            // reaches the device shell. Spaces are kept and will split the argument.
-            var result = await this.SendCmd($"shell ls {this.basePath}{SafeDevicePath(devicePath)}");
+            // The path is single-quoted for the device shell, so a name with spaces stays one
+            // argument. SafeDevicePath strips shell separators and escapes single quotes.
+            var result = await this.SendCmd($"shell \"ls '{this.basePath}{SafeDevicePath(devicePath)}'\"");
             return result;
         }
 
@@ -100,7 +100,7 @@ namespace RALNOVIA.UpdateAssistant.Services.M3
             LogHelper.Instance.LogInfo("[M3][删除文件]" + path);
             // rm -rf on basePath plus the path. An empty or null path removes everything under
             // basePath, and "../" segments are not stripped.
-            var result = await this.SendCmd($"shell rm -rf {this.basePath}{SafeDevicePath(path)} ");
+            var result = await this.SendCmd($"shell \"rm -rf '{this.basePath}{SafeDevicePath(path)}'\" ");
             return result;
         }
 
@@ -193,13 +193,13 @@ namespace RALNOVIA.UpdateAssistant.Services.M3
             {
                 return path;
             }
-            // Only these characters are removed. Whitespace, quotes other than double quotes, and
-            // path traversal pass through unchanged.
+            // Only these characters are removed. Whitespace and path traversal pass through
+            // unchanged; single quotes are escaped for the single-quoted path the callers build.
             foreach (var c in new[] { ';', '&', '|', '`', '$', '<', '>', '"', '\n', '\r' })
             {
                 path = path.Replace(c.ToString(), string.Empty);
             }
-            return path;
+            return path.Replace("'", "'\\''");
         }
 
         /// <summary>
@@ -225,10 +225,11 @@ namespace RALNOVIA.UpdateAssistant.Services.M3
 
                     proc.Start();
 
-                    // stdout is read fully before stderr. If adb fills the stderr pipe buffer
-                    // while stdout is still open, both processes can block.
+                    // stderr is read alongside stdout, so a full stderr pipe cannot block adb
+                    // while stdout is still open.
+                    var errorTask = proc.StandardError.ReadToEndAsync();
                     var info = proc.StandardOutput.ReadToEnd();
-                    var error = proc.StandardError.ReadToEnd();
+                    var error = errorTask.Result;
                     proc.Close();
 
                     CmdErrCode code = CmdErrCode.Succeed;

@@ -101,10 +101,11 @@ namespace RALNOVIA.UpdateAssistant.Services.M3
                     };
                     proc.Start();
 
-                    // The same stdout-then-stderr read order as in M3AdbApiService, so the same
-                    // pipe blocking risk applies.
+                    // As in M3AdbApiService, stderr is read alongside stdout, so a full stderr
+                    // pipe cannot block the tool while stdout is still open.
+                    var errorTask = proc.StandardError.ReadToEndAsync();
                     var info = proc.StandardOutput.ReadToEnd();
-                    var error = proc.StandardError.ReadToEnd();
+                    var error = errorTask.Result;
                     proc.Close();
 
                     CmdErrCode code = CmdErrCode.Succeed;

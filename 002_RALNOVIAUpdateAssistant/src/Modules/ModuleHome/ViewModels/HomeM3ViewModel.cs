@@ -521,10 +521,11 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleHome.ViewModels
             catch (Exception ex)
             {
                 LogHelper.Instance.LogError($"[M3][校验更新文件异常]", ex);
+                result = false;
             }
             // Only the result of the last file looked at is kept. A failed download breaks out of
-            // the loop with false, and an exception keeps whatever value result held when it was
-            // thrown. An empty or null listing leaves result false, so the next run checks again.
+            // the loop with false, and an exception sets it false. An empty or null listing
+            // leaves result false, so the next run checks again.
             isCheckedUpdateFile = result;
             if (result)
                 LogHelper.Instance.LogInfo($"[M3][校验更新文件完成]");
@@ -816,12 +817,13 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleHome.ViewModels
                 //3 写Loader文件
                 AllProgressValue = 50;
                 ProgressMsg = LanguageHelper.FindLangValue("Lan_Home_M3_TipsBurnBinFile");
-                // CurrentOTAModel comes from OnLoaded or from the list selection. An OTA folder
-                // with no .bin file leaves BinFilePath unset, and the run stops here.
-                if (!File.Exists(CurrentOTAModel.BinFilePath))
+                // CurrentOTAModel comes from OnLoaded or from the list selection. No OTA folder
+                // leaves it null, and an OTA folder with no .bin file leaves BinFilePath unset;
+                // either way the run stops here.
+                if (!File.Exists(CurrentOTAModel?.BinFilePath))
                 {
-                    ProgressMsg = $"{CurrentOTAModel.BinFilePath} {LanguageHelper.FindLangValue("Lan_Home_M3_TipsFileNotExist")}";
-                    LogHelper.Instance.LogInfo($"[M3][文件不存在]{CurrentOTAModel.BinFilePath}");
+                    ProgressMsg = $"{CurrentOTAModel?.BinFilePath} {LanguageHelper.FindLangValue("Lan_Home_M3_TipsFileNotExist")}";
+                    LogHelper.Instance.LogInfo($"[M3][文件不存在]{CurrentOTAModel?.BinFilePath}");
                     return false;
                 }
                 res = await _m3BurnerApiService.WriteLoader(CurrentOTAModel.BinFilePath);
@@ -939,9 +941,9 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleHome.ViewModels
                 {
                     var m = new OTAModel();
                     m.DirName = Path.GetFileName(ds[i]);
-                    // Throws if a folder has no UpdateLog.txt. The catch then stops loading, so
-                    // the folders after it are not listed.
-                    m.LogMsg = File.ReadAllText(Path.Combine(ds[i], "UpdateLog.txt"));
+                    // A folder with no UpdateLog.txt is listed with an empty log.
+                    var logFile = Path.Combine(ds[i], "UpdateLog.txt");
+                    m.LogMsg = File.Exists(logFile) ? File.ReadAllText(logFile) : "";
                     var fs = Directory.GetFiles(ds[i]);
                     foreach (var f in fs)
                     {
