@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using NPOI.SS.UserModel;
@@ -11,13 +12,14 @@ using RALNOVIA.UpdateAssistant.Modules.ModuleModelType.Entities;
 using RALNOVIA.UpdateAssistant.Modules.ModuleModelType.ViewModels;
 using RALNOVIA.UpdateAssistant.Properties;
 using RALNOVIA.UpdateAssistant.Services;
+using RALNOVIA.UpdateAssistant.Styles.Langs;
 using Xunit;
 
 namespace RALNOVIA.Tests
 {
     /// <summary>
     /// Firmware sync through OssService with the OSS stand-in's folder in a temporary root, and the
-    /// model tables parsed from a workbook written here.
+    /// model tables parsed from a workbook written here and shown by machine type and language.
     /// </summary>
     [Collection("Global")]
     public class OssJobsTests : IDisposable
@@ -106,9 +108,10 @@ namespace RALNOVIA.Tests
 
         /// <summary>
         /// Three rows; every column holds "row-column" except the dropped one. Cell A2 is rich text
-        /// with a red first run, B2 a number, C2 a solid fill; D3 is missing.
+        /// with a red first run, B2 a number, C2 a solid fill; D3 is missing. With a gap, the third
+        /// row is written as row 4 and row 3 is left out.
         /// </summary>
-        private string WriteWorkbook(string name, int dropped)
+        private string WriteWorkbook(string name, int dropped, bool gap = false)
         {
             var path = Path.Combine(_root, name);
             Directory.CreateDirectory(_root);
@@ -116,7 +119,7 @@ namespace RALNOVIA.Tests
             var sheet = workbook.CreateSheet();
             for (int r = 0; r < 3; r++)
             {
-                var row = sheet.CreateRow(r);
+                var row = sheet.CreateRow(gap && r == 2 ? 3 : r);
                 for (int c = 0; c <= dropped + 3; c++)
                 {
                     if (r != 2 || c != 3)
@@ -177,6 +180,51 @@ namespace RALNOVIA.Tests
             Assert.Equal(("联想系列", "Lenovo Series", "#B2F0FF"), (items[6].Name, items[6].NameEN, items[6].Background));
             Assert.Equal(("其他", "Other Series", "#CDB2FF"), (items[7].Name, items[7].NameEN, items[7].Background));
             Assert.Equal(["0-22", "0-23", "0-24"], Texts(items[7].Header));
+        }
+
+        [Fact]
+        public void BlankRowBetweenDataRowsIsSkipped()
+        {
+            var items = new ModelTypeViewModel(new OssService()).GetProductModelListNew(WriteWorkbook("M8_gap.xlsx", 30, gap: true));
+
+            Assert.Equal(11, items.Count);
+            Assert.Equal(["2-0", "2-1", "2-2"], Texts(items[0].Rows[1]));
+            Assert.Equal(["1-3", "1-4", "1-5"], Texts(items[1].Rows.Single()));
+        }
+
+        private static ProductModelItem Brand(string name) => new() { Name = name, NameEN = name + " EN", Header = new() { Cells = [] }, Rows = [] };
+
+        [Fact]
+        public void SwitchingMachineTypeShowsTheNewTypesFirstBrand()
+        {
+            var viewModel = new ModelTypeViewModel(new OssService()) { M3DataItems = [Brand("M3")], M8DataItems = [Brand("M8")] };
+            viewModel.ModelIndex = 0;
+
+            viewModel.SelectedModelIndex = 0;
+
+            Assert.Same(viewModel.M3DataItems[0].Header, viewModel.Header);
+        }
+
+        [Fact]
+        public void LanguageRoundTripKeepsTheChineseNames()
+        {
+            var viewModel = new ModelTypeViewModel(new OssService()) { M8DataItems = [Brand("苹果系列")] };
+            viewModel.ModelIndex = 0;
+            var languageChanged = typeof(ModelTypeViewModel).GetMethod("LanguageChanged", BindingFlags.NonPublic | BindingFlags.Instance);
+            try
+            {
+                foreach (var chinese in new[] { false, true })
+                {
+                    LanguageHelper.IsChinese = chinese;
+                    languageChanged.Invoke(viewModel, [null, chinese]);
+                }
+            }
+            finally
+            {
+                LanguageHelper.IsChinese = true;
+            }
+
+            Assert.Equal("苹果系列", viewModel.MachineModel);
         }
     }
 }

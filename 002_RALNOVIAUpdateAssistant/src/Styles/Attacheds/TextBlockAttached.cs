@@ -15,14 +15,14 @@ namespace RALNOVIA.UpdateAssistant.Styles.Attacheds
         public static readonly DependencyProperty FormattedTextProperty =
            DependencyProperty.RegisterAttached("FormattedText", typeof(object), typeof(TextBlockAttached), new FrameworkPropertyMetadata(string.Empty, FrameworkPropertyMetadataOptions.AffectsMeasure, FormattedTextPropertyChanged));
 
-        public static void SetFormattedText(DependencyObject textBlock, string value)
+        public static void SetFormattedText(DependencyObject textBlock, object value)
         {
             textBlock.SetValue(TextBlockAttached.FormattedTextProperty, value);
         }
 
-        public static string GetFormattedText(DependencyObject textBlock)
+        public static object GetFormattedText(DependencyObject textBlock)
         {
-            return (string)textBlock.GetValue(TextBlockAttached.FormattedTextProperty);
+            return textBlock.GetValue(TextBlockAttached.FormattedTextProperty);
         }
 
         private static void FormattedTextPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)

@@ -125,6 +125,8 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleModelType.ViewModels
                     {
                         ModelList.Add(new MachineFlatCableModel() { Name = LanguageHelper.IsChinese ? item.Name : item.NameEN  });
                     }
+                    // 先置 -1，原本就选第一个品牌时也要换成新机型的表格
+                    _modelIndex = -1;
                     ModelIndex = 0;
                 }
             }
@@ -141,26 +143,30 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleModelType.ViewModels
         }
 
         /// <summary>
-        /// Reassigning these properties does not alter them. Only the MachineModel notification
-        /// makes the new language visible, and ModelList entries keep the names from the old
-        /// language.
+        /// Name and NameEN stay as loaded; Title takes the name in the new language, the ModelList
+        /// entries of the selected machine type are renamed from it and MachineModel is refreshed.
         /// </summary>
         private void LanguageChanged(object? sender, bool e)
         {
             for (int i = 0; i < M3DataItems.Count; i++)
             {
-                M3DataItems[i].Name = LanguageHelper.IsChinese ? M3DataItems[i].Name : M3DataItems[i].NameEN;
+                M3DataItems[i].Title = LanguageHelper.IsChinese ? M3DataItems[i].Name : M3DataItems[i].NameEN;
                 M3DataItems[i].Background = M3DataItems[i].Background;
             }
             for (int i = 0; i < M8DataItems.Count; i++)
             {
-                M8DataItems[i].Name = LanguageHelper.IsChinese ? M8DataItems[i].Name : M8DataItems[i].NameEN;
+                M8DataItems[i].Title = LanguageHelper.IsChinese ? M8DataItems[i].Name : M8DataItems[i].NameEN;
                 M8DataItems[i].Background = M8DataItems[i].Background;
             }
             for (int i = 0; i < M9DataItems.Count; i++)
             {
-                M9DataItems[i].Name = LanguageHelper.IsChinese ? M9DataItems[i].Name : M9DataItems[i].NameEN;
+                M9DataItems[i].Title = LanguageHelper.IsChinese ? M9DataItems[i].Name : M9DataItems[i].NameEN;
                 M9DataItems[i].Background = M9DataItems[i].Background;
+            }
+            var viewModel = SelectedModelIndex == 0 ? M3DataItems : SelectedModelIndex == 1 ? M8DataItems : M9DataItems;
+            for (int i = 0; i < ModelList.Count && i < viewModel.Count; i++)
+            {
+                ModelList[i].Name = viewModel[i].Title;
             }
             RaisePropertyChanged(nameof(MachineModel));
         }
@@ -168,15 +174,16 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleModelType.ViewModels
         public ICommand LoadedCommand => new DelegateCommand<object>(OnLoaded);
         void OnLoaded(object obj)
         {
-            // This guards against running a second load while the first is still going, but the
-            // flag is set inside the task, so two quick calls can both pass.
+            // The flag is set here on the UI thread, before the task starts, so a second quick
+            // call sees it and returns.
             if(IsLoad) return;
+            IsLoad = true;
             _ = Task.Run(async () =>
             {
-                IsLoad = true;
                 var list = await _ossService.ListObjectsAsync("mx-cn-sz", "client/datafile");
                 // The newest .xlsx object whose key contains the machine code is used, with case
-                // ignored. If none matches, the Key access below throws inside the task.
+                // ignored. If none matches, the Key access below throws; the continuation logs it
+                // and clears IsLoad so a later load can try again.
                 var latestM3Data = list.OrderByDescending(d => d.LastModified).FirstOrDefault(C => C.Key.ToLower().Contains(".xlsx") && C.Key.ToLower().Contains("m3"));
                 var latestM8Data = list.OrderByDescending(d => d.LastModified).FirstOrDefault(C => C.Key.ToLower().Contains(".xlsx") && C.Key.ToLower().Contains("m8"));
                 var latestM9Data = list.OrderByDescending(d => d.LastModified).FirstOrDefault(C => C.Key.ToLower().Contains(".xlsx") && C.Key.ToLower().Contains("m9"));
@@ -225,7 +232,11 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleModelType.ViewModels
                     });
                 }
                 IsLoad = false;
-            });
+            }).ContinueWith(t =>
+            {
+                LogHelper.Instance.LogError("加载型号列表异常", t.Exception);
+                IsLoad = false;
+            }, TaskContinuationOptions.OnlyOnFaulted);
         }
 
         /// <summary>
@@ -256,11 +267,15 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleModelType.ViewModels
                 {
                     List<ProductModelRow> rowViewModels = [];
                     ISheet sheet = workbook.GetSheetAt(0);
-                    // Rows are indexed by physical count, so a blank row in the middle shifts the
-                    // range, and a missing row makes GetRow return null.
-                    for (int i = 0; i < sheet.PhysicalNumberOfRows; i++)
+                    // Rows run up to the last row number; a missing (blank) row has no row object
+                    // and is skipped.
+                    for (int i = 0; i <= sheet.LastRowNum; i++)
                     {
                         IRow row = sheet.GetRow(i);
+                        if (row == null)
+                        {
+                            continue;
+                        }
                         var viewModel = new ProductModelRow { Cells = [] };
                         int previousIndex = 0;
                         foreach (ICell cell in row.Cells)
@@ -297,6 +312,16 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleModelType.ViewModels
                                     cellModel.Contents.Add(new()
                                     {
                                         Text = cell.ToString()
+                                    });
+                                    break;
+
+                                // 非文本单元格没有富文本；公式取缓存的结果
+                                case CellType.Boolean:
+                                case CellType.Error:
+                                case CellType.Formula when cell.CachedFormulaResultType != CellType.String:
+                                    cellModel.Contents.Add(new()
+                                    {
+                                        Text = new DataFormatter { UseCachedValuesForFormulaCells = true }.FormatCellValue(cell)
                                     });
                                     break;
 
@@ -415,12 +440,13 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleModelType.ViewModels
             return Items;
         }
        /// <summary>
-       /// The first row of each block becomes its header and is removed from the data rows, then
-       /// the name and colour come from the index. Indexes above 11 keep empty names.
+       /// The first row of each block becomes its header and is removed from the data rows (a block
+       /// without rows gets no header), then the name and colour come from the index. Indexes above
+       /// 11 keep empty names.
        /// </summary>
        void ModlData(ProductModelItem item,int index)
         {
-            var header = item.Rows[0];
+            var header = item.Rows.FirstOrDefault();
             item.Header = header;
             item.Rows.Remove(header);
             switch (index)
