@@ -54,7 +54,8 @@ namespace RALNOVIA.SelfUpdateTool
         {
             Exception exception = (Exception)e.ExceptionObject;
             string message = "线程异常：" + ((Exception)e.ExceptionObject).Message + Environment.NewLine + exception.StackTrace;
-            _dialogService.Show("异常：" + exception.Message,isShowCancel:false, boxImage:3);
+            // 非UI线程的异常，弹窗须回到UI线程
+            Dispatcher.Invoke(() => _dialogService.Show("异常：" + exception.Message,isShowCancel:false, boxImage:3));
         }
         private void Current_DispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
         {

@@ -83,7 +83,24 @@ namespace RALNOVIA.SelfUpdateTool.ViewModels
                 bool isFileDowload = false;
                 if (isNone)
                 {
-                    if (!Global.AppPath.ToUpper().Contains("DESKTOP"))
+                    string filepath = "client/APP/AllClient.zip";
+                    zipPath = Path.Combine(Global.DataFilePath, "AllClient.zip");
+                    OssObjectSummary appZip = (await _ossService.FindObjectAsync("mx-cn-sz", filepath));
+                    if (appZip != null)
+                    {
+                        if (File.Exists(zipPath)) File.Delete(zipPath);
+                        int index = 0;
+                        isFileDowload = await _ossService.DownloadFileAsync(appZip.Key, zipPath, "mx-cn-sz", (i) =>
+                        {
+                            if (index != (int)(i * 100))
+                            {
+                                index++;
+                                _logService.Info("正在下载 Client.zip " + i.ToString("P"));
+                            }
+                        });
+                    }
+                    //下载成功后才删除旧的安装
+                    if (isFileDowload && !Global.AppPath.ToUpper().Contains("DESKTOP"))
                     {
                         var files = Directory.GetFiles(Global.AppPath, "*.*", SearchOption.TopDirectoryOnly);
                         foreach (var file in files)
@@ -109,6 +126,8 @@ namespace RALNOVIA.SelfUpdateTool.ViewModels
                         var dirs = Directory.GetDirectories(Global.AppPath);
                         foreach (var dir in dirs)
                         {
+                            //保留已下载的安装包
+                            if (dir == Global.DataFilePath) continue;
                             try
                             {
                                 _logService.Info("删除文件夹：" + dir);
@@ -119,22 +138,6 @@ namespace RALNOVIA.SelfUpdateTool.ViewModels
                                 _logService.Error(ex.Message);
                             }
                         }
-                    }
-                    string filepath = "client/APP/AllClient.zip";
-                    zipPath = Path.Combine(Global.DataFilePath, "AllClient.zip");
-                    OssObjectSummary appZip = (await _ossService.FindObjectAsync("mx-cn-sz", filepath));
-                    if (appZip != null)
-                    {
-                        if (File.Exists(zipPath)) File.Delete(zipPath);
-                        int index = 0;
-                        isFileDowload = await _ossService.DownloadFileAsync(appZip.Key, zipPath, "mx-cn-sz", (i) =>
-                        {
-                            if (index != (int)(i * 100))
-                            {
-                                index++;
-                                _logService.Info("正在下载 Client.zip " + i.ToString("P"));
-                            }
-                        });
                     }
                 }
                 else
@@ -154,6 +157,7 @@ namespace RALNOVIA.SelfUpdateTool.ViewModels
                     OssObjectSummary app = await _ossService.FindObjectAsync("mx-cn-sz", filepath);
                     zipPath = Path.Combine(Global.DataFilePath, "client.zip");
                     if (File.Exists(zipPath)) File.Delete(zipPath);
+                    isFileDowload = false;
                     if (app != null)
                     {
                         int index = 0;
@@ -258,7 +262,7 @@ namespace RALNOVIA.SelfUpdateTool.ViewModels
                 {
                     _logService.Error("下载更新文件失败！");
                 }
-            });
+            }).ContinueWith(t => _logService.Error(t.Exception!.GetBaseException().Message), TaskContinuationOptions.OnlyOnFaulted);
         }
 
         private void OnInstallDriver()
