@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO.Ports;
 using System.Linq;
+using System.Runtime.CompilerServices;
 
 namespace RALNOVIA.UpdateAssistant.Services.M8
 {
@@ -77,58 +78,56 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
+        // 串口事件在线程池上运行，可能同时触发，读取和拆包需串行
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void OnDataReceived(object sender, SerialDataReceivedEventArgs e)
         {
             if (sender is SerialPort serialPort)
             {
-                // 串口事件在线程池上运行，可能同时触发，读取和拆包需串行
-                lock (_receiveBuffer)
+                // 读取所有可用数据
+                int bytesToRead = serialPort.BytesToRead;
+                if (bytesToRead == 0) return;
+
+                byte[] buffer = new byte[bytesToRead];
+                int bytesRead = serialPort.Read(buffer, 0, bytesToRead);
+
+                // Bytes build up across events because a frame can be split over several reads.
+                _receiveBuffer.AddRange(buffer.Take(bytesRead));
+
+                // Frames are taken out one at a time. An incomplete frame stays in the buffer for
+                // the next event.
+                while (_receiveBuffer.Count >= 4)
                 {
-                    // 读取所有可用数据
-                    int bytesToRead = serialPort.BytesToRead;
-                    if (bytesToRead == 0) return;
-
-                    byte[] buffer = new byte[bytesToRead];
-                    int bytesRead = serialPort.Read(buffer, 0, bytesToRead);
-
-                    // Bytes build up across events because a frame can be split over several reads.
-                    _receiveBuffer.AddRange(buffer.Take(bytesRead));
-
-                    // Frames are taken out one at a time. An incomplete frame stays in the buffer for
-                    // the next event.
-                    while (_receiveBuffer.Count >= 4)
+                    // 检查头部
+                    if (M8ClientDataHelper.CheckPacketHead(_receiveBuffer))
                     {
-                        // 检查头部
-                        if (M8ClientDataHelper.CheckPacketHead(_receiveBuffer))
-                        {
-                            // 需要至少 7 字节数据来判断长度
-                            if (_receiveBuffer.Count < 7)
-                                break;
+                        // 需要至少 7 字节数据来判断长度
+                        if (_receiveBuffer.Count < 7)
+                            break;
 
-                            // 读取长度到 LENGTH 字节
-                            int packetLength = ((_receiveBuffer[5] & 0xFF) << 8) | (_receiveBuffer[6] & 0xFF);
+                        // 读取长度到 LENGTH 字节
+                        int packetLength = ((_receiveBuffer[5] & 0xFF) << 8) | (_receiveBuffer[6] & 0xFF);
 
-                            // A frame's total size is 7 header bytes plus the length field, which can
-                            // reach 65542 bytes.
-                            int totalSize = 7 + packetLength;
+                        // A frame's total size is 7 header bytes plus the length field, which can
+                        // reach 65542 bytes.
+                        int totalSize = 7 + packetLength;
 
-                            // 判断是否足够一个完整包
-                            if (_receiveBuffer.Count < totalSize)
-                                break;
+                        // 判断是否足够一个完整包
+                        if (_receiveBuffer.Count < totalSize)
+                            break;
 
-                            // 提取完整数据包并移除
-                            byte[] result = _receiveBuffer.GetRange(0, totalSize).ToArray();
-                            _receiveBuffer.RemoveRange(0, totalSize);
+                        // 提取完整数据包并移除
+                        byte[] result = _receiveBuffer.GetRange(0, totalSize).ToArray();
+                        _receiveBuffer.RemoveRange(0, totalSize);
 
-                            // 交给后续处理
-                            DataReceived?.Invoke(result);
-                        }
-                        else
-                        {
-                            // On a head mismatch the buffer moves on by one byte, so it can resync to
-                            // the next head after garbage.
-                            _receiveBuffer.RemoveAt(0);
-                        }
+                        // 交给后续处理
+                        DataReceived?.Invoke(result);
+                    }
+                    else
+                    {
+                        // On a head mismatch the buffer moves on by one byte, so it can resync to
+                        // the next head after garbage.
+                        _receiveBuffer.RemoveAt(0);
                     }
                 }
             }
