@@ -30,12 +30,18 @@ namespace RALNOVIA.Tests
         private readonly List<Server> _servers = new List<Server>();
         private readonly ApiService _api = new ApiService();
 
-        private void StartServer(string dataFile = null)
+        private static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
+            return port;
+        }
+
+        private void StartServer(string dataFile = null)
+        {
+            int port = FreePort();
             _servers.Add(Server.Start(port, dataFile ?? DataFile, Path.Combine(_folder, "store")));
             Settings.Default.ServiceAPI = $"http://localhost:{port}/api";
             Settings.Default.FirstIPAPI = $"http://localhost:{port}/ip/first";
@@ -45,13 +51,19 @@ namespace RALNOVIA.Tests
         // The shipped data file with the named location tables emptied.
         private string DataWithoutLocations(params string[] tables)
         {
+            return DataWith(tables.Select(table => (table, new JObject())).ToArray());
+        }
+
+        // The shipped data file with the named tables replaced.
+        private string DataWith(params (string Table, JObject Value)[] tables)
+        {
             var data = JObject.Parse(File.ReadAllText(DataFile));
-            foreach (var table in tables)
+            foreach (var (table, value) in tables)
             {
-                data[table] = new JObject();
+                data[table] = value;
             }
             Directory.CreateDirectory(_folder);
-            string file = Path.Combine(_folder, $"data-{string.Join("-", tables)}.json");
+            string file = Path.Combine(_folder, $"data-{string.Join("-", tables.Select(t => t.Table))}.json");
             File.WriteAllText(file, data.ToString());
             return file;
         }
@@ -144,12 +156,7 @@ namespace RALNOVIA.Tests
         [Fact]
         public async Task FeedbackAddressTakesNamesWithSpacesAndIsEmptyWithoutList()
         {
-            var data = JObject.Parse(File.ReadAllText(DataFile));
-            data["countries"] = JObject.Parse("{'United States': {'New York': ['New York City']}}");
-            Directory.CreateDirectory(_folder);
-            string file = Path.Combine(_folder, "data-spaces.json");
-            File.WriteAllText(file, data.ToString());
-            StartServer(file);
+            StartServer(DataWith(("countries", JObject.Parse("{'United States': {'New York': ['New York City']}}"))));
             Global.Token = await LoginToken();
             Global.LocalAddress = "";
             var vm = new FeedbackViewModel(_api, null);
@@ -168,10 +175,7 @@ namespace RALNOVIA.Tests
         [Fact]
         public async Task EmptyReplyFailsLoginAndTestRecordUpload()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            int port = FreePort();
             using var http = new HttpListener();
             http.Prefixes.Add($"http://localhost:{port}/");
             http.Start();
