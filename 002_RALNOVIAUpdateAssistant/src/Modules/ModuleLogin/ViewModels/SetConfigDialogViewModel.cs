@@ -72,7 +72,8 @@ internal class SetConfigDialogViewModel : RALNOVIAViewBase, IDialogAware
         try
         {
             var dires = Directory.GetDirectories(Global.BurnFileSavePath);
-            if (dires.Length > 0)
+            //目录未变时不移动
+            if (dires.Length > 0 && !string.Equals(Path.GetFullPath(FileName).TrimEnd(Path.DirectorySeparatorChar), Path.GetFullPath(Global.BurnFileSavePath).TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
             {
                 foreach (string dir in dires)
                 {
