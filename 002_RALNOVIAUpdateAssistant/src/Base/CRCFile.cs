@@ -45,26 +45,26 @@ namespace RALNOVIA.UpdateAssistant.Base
                 // An empty input returns true and leaves FileData null.
                 if (data != null && data.Count() % 128 == 0)
                 {
-                    var byteDatas = data.ToList();
-                    while (byteDatas.Count != 0)
+                    var remaining = data.ToList();
+                    while (remaining.Count != 0)
                     {
-                        byte[] temp = new byte[128];
+                        byte[] entry = new byte[128];
                         // Each entry copies the whole remaining list into a new array, so the cost
                         // grows quadratically with the entry count.
-                        Array.Copy(byteDatas.ToArray(), 0, temp, 0, 128);
+                        Array.Copy(remaining.ToArray(), 0, entry, 0, 128);
 
                         // Byte 0 is the name length in characters after decoding. If it is greater
                         // than the decoded text, Substring throws and the whole call returns
                         // false. Entries added before that point stay in FileData.
-                        var length = temp[0];
+                        var nameLength = entry[0];
                         // GB2312 is not built into .NET: it needs the code-pages provider.
                         System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
-                        var name = System.Text.Encoding.GetEncoding("GB2312").GetString(temp, 1, 123).Substring(0, length);
+                        var name = System.Text.Encoding.GetEncoding("GB2312").GetString(entry, 1, 123).Substring(0, nameLength);
                         foreach (var c in Path.GetInvalidPathChars())
                         {
                             name = name.Replace(c.ToString(), String.Empty);
                         }
-                        byte[] checksumData = { temp[124], temp[125], temp[126], temp[127] };
+                        byte[] checksumData = { entry[124], entry[125], entry[126], entry[127] };
 
                         if (this.FileData == null)
                         {
@@ -78,7 +78,7 @@ namespace RALNOVIA.UpdateAssistant.Base
                             // on x86 and x64.
                             this.FileData.Add(name, BitConverter.ToUInt32(checksumData, 0));
                         }
-                        byteDatas.RemoveRange(0, 128);
+                        remaining.RemoveRange(0, 128);
                     }
                     return true;
                 }

@@ -91,23 +91,23 @@ namespace RALNOVIA.UpdateAssistant.Services
         {
             _usbWatcher = new UsbBase();
             // Polls for Plug and Play changes once per second.
-            _usbWatcher.AddUSBEventWatcher(USBInsertEventHandler, USBRemoteEventHandler, new TimeSpan(0,0,1));
+            _usbWatcher.AddUSBEventWatcher(USBInsertEventHandler, USBRemoveEventHandler, new TimeSpan(0,0,1));
         }
 
         /// <summary>
         /// Fires for any device removal. An unrecognised device is passed on with a default
         /// DeviceType.
         /// </summary>
-        private void USBRemoteEventHandler(object sender, EventArrivedEventArgs e)
+        private void USBRemoveEventHandler(object sender, EventArrivedEventArgs e)
         {
-            var deviceInfo = GetDeviceType(e);
+            var deviceInfo = GetEventDeviceInfo(e);
             deviceInfo.IsConnected = false;
             USBChangedEvent?.Invoke(deviceInfo);
         }
 
         private void USBInsertEventHandler(object sender, EventArrivedEventArgs e)
         {
-            var deviceInfo = GetDeviceType(e);
+            var deviceInfo = GetEventDeviceInfo(e);
             deviceInfo.IsConnected = true;
             USBChangedEvent?.Invoke(deviceInfo);
         }
@@ -115,7 +115,7 @@ namespace RALNOVIA.UpdateAssistant.Services
         /// <summary>
         /// Returns an empty UsbDeviceInfo when the event cannot be read or classified.
         /// </summary>
-        private UsbDeviceInfo GetDeviceType(EventArrivedEventArgs e)
+        private UsbDeviceInfo GetEventDeviceInfo(EventArrivedEventArgs e)
         {
             var deviceInfo = new UsbDeviceInfo();
             try
@@ -225,9 +225,9 @@ namespace RALNOVIA.UpdateAssistant.Services
                         // "usb ch347 " and "com5", and the trailing space stays in DeviceName. A
                         // Name without parentheses throws IndexOutOfRangeException, which the
                         // callers catch.
-                        var _deviceLabels = deviceName.Split(new char[] { '(', ')' }, StringSplitOptions.RemoveEmptyEntries);
-                        deviceInfo.DeviceName = _deviceLabels[0];
-                        deviceInfo.PortName = _deviceLabels[1];
+                        var nameParts = deviceName.Split(new char[] { '(', ')' }, StringSplitOptions.RemoveEmptyEntries);
+                        deviceInfo.DeviceName = nameParts[0];
+                        deviceInfo.PortName = nameParts[1];
                     }
                     else
                     {

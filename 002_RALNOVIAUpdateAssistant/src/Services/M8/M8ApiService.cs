@@ -33,10 +33,10 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
     {
         private M8ClientService _m8Client;
         /// <summary>
-        /// This is an AutoResetEvent despite its name: each Set wakes a single WaitOne and then
+        /// This is an AutoResetEvent: each Set wakes a single WaitOne and then
         /// clears itself.
         /// </summary>
-        private AutoResetEvent manualResetEvent;
+        private AutoResetEvent packetReceivedEvent;
         private byte[] PacketData;
         public M8ApiService()
         {
@@ -45,7 +45,7 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
 
         public void Start(string portName)
         {
-            manualResetEvent = new AutoResetEvent(false);
+            packetReceivedEvent = new AutoResetEvent(false);
             _m8Client = new M8ClientService();
             _m8Client.DataReceived += _m8Client_DataReceived;
             _m8Client.Start(portName);
@@ -57,7 +57,7 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
         public void Stop()
         {
             PacketData = null;
-            manualResetEvent?.Set();
+            packetReceivedEvent?.Set();
             _m8Client?.Stop();
         }
 
@@ -65,10 +65,10 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
         /// Runs on the serial port's event thread. The packet is stored before Set so that the
         /// waiter never wakes to a stale slot.
         /// </summary>
-        private void _m8Client_DataReceived(byte[] obj)
+        private void _m8Client_DataReceived(byte[] frame)
         {
-            PacketData = obj;
-            manualResetEvent.Set();
+            PacketData = frame;
+            packetReceivedEvent.Set();
         }
         /// <summary>
         /// 设备重置
@@ -90,10 +90,10 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
                     LogHelper.Instance.LogInfo($"[M8][0x68]发送失败");
                     return;
                 }
-                int ticks = 0;
+                int tries = 0;
                 if (isOnlyReset == false)
                 {
-                    while (string.IsNullOrEmpty(result) && ticks++ < 30)
+                    while (string.IsNullOrEmpty(result) && tries++ < 30)
                     {
                         result = await GetSerial();
                     }
@@ -114,14 +114,14 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
                     // The slot and event are cleared before sending, so that a reply arriving
                     // right after Write is kept. ReadTestRecord and the later requests do the same.
                     PacketData = null;
-                    this.manualResetEvent.Reset();
+                    this.packetReceivedEvent.Reset();
                     bool isSend = this._m8Client.SendData(sendData);
                     if (!isSend)
                     {
                         LogHelper.Instance.LogInfo($"[M8][0x01]发送失败");
                         return;
                     }
-                    this.manualResetEvent.WaitOne(30);
+                    this.packetReceivedEvent.WaitOne(30);
                     if (PacketData != null && M8ClientDataHelper.CheckPacket(PacketData, (byte)M8CMD.GetSerial))
                     {
                         // Bytes 5 and 6 hold the payload length. BlockCopy throws if that length
@@ -156,14 +156,14 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
                 {
                     byte[] sendData = M8ClientDataHelper.BuildSendData((byte)M8CMD.GetModel, new byte[1]);
                     PacketData = null;
-                    this.manualResetEvent.Reset();
+                    this.packetReceivedEvent.Reset();
                     bool isSend = this._m8Client.SendData(sendData);
                     if (!isSend)
                     {
                         LogHelper.Instance.LogInfo($"[M8][0x78]发送失败");
                         return;
                     }
-                    this.manualResetEvent.WaitOne(3000);
+                    this.packetReceivedEvent.WaitOne(3000);
                     if (PacketData != null && M8ClientDataHelper.CheckPacket(PacketData, (byte)M8CMD.GetModel))
                     {
                         ushort len = PacketData.Skip(5).Take(2).ToArray().BytesToUshort();
@@ -195,25 +195,25 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
                 {
                     byte[] sendData = M8ClientDataHelper.BuildSendData((byte)M8CMD.ReadAllData, new byte[] { 0x1f, 0xf1, 0xb9, 0x9b, 0xaa });
                     PacketData = null;
-                    this.manualResetEvent.Reset();
+                    this.packetReceivedEvent.Reset();
                     bool isSend = this._m8Client.SendData(sendData);
                     if (!isSend)
                     {
                         LogHelper.Instance.LogInfo($"[M8][0x6D]发送失败");
                         return;
                     }
-                    this.manualResetEvent.WaitOne(5000);
+                    this.packetReceivedEvent.WaitOne(5000);
                     if (PacketData != null && M8ClientDataHelper.CheckPacket(PacketData, (byte)M8CMD.ReadAllData))
                     {
                         // Byte 7 is read as the record count, and for each record the code waits
                         // up to 5 s for another frame.
-                        int pieCount = PacketData[7];
-                        for (int index = 0; index < pieCount; index++)
+                        int recordCount = PacketData[7];
+                        for (int index = 0; index < recordCount; index++)
                         {
                             // A record frame that does not come in time ends the reading, so no
                             // record is built from the last frame received.
-                            this.manualResetEvent.Reset();
-                            if (!this.manualResetEvent.WaitOne(5000))
+                            this.packetReceivedEvent.Reset();
+                            if (!this.packetReceivedEvent.WaitOne(5000))
                             {
                                 LogHelper.Instance.LogInfo($"[M8][0x6D]接收失败");
                                 break;
@@ -252,44 +252,44 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
                 {
                     byte[] sendData = M8ClientDataHelper.BuildSendData((byte)M8CMD.ReadCRC, new byte[] { 64, });
                     PacketData = null;
-                    this.manualResetEvent.Reset();
+                    this.packetReceivedEvent.Reset();
                     var isSend = _m8Client.SendData(sendData);
                     if (!isSend)
                     {
                         LogHelper.Instance.LogInfo($"[M8][0x71]发送失败");
                         return;
                     }
-                    this.manualResetEvent.WaitOne(5000);
+                    this.packetReceivedEvent.WaitOne(5000);
                     if (PacketData != null && M8ClientDataHelper.CheckPacket(PacketData, (byte)M8CMD.ReadCRC))
                     {
                         // Bytes 8 to 11 give the whole file size. The first 64 bytes come with
                         // this reply (bytes 12 to 75), so only the rest is fetched. For example,
                         // 320 minus 64 leaves 256 bytes, fetched as two 128-byte chunks.
-                        int allSize = PacketData.Skip(8).Take(4).ToArray().BytesToInt() - 64;
-                        var crcData = PacketData.Skip(12).Take(64).ToArray();
-                        crc = new CRCFile(crcData);
-                        int sendSize = 0;
-                        while (sendSize < allSize)
+                        int bodySize = PacketData.Skip(8).Take(4).ToArray().BytesToInt() - 64;
+                        var header = PacketData.Skip(12).Take(64).ToArray();
+                        crc = new CRCFile(header);
+                        int readSize = 0;
+                        while (readSize < bodySize)
                         {
-                            int len = allSize - sendSize;
+                            int len = bodySize - readSize;
                             // Each fetch asks for at most 128 bytes.
                             if (len >= 128)
                             {
                                 len = 128;
                             }
-                            var data2 = await GetCRCFile(len);
+                            var chunk = await GetCRCFileChunk(len);
                             // On a failed chunk the loop stops and returns null, as for a file
                             // that could not be read.
-                            if (data2 == null)
+                            if (chunk == null)
                             {
                                 crc = null;
                                 break;
                             }
-                            crc.AddFileData(data2);
-                            sendSize += len;
+                            crc.AddFileData(chunk);
+                            readSize += len;
                             // Progress is a percentage from 0 to 100 of the bytes after the
                             // 64-byte header.
-                            progress?.Invoke((sendSize / (double)allSize) * 100);
+                            progress?.Invoke((readSize / (double)bodySize) * 100);
                         }
                     }
                     else
@@ -305,21 +305,21 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
             return crc;
         }
 
-        private async Task<byte[]> GetCRCFile(int len)
+        private async Task<byte[]> GetCRCFileChunk(int len)
         {
-            byte[] result = await Task.Run(() =>
+            return await Task.Run(() =>
              {
                  // The chunk length is sent as two big-endian bytes.
-                 byte[] sendData2 = M8ClientDataHelper.BuildSendData((byte)M8CMD.ReadCRCLen, new byte[] { (byte)((len >> 8) & 0xFF), (byte)(len & 0xFF) });
+                 byte[] sendData = M8ClientDataHelper.BuildSendData((byte)M8CMD.ReadCRCLen, new byte[] { (byte)((len >> 8) & 0xFF), (byte)(len & 0xFF) });
                  PacketData = null;
-                 this.manualResetEvent.Reset();
-                 bool isSend2 = this._m8Client.SendData(sendData2);
-                 if (!isSend2)
+                 this.packetReceivedEvent.Reset();
+                 bool isSend = this._m8Client.SendData(sendData);
+                 if (!isSend)
                  {
                      LogHelper.Instance.LogInfo($"[M8][0x72]发送失败");
                      return null;
                  }
-                 this.manualResetEvent.WaitOne(1000);
+                 this.packetReceivedEvent.WaitOne(1000);
                  if (PacketData != null && M8ClientDataHelper.CheckPacket(PacketData, (byte)M8CMD.ReadCRCLen))
                  {
                      // Returns the whole payload after the 7-byte header, whatever length was
@@ -332,25 +332,24 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
                  }
                  return null;
              });
-            return result;
         }
 
-        public async Task<bool> UpdateFile(string sourcePath, string newPath, Action<double> progress)
+        public async Task<bool> UpdateFile(string devicePath, string localPath, Action<double> progress)
         {
-            LogHelper.Instance.LogInfo($"[M8]更新文件{sourcePath}");
-            var success = await Task.Run(async () =>
+            LogHelper.Instance.LogInfo($"[M8]更新文件{devicePath}");
+            return await Task.Run(async () =>
             {
                 bool result = false;
                 try
                 {
                     var packetData = new List<byte>();
-                    var fileData = File.ReadAllBytes(newPath);
+                    var fileData = File.ReadAllBytes(localPath);
                     int allSize = fileData.Length;
                     // The update header is the 4-byte big-endian file size, the current time from
                     // ByteHelper, and then the device path in UTF-8. Because the path comes last,
                     // its length is taken from the packet's length field.
                     var upDateTime = ByteHelper.DateTimeToBytes(DateTime.Now);
-                    var filePathData = Encoding.UTF8.GetBytes(sourcePath);
+                    var filePathData = Encoding.UTF8.GetBytes(devicePath);
                     packetData.Add((byte)(allSize >> 24 & 0xFF));
                     packetData.Add((byte)(allSize >> 16 & 0xFF));
                     packetData.Add((byte)(allSize >> 8 & 0xFF));
@@ -359,14 +358,14 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
                     packetData.AddRange(filePathData);
                     byte[] sendData = M8ClientDataHelper.BuildSendData((byte)M8CMD.WriteFile, packetData.ToArray());
                     PacketData = null;
-                    this.manualResetEvent.Reset();
+                    this.packetReceivedEvent.Reset();
                     var isSend = _m8Client.SendData(sendData);
                     if (!isSend)
                     {
                         LogHelper.Instance.LogInfo($"[M8][0x6E]发送失败");
                         return false;
                     }
-                    this.manualResetEvent.WaitOne(1000);
+                    this.packetReceivedEvent.WaitOne(1000);
                     if (PacketData != null && M8ClientDataHelper.CheckPacket(PacketData, (byte)M8CMD.WriteFile))
                     {
                         // The transfer starts only if the device answers 0x01. Any other answer
@@ -415,12 +414,11 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
                 }
                 return result;
             });
-            return success;
         }
 
         private async Task<bool> WriteFile(byte[] data, bool isNoEnd)
         {
-            var result = await Task.Run(() =>
+            return await Task.Run(() =>
              {
                  bool isSend = false;
                  // The reply must echo the same command byte, and byte 7 must be 0x01 for the
@@ -428,12 +426,12 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
                  byte cmd = isNoEnd ? (byte)M8CMD.WriteFileLen : (byte)M8CMD.WriteFileFinally;
                  byte[] sendData = M8ClientDataHelper.BuildSendData(cmd, data);
                  PacketData = null;
-                 manualResetEvent.Reset();
+                 packetReceivedEvent.Reset();
                  isSend = _m8Client.SendData(sendData);
                  if (isSend)
                  {
                      isSend = false;
-                     manualResetEvent.WaitOne(1000);
+                     packetReceivedEvent.WaitOne(1000);
                      if (PacketData != null && M8ClientDataHelper.CheckPacket(PacketData, cmd))
                      {
                          if (PacketData[7] == 0x01)
@@ -456,13 +454,12 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
                  }
                  return isSend;
              });
-            return result;
         }
 
         public async Task<bool> DeleteFile(string filePath)
         {
             LogHelper.Instance.LogInfo($"[M8]删除文件{filePath}");
-            var result = await Task.Run(() =>
+            return await Task.Run(() =>
              {
                  bool isSend = false;
                  try
@@ -470,18 +467,18 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
                      var pathData = Encoding.UTF8.GetBytes(filePath);
                      byte[] sendData = M8ClientDataHelper.BuildSendData((byte)M8CMD.DeleteFile, pathData);
                      PacketData = null;
-                     this.manualResetEvent.Reset();
+                     this.packetReceivedEvent.Reset();
                      isSend = _m8Client.SendData(sendData);
                      if (isSend)
                      {
                          isSend = false;
                          // Deletion gets a 15 s wait. The reply's status byte must be 0x01 for
                          // success.
-                         this.manualResetEvent.WaitOne(15000);
+                         this.packetReceivedEvent.WaitOne(15000);
                          if (PacketData != null && M8ClientDataHelper.CheckPacket(PacketData, (byte)M8CMD.DeleteFile))
                          {
-                             var SP = PacketData[7];
-                             isSend = SP == 0x01;
+                             var status = PacketData[7];
+                             isSend = status == 0x01;
                          }
                          else
                          {
@@ -499,13 +496,12 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
                  }
                  return isSend;
              });
-            return result;
         }
 
         public async Task<bool> UpdateCRCFile(string crcFile, Action<double> progress)
         {
             LogHelper.Instance.LogInfo($"[M8]更新CRC文件");
-            var success = await Task.Run(async () =>
+            return await Task.Run(async () =>
             {
                 bool result = false;
                 try
@@ -523,12 +519,12 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
                     packetData.AddRange(upDateTime);
                     byte[] sendData = M8ClientDataHelper.BuildSendData((byte)M8CMD.WriteCRC, packetData.ToArray());
                     PacketData = null;
-                    this.manualResetEvent.Reset();
+                    this.packetReceivedEvent.Reset();
                     result = _m8Client.SendData(sendData);
                     if (result)
                     {
                         result = false;
-                        this.manualResetEvent.WaitOne(1000);
+                        this.packetReceivedEvent.WaitOne(1000);
                         if (PacketData != null && M8ClientDataHelper.CheckPacket(PacketData, (byte)M8CMD.WriteCRC))
                         {
                             if (PacketData[7] == 0x01)
@@ -571,24 +567,23 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
                 }
                 return result;
             });
-            return success;
         }
 
         private async Task<bool> WriteCRCFile(byte[] data, bool isNoEnd)
         {
-            var result = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 bool isSend = false;
                 byte cmd = isNoEnd ? (byte)M8CMD.WriteCRCLen : (byte)M8CMD.WriteCRCFinally;
-                byte[] sendData = M8ClientDataHelper.BuildSendData(isNoEnd ? (byte)M8CMD.WriteCRCLen : (byte)M8CMD.WriteCRCFinally, data);
+                byte[] sendData = M8ClientDataHelper.BuildSendData(cmd, data);
                 PacketData = null;
-                manualResetEvent.Reset();
+                packetReceivedEvent.Reset();
                 isSend = _m8Client.SendData(sendData);
                 if (isSend)
                 {
                     isSend = false;
-                    manualResetEvent.WaitOne(1000);
-                    if (PacketData != null && M8ClientDataHelper.CheckPacket(PacketData, isNoEnd ? (byte)M8CMD.WriteCRCLen : (byte)M8CMD.WriteCRCFinally))
+                    packetReceivedEvent.WaitOne(1000);
+                    if (PacketData != null && M8ClientDataHelper.CheckPacket(PacketData, cmd))
                     {
                         if (PacketData[7] == 0x01)
                         {
@@ -606,7 +601,6 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
                 }
                 return isSend;
             });
-            return result;
         }
         /// <summary>
         /// 删除测试记录
@@ -615,7 +609,7 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
         public async Task<bool> DeleteTestRecord()
         {
             LogHelper.Instance.LogInfo($"[M8]删除测试记录");
-            var result = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 bool isSend = false;
                 try
@@ -624,16 +618,16 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
                     // Any reply other than 0x01 returns false without a log line.
                     byte[] sendData = M8ClientDataHelper.BuildSendData((byte)M8CMD.DeleteAllTestData, new byte[] { 0x73, 0x37, 0xD6, 0x6D, 0x55 });
                     PacketData = null;
-                    this.manualResetEvent.Reset();
+                    this.packetReceivedEvent.Reset();
                     isSend = _m8Client.SendData(sendData);
                     if (isSend)
                     {
                         isSend = false;
-                        this.manualResetEvent.WaitOne(10 * 1000);
+                        this.packetReceivedEvent.WaitOne(10 * 1000);
                         if (PacketData != null && M8ClientDataHelper.CheckPacket(PacketData, (byte)M8CMD.DeleteAllTestData))
                         {
-                            var SP = PacketData[7];
-                            if (SP == 0x01)
+                            var status = PacketData[7];
+                            if (status == 0x01)
                             {
                                 LogHelper.Instance.LogInfo($"[M8]删除测试记录完成");
                                 isSend = true;
@@ -655,7 +649,6 @@ namespace RALNOVIA.UpdateAssistant.Services.M8
                 }
                 return isSend;
             });
-            return result;
 
         }
     }

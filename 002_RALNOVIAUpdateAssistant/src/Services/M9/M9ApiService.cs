@@ -36,12 +36,12 @@ namespace RALNOVIA.UpdateAssistant.Services.M9
         public async Task<string> Reset()
         {
             LogHelper.Instance.LogInfo("[M9]复位设备");
-            var result = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 string SerialID = null;
                 try
                 {
-                    var sendData = M9ClientDataHelper.BuildSendData(0x68, 0x66, 0x88);
+                    var sendData = M9ClientDataHelper.BuildSendData((byte)M9CMD.Reset, 0x66, 0x88);
                     var status = _m9Client.SendData(sendData);
                     if (!status)
                     {
@@ -75,7 +75,6 @@ namespace RALNOVIA.UpdateAssistant.Services.M9
                 }
                 return SerialID;
             });
-            return result;
         }
 
         /// <summary>
@@ -85,12 +84,12 @@ namespace RALNOVIA.UpdateAssistant.Services.M9
         public async Task<List<ProductTypeRq>> ReadTestRecord()
         {
             LogHelper.Instance.LogInfo("[M9]读取测试记录");
-            var result = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 var list = new List<ProductTypeRq>();
                 try
                 {
-                    var sendData = M9ClientDataHelper.BuildSendData(0x6d, 0x1f, 0xf1, 0xb9, 0x9b, 0xaa);
+                    var sendData = M9ClientDataHelper.BuildSendData((byte)M9CMD.GetTestRecord, 0x1f, 0xf1, 0xb9, 0x9b, 0xaa);
                     var status = _m9Client.SendData(sendData);
                     if (!status)
                     {
@@ -104,7 +103,7 @@ namespace RALNOVIA.UpdateAssistant.Services.M9
                         LogHelper.Instance.LogInfo("[M9][0x6D][读取指令失败]");
                         return null;
                     }
-                    status = M9ClientDataHelper.CheckPacket(recvBuf, 0x6d);
+                    status = M9ClientDataHelper.CheckPacket(recvBuf, (byte)M9CMD.GetTestRecord);
                     if (!status)
                     {
                         LogHelper.Instance.LogInfo("[M9][0x6D][校验指令失败]");
@@ -121,12 +120,12 @@ namespace RALNOVIA.UpdateAssistant.Services.M9
                         var productByts = new byte[4];
                         Array.Copy(recvBuf, p, productByts, 0, 4);
                         p += 4;
-                        var countByts = ByteHelper.BytesToInt(new byte[] { 0x00, recvBuf[p], recvBuf[p + 1], recvBuf[p + 2] });
+                        var productCount = ByteHelper.BytesToInt(new byte[] { 0x00, recvBuf[p], recvBuf[p + 1], recvBuf[p + 2] });
                         p += 3;
 
                         list.Add(new ProductTypeRq()
                         {
-                            Count = countByts,
+                            Count = productCount,
                             ProductType = string.Join("", productByts)
                         });
 
@@ -144,7 +143,6 @@ namespace RALNOVIA.UpdateAssistant.Services.M9
                 }
                 return list;
             });
-            return result;
         }
 
         /// <summary>
@@ -154,12 +152,12 @@ namespace RALNOVIA.UpdateAssistant.Services.M9
         public async Task<CRCFile> ReadCRCFile()
         {
             LogHelper.Instance.LogInfo("[M9]读取CRC文件");
-            var result = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 CRCFile file = null;
                 try
                 {
-                    var sendData = M9ClientDataHelper.BuildSendData(0x71, 0x40);
+                    var sendData = M9ClientDataHelper.BuildSendData((byte)M9CMD.GetCRCFileHeader, 0x40);
                     var status = _m9Client.SendData(sendData);
                     if (!status)
                     {
@@ -173,7 +171,7 @@ namespace RALNOVIA.UpdateAssistant.Services.M9
                         LogHelper.Instance.LogInfo("[M9][0x71][读取指令失败]");
                         return null;
                     }
-                    status = M9ClientDataHelper.CheckPacket(recvBuf, 0x71);
+                    status = M9ClientDataHelper.CheckPacket(recvBuf, (byte)M9CMD.GetCRCFileHeader);
                     if (!status)
                     {
                         LogHelper.Instance.LogInfo("[M9][0x71][校验指令失败]");
@@ -195,7 +193,7 @@ namespace RALNOVIA.UpdateAssistant.Services.M9
                     }
                     // The requested length is sent big-endian, in the same byte order used when
                     // parsing replies.
-                    sendData = M9ClientDataHelper.BuildSendData(0x72, (byte)(fileLength >> 24 & 0xFF), (byte)(fileLength >> 16 & 0xFF), (byte)(fileLength >> 8 & 0xFF), (byte)(fileLength & 0xFF));
+                    sendData = M9ClientDataHelper.BuildSendData((byte)M9CMD.GetCRCFileContent, (byte)(fileLength >> 24 & 0xFF), (byte)(fileLength >> 16 & 0xFF), (byte)(fileLength >> 8 & 0xFF), (byte)(fileLength & 0xFF));
                     status = _m9Client.SendData(sendData);
                     if (!status)
                     {
@@ -209,7 +207,7 @@ namespace RALNOVIA.UpdateAssistant.Services.M9
                         LogHelper.Instance.LogInfo("[M9][0x72][读取指令失败]");
                         return null;
                     }
-                    status = M9ClientDataHelper.CheckPacket(recvBuf, 0x72);
+                    status = M9ClientDataHelper.CheckPacket(recvBuf, (byte)M9CMD.GetCRCFileContent);
                     if (!status)
                     {
                         LogHelper.Instance.LogInfo("[M9][0x72][校验指令失败]");
@@ -254,97 +252,96 @@ namespace RALNOVIA.UpdateAssistant.Services.M9
                 }
                 return file;
             });
-            return result;
         }
 
         /// <summary>
         /// 更新文件
         /// </summary>
         /// <returns></returns>
-        public async Task<bool> UpdateFile(string sourcePath, string newPath, Action<double> progress)
+        public async Task<bool> UpdateFile(string devicePath, string localPath, Action<double> progress)
         {
-            LogHelper.Instance.LogInfo($"[M9]更新文件{sourcePath}");
-            var result = await Task.Run(() =>
+            LogHelper.Instance.LogInfo($"[M9]更新文件{devicePath}");
+            return await Task.Run(() =>
             {
                 var ret = false;
                 // ReadAllBytes is outside the try, so a missing or unreadable file faults the task
                 // and the caller sees the exception.
-                var bytes = File.ReadAllBytes(newPath);
+                var bytes = File.ReadAllBytes(localPath);
                 try
                 {
                     var fileLen = bytes.Length;
                     var fileTime = ByteHelper.DateTimeToBytes(DateTime.Now);
                     // The device path gets the prefix "0:" and forward slashes. For example,
                     // "a\b.bin" becomes "0:a/b.bin".
-                    sourcePath = "0:" + sourcePath.Replace("\\", "/");
-                    var nameBytes = Encoding.UTF8.GetBytes(sourcePath);
+                    devicePath = "0:" + devicePath.Replace("\\", "/");
+                    var nameBytes = Encoding.UTF8.GetBytes(devicePath);
                     var nameLen = nameBytes.Length;
 
                     var sendBuf = new byte[512];
                     Buffer.BlockCopy(M9ClientDataHelper.PACKET_HEAD, 0, sendBuf, 0, M9ClientDataHelper.PACKET_HEAD.Length);
-                    var sP = M9ClientDataHelper.PACKET_HEAD.Length;
+                    var index = M9ClientDataHelper.PACKET_HEAD.Length;
 
                     var msgLength = 9 + nameLen + fileLen;
-                    sendBuf[sP++] = 0x6E;//cmd
-                    sendBuf[sP++] = (byte)(msgLength >> 24 & 0xFF);//msgLength
-                    sendBuf[sP++] = (byte)(msgLength >> 16 & 0xFF);
-                    sendBuf[sP++] = (byte)(msgLength >> 8 & 0xFF);
-                    sendBuf[sP++] = (byte)(msgLength & 0xFF);
-                    sendBuf[sP++] = (byte)(fileLen >> 24 & 0xFF);//文件长度
-                    sendBuf[sP++] = (byte)(fileLen >> 16 & 0xFF);
-                    sendBuf[sP++] = (byte)(fileLen >> 8 & 0xFF);
-                    sendBuf[sP++] = (byte)(fileLen & 0xFF);
+                    sendBuf[index++] = (byte)M9CMD.UpdateFile;//cmd
+                    sendBuf[index++] = (byte)(msgLength >> 24 & 0xFF);//msgLength
+                    sendBuf[index++] = (byte)(msgLength >> 16 & 0xFF);
+                    sendBuf[index++] = (byte)(msgLength >> 8 & 0xFF);
+                    sendBuf[index++] = (byte)(msgLength & 0xFF);
+                    sendBuf[index++] = (byte)(fileLen >> 24 & 0xFF);//文件长度
+                    sendBuf[index++] = (byte)(fileLen >> 16 & 0xFF);
+                    sendBuf[index++] = (byte)(fileLen >> 8 & 0xFF);
+                    sendBuf[index++] = (byte)(fileLen & 0xFF);
                     // The name length is stored in one byte, so a UTF-8 path longer than 255 bytes
                     // wraps around.
-                    sendBuf[sP++] = (byte)nameLen;//路径长度
+                    sendBuf[index++] = (byte)nameLen;//路径长度
 
-                    Buffer.BlockCopy(fileTime, 0, sendBuf, sP, fileTime.Length);
-                    sP += fileTime.Length;
-                    Buffer.BlockCopy(nameBytes, 0, sendBuf, sP, nameBytes.Length);
-                    sP += nameBytes.Length;
+                    Buffer.BlockCopy(fileTime, 0, sendBuf, index, fileTime.Length);
+                    index += fileTime.Length;
+                    Buffer.BlockCopy(nameBytes, 0, sendBuf, index, nameBytes.Length);
+                    index += nameBytes.Length;
 
-                    var s = 0;
-                    // The first packet carries only 512 minus sP bytes of file data. For example,
-                    // with sP at 60 it carries 452 bytes.
-                    var temp = (fileLen + sP) <= 512 ? fileLen : (512 - sP);
-                    Buffer.BlockCopy(bytes, 0, sendBuf, sP, temp);
+                    var sentLength = 0;
+                    // The first packet carries only 512 minus index bytes of file data. For example,
+                    // with index at 60 it carries 452 bytes.
+                    var chunkLen = (fileLen + index) <= 512 ? fileLen : (512 - index);
+                    Buffer.BlockCopy(bytes, 0, sendBuf, index, chunkLen);
                     ret = _m9Client.SendData(sendBuf);
                     if (!ret)
                     {
-                        LogHelper.Instance.LogInfo("[M9][0x6E][发送指令失败]" + sourcePath);
+                        LogHelper.Instance.LogInfo("[M9][0x6E][发送指令失败]" + devicePath);
                         return false;
                     }
 
-                    s += temp;
-                    var currentProcress = 0;
-                    temp = 0;
-                    while (s < fileLen)
+                    sentLength += chunkLen;
+                    var packetsSinceProgress = 0;
+                    chunkLen = 0;
+                    while (sentLength < fileLen)
                     {
-                        temp = 512;
-                        if (s + 512 > fileLen)
+                        chunkLen = 512;
+                        if (sentLength + 512 > fileLen)
                         {
                             //最后一包
-                            temp = fileLen - s;
+                            chunkLen = fileLen - sentLength;
                             // A fresh zeroed buffer keeps leftover bytes from the previous chunk
                             // out of the tail of the last packet.
                             sendBuf = new byte[512];
                         }
-                        Buffer.BlockCopy(bytes, s, sendBuf, 0, temp);
+                        Buffer.BlockCopy(bytes, sentLength, sendBuf, 0, chunkLen);
                         ret = _m9Client.SendData(sendBuf);
                         if (!ret)
                         {
-                            LogHelper.Instance.LogInfo("[M9][0x6E][发送指令失败]" + sourcePath);
+                            LogHelper.Instance.LogInfo("[M9][0x6E][发送指令失败]" + devicePath);
                             return false;
                         }
-                        s += temp;
+                        sentLength += chunkLen;
 
                         // Progress is a percentage, reported every second data packet. A file that
                         // fits in the first packet or one more never reports progress.
-                        if (++currentProcress == 2)
+                        if (++packetsSinceProgress == 2)
                         {
-                            currentProcress = 0;
+                            packetsSinceProgress = 0;
                             //进度条
-                            progress?.Invoke((double)s / (double)fileLen * 100);
+                            progress?.Invoke((double)sentLength / fileLen * 100);
                         }
                     }
 
@@ -352,10 +349,10 @@ namespace RALNOVIA.UpdateAssistant.Services.M9
                     ret = _m9Client.ReadData(ref recvBuf);
                     if (!ret)
                     {
-                        LogHelper.Instance.LogInfo("[M9][0x6E][读取指令失败]" + sourcePath);
+                        LogHelper.Instance.LogInfo("[M9][0x6E][读取指令失败]" + devicePath);
                         return false;
                     }
-                    ret = M9ClientDataHelper.CheckPacket(recvBuf, 0x6E);
+                    ret = M9ClientDataHelper.CheckPacket(recvBuf, (byte)M9CMD.UpdateFile);
                     if (!ret)
                     {
                         ret = M9ClientDataHelper.CheckPacket(recvBuf, 0x6f); //校验错误
@@ -364,39 +361,38 @@ namespace RALNOVIA.UpdateAssistant.Services.M9
                             switch (recvBuf[10])
                             {
                                 case 0:
-                                    LogHelper.Instance.LogInfo("[M9][文件路径长度超出100个字符]" + sourcePath);
+                                    LogHelper.Instance.LogInfo("[M9][文件路径长度超出100个字符]" + devicePath);
                                     break;
                                 case 1:
-                                    LogHelper.Instance.LogInfo("[M9][文件路径有误]" + sourcePath);
+                                    LogHelper.Instance.LogInfo("[M9][文件路径有误]" + devicePath);
                                     break;
                                 case 2:
-                                    LogHelper.Instance.LogInfo("[M9][创建文件失败]" + sourcePath);
+                                    LogHelper.Instance.LogInfo("[M9][创建文件失败]" + devicePath);
                                     break;
                             }
                         }
-                        LogHelper.Instance.LogInfo("[M9][文件写入失败]" + sourcePath);
+                        LogHelper.Instance.LogInfo("[M9][文件写入失败]" + devicePath);
                         return false;
                     }
 
                     // The checksum is the plain byte sum as an int. Its low 16 bits are compared
                     // big-endian against reply bytes 9 and 10. For example, a sum of 0x1234 must
                     // match recvBuf[9] = 0x12 and recvBuf[10] = 0x34.
-                    var mCrc = bytes.Sum(x => x);
-                    var mBts = BitConverter.GetBytes(mCrc);
-                    if (recvBuf[9] != mBts[1] || recvBuf[10] != mBts[0])
+                    var checksum = bytes.Sum(x => x);
+                    var checksumBytes = BitConverter.GetBytes(checksum);
+                    if (recvBuf[9] != checksumBytes[1] || recvBuf[10] != checksumBytes[0])
                     {
-                        LogHelper.Instance.LogInfo("[M9]文件CRC校验失败" + sourcePath);
+                        LogHelper.Instance.LogInfo("[M9]文件CRC校验失败" + devicePath);
                         return false;
                     }
                 }
                 catch (Exception ex)
                 {
-                    LogHelper.Instance.LogError("[M9][更新文件异常]" + sourcePath, ex);
+                    LogHelper.Instance.LogError("[M9][更新文件异常]" + devicePath, ex);
                     ret = false;
                 }
                 return ret;
             });
-            return result;
         }
 
         /// <summary>
@@ -406,14 +402,14 @@ namespace RALNOVIA.UpdateAssistant.Services.M9
         public async Task<bool> DeleteFile(string filePath)
         {
             LogHelper.Instance.LogInfo("[M9]删除文件" + filePath);
-            var result = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 bool status = false;
                 try
                 {
                     //fileName是主控下的全路径文件名
                     var bytes = Encoding.UTF8.GetBytes(filePath);
-                    var txBuf = M9ClientDataHelper.BuildSendData(0x7C, bytes);
+                    var txBuf = M9ClientDataHelper.BuildSendData((byte)M9CMD.DeleteFile, bytes);
                     var success = _m9Client.SendData(txBuf);
                     if (!success)
                     {
@@ -427,7 +423,7 @@ namespace RALNOVIA.UpdateAssistant.Services.M9
                         LogHelper.Instance.LogInfo("[M9][0x7C][读取指令失败]" + filePath);
                         return false;
                     }
-                    success = M9ClientDataHelper.CheckPacket(recvBuf, 0x7C);
+                    success = M9ClientDataHelper.CheckPacket(recvBuf, (byte)M9CMD.DeleteFile);
                     if (!success)
                     {
                         LogHelper.Instance.LogInfo("[M9][0x7C][校验指令失败]" + filePath);
@@ -441,7 +437,6 @@ namespace RALNOVIA.UpdateAssistant.Services.M9
                 }
                 return status;
             });
-            return result;
         }
 
         /// <summary>
@@ -452,7 +447,7 @@ namespace RALNOVIA.UpdateAssistant.Services.M9
         public async Task<bool> UpdateCRCFile(string crcFile)
         {
             LogHelper.Instance.LogInfo("[M9]更新CRC文件");
-            var result = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 try
                 {
@@ -462,7 +457,7 @@ namespace RALNOVIA.UpdateAssistant.Services.M9
                     Buffer.BlockCopy(M9ClientDataHelper.PACKET_HEAD, 0, sendBuf, 0, M9ClientDataHelper.PACKET_HEAD.Length);
                     var index = M9ClientDataHelper.PACKET_HEAD.Length;
                     var msgLength = 8 + fileLen;
-                    sendBuf[index++] = 0x75;
+                    sendBuf[index++] = (byte)M9CMD.UpdateCRCFile;
                     sendBuf[index++] = (byte)(msgLength >> 24 & 0xFF);
                     sendBuf[index++] = (byte)(msgLength >> 16 & 0xFF);
                     sendBuf[index++] = (byte)(msgLength >> 8 & 0xFF);
@@ -488,7 +483,7 @@ namespace RALNOVIA.UpdateAssistant.Services.M9
                             return false;
                         }
                         var recvBuf = new byte[512];
-                        if (!_m9Client.ReadData(ref recvBuf) || !M9ClientDataHelper.CheckPacket(recvBuf, 0x75))
+                        if (!_m9Client.ReadData(ref recvBuf) || !M9ClientDataHelper.CheckPacket(recvBuf, (byte)M9CMD.UpdateCRCFile))
                         {
                             LogHelper.Instance.LogInfo("[M9]更新CRC文件错误, 读取或校验应答失败");
                             return false;
@@ -533,7 +528,7 @@ namespace RALNOVIA.UpdateAssistant.Services.M9
                             LogHelper.Instance.LogInfo("[M9][0x75][读取指令失败]");
                             return false;
                         }
-                        status = M9ClientDataHelper.CheckPacket(recvBuf, 0x75);
+                        status = M9ClientDataHelper.CheckPacket(recvBuf, (byte)M9CMD.UpdateCRCFile);
                         if (!status)
                         {
                             if (M9ClientDataHelper.CheckPacket(recvBuf, 0x76))
@@ -555,7 +550,6 @@ namespace RALNOVIA.UpdateAssistant.Services.M9
                     return false;
                 }
             });
-            return result;
         }
     }
 }

@@ -3,6 +3,7 @@ using Prism.Commands;
 using Prism.Events;
 using Prism.Regions;
 using RALNOVIA.UpdateAssistant.Base;
+using RALNOVIA.UpdateAssistant.Base.Api;
 using RALNOVIA.UpdateAssistant.Base.Events;
 using RALNOVIA.UpdateAssistant.Helpers;
 using RALNOVIA.UpdateAssistant.Services;
@@ -145,7 +146,7 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleHome.ViewModels
         /// </summary>
         private async void OnUpgradeSys(object obj)
         {
-            bool isRes = _dialogService.Show(LanguageHelper.FindLangValue("LanTipsIsUpdateM8FW"),"","","", false, 1);
+            bool isRes = _dialogService.Show(LanguageHelper.FindLangValue("LanTipsIsUpdateM8FW"),"","","", false, (int)ClientDialogEnum.Tips);
             if (!isRes)
             {
                 return;
@@ -246,8 +247,8 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleHome.ViewModels
             {
                 ProgressMsg = LanguageHelper.FindLangValue("Lan_Home_TipsCheckUpdateFiles");
 
-                List<OssObjectSummary> ossUrl = await _ossService.ListObjectsAsync(bucketName, ossFwPath);
-                if (ossUrl != null)
+                List<OssObjectSummary> ossObjects = await _ossService.ListObjectsAsync(bucketName, ossFwPath);
+                if (ossObjects != null)
                 {
                     //本地更新文件列表
                     string[] localFiles = Directory.GetFiles(localPath, "*", SearchOption.AllDirectories);
@@ -278,8 +279,8 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleHome.ViewModels
                             // Turns an absolute local path into the key form, for example
                             // "\sub\a.bin", by removing the folder prefix and lowering the case.
                             // A file is kept only when its key is listed.
-                            string file = localFiles[i].Replace(localPath, "").ToLower();
-                            if (crcAllFiles.Contains(file) == false)
+                            string fileKey = localFiles[i].Replace(localPath, "").ToLower();
+                            if (crcAllFiles.Contains(fileKey) == false)
                             {
                                 File.Delete(localFiles[i]);
                             }
@@ -299,10 +300,10 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleHome.ViewModels
                         // becomes "firmware/m8/sub/a.bin" and matches the object key with no added
                         // separator.
                         string osskey = ossFwPath + crc.Key.Replace(@"\", "/");
-                        var oss = ossUrl.FirstOrDefault(x => x.Key == osskey);
+                        var oss = ossObjects.FirstOrDefault(x => x.Key == osskey);
                         if (oss != null)
                         {
-                            localFile = localFile = Path.Combine(Global.BurnFileSavePath, "M8" + crc.Key);
+                            localFile = Path.Combine(Global.BurnFileSavePath, "M8" + crc.Key);
                             result = true;
                             // Downloads when the file is missing or its MD5 differs from the ETag.
                             // If the ETag is not a plain MD5, the file is downloaded on every
@@ -332,7 +333,7 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleHome.ViewModels
                             result = false;
                             break;
                         }
-                        CurrentProgressValue = ((double)index / (double)Count) * 100;
+                        CurrentProgressValue = ((double)index / Count) * 100;
                         // The cloud check fills the first 20% of the overall bar. For example, 5
                         // of 10 files gives current 50 and overall 10.
                         AllProgressValue = CurrentProgressValue * 0.2;

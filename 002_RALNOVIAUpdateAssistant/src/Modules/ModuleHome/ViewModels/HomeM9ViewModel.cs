@@ -278,10 +278,10 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleHome.ViewModels
                 ProgressMsg = LanguageHelper.FindLangValue("Lan_Home_TipsCheckUpdateFiles");
 
                 //检测OSS最新文件
-                List<OssObjectSummary> ossUrl = await _ossService.ListObjectsAsync(bucketName, ossFwPath);
+                List<OssObjectSummary> ossObjects = await _ossService.ListObjectsAsync(bucketName, ossFwPath);
 
                 //遍历本地文件，删除文件名不符合的
-                if (ossUrl != null)
+                if (ossObjects != null)
                 {
                     string[] localFiles = Directory.GetFiles(localPath, "*", System.IO.SearchOption.AllDirectories);
                     string localCrcPath = Path.Combine(Global.TempPath, "M9FileCrc.crc");
@@ -305,7 +305,7 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleHome.ViewModels
                         return false;
                     }
                     // Keys are lowercased so the local-file match below ignores case.
-                    List<string> fFiles = crcFile.FileData.Select(x => x.Key.ToLower()).ToList();
+                    List<string> crcKeys = crcFile.FileData.Select(x => x.Key.ToLower()).ToList();
 
                     for (int i = 0; i < localFiles.Length; i++)
                     {
@@ -313,8 +313,8 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleHome.ViewModels
                         {
                             // A local file is kept only if its path relative to the local folder
                             // is a listed key.
-                            string b = localFiles[i].Replace(localPath, "").ToLower();
-                            var isHave = fFiles.Contains(b);
+                            string relativePath = localFiles[i].Replace(localPath, "").ToLower();
+                            var isHave = crcKeys.Contains(relativePath);
                             if (!isHave)
                             {
                                 File.Delete(localFiles[i]);
@@ -333,7 +333,7 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleHome.ViewModels
                         // The checksum keys use backslash-rooted relative paths such as
                         // "\a\b.bin", so "firmware/m9" + "/a/b.bin" gives the cloud object key.
                         string osskey = ossFwPath + item.Key.Replace("\\", "/");
-                        var ossFile = ossUrl.FirstOrDefault(x => x.Key == osskey);//找oss文件
+                        var ossFile = ossObjects.FirstOrDefault(x => x.Key == osskey);//找oss文件
                         if (ossFile != null)
                         {
                             burnFilePath = Path.Combine(Global.BurnFileSavePath, "M9" + item.Key);

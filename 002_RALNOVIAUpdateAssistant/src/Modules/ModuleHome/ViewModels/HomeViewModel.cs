@@ -2,6 +2,7 @@ using Prism.Commands;
 using Prism.Events;
 using Prism.Regions;
 using RALNOVIA.UpdateAssistant.Base;
+using RALNOVIA.UpdateAssistant.Base.Api;
 using RALNOVIA.UpdateAssistant.Base.Events;
 using RALNOVIA.UpdateAssistant.Helpers;
 using RALNOVIA.UpdateAssistant.Services;
@@ -59,9 +60,9 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleHome.ViewModels
             _dialogService = dialogService;
         }
 
-        private void OnM3DeviceUpdating(bool obj)
+        private void OnM3DeviceUpdating(bool isUpdating)
         {
-            isM3Updating = obj;
+            isM3Updating = isUpdating;
         }
         #endregion
 
@@ -86,17 +87,17 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleHome.ViewModels
         }
         bool isM3Updating = false;
         bool isOpenView = false;
-        private void OnUSBChanged(UsbDeviceInfo dynamic)
+        private void OnUSBChanged(UsbDeviceInfo deviceInfo)
         {
             // USB events are ignored while an M3 update runs, including disconnects.
             if (isM3Updating) { return; }
 
-            var type = dynamic.DeviceType;
+            var type = deviceInfo.DeviceType;
             // Unknown devices leave the connected flag as it was, so an unrelated USB event does
             // not drop a known connection.
             if (type != DeviceType.Unknown)
             {
-                IsConnected = dynamic.IsConnected;
+                IsConnected = deviceInfo.IsConnected;
             }
 
             // isOpenView stops repeated events from navigating again to the page that is already
@@ -133,10 +134,10 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleHome.ViewModels
                             case DeviceType.M8:
                                 isOpenView = true;
                                 NavigationParameters navigationParameters = new NavigationParameters();
-                                navigationParameters.Add("DeviceName", dynamic.DeviceName);
+                                navigationParameters.Add("DeviceName", deviceInfo.DeviceName);
                                 // The M8 page reads PortName when it is navigated to. A null port
                                 // becomes an empty string.
-                                navigationParameters.Add("PortName", dynamic.PortName ?? "");
+                                navigationParameters.Add("PortName", deviceInfo.PortName ?? "");
                                 _regionManager.RequestNavigate(RegionNames.NavDeviceHomeContent, ControlNames.ViewHomeM8, navigationParameters);
                                 break;
                             case DeviceType.M9:
@@ -168,25 +169,25 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleHome.ViewModels
         }
         private void OnInstallDriver(object obj)
         {
-            var isRes = _dialogService.Show(LanguageHelper.FindLangValue("Lan_Home_TipsIsUpgradeDevice"), "", "", "", false, 1);
+            var isRes = _dialogService.Show(LanguageHelper.FindLangValue("Lan_Home_TipsIsUpgradeDevice"), "", "", "", false, (int)ClientDialogEnum.Tips);
             if (isRes)
             {
                 // Auto-run is turned on before the app exits, so the app starts again after the
                 // updater. OnLoaded turns it back off.
                 RegistryHelper.SetAutoRun(true);
-                var reFile = Path.Combine(Global.AppPath, "RunSelfUpdateTool.bat");
-                if (File.Exists(reFile))
+                var batchFile = Path.Combine(Global.AppPath, "RunSelfUpdateTool.bat");
+                if (File.Exists(batchFile))
                 {
-                    File.Delete(reFile);
+                    File.Delete(batchFile);
                 }
-                using (var writer = new StreamWriter(reFile))
+                using (var writer = new StreamWriter(batchFile))
                 {
                     var toolPath = Path.Combine(Global.AppPath, Global.UpdateToolExeName);
                     // The empty quoted string is the window title for start, so the quoted tool
                     // path is taken as the program. D is passed to the tool.
                     writer.WriteLine($@"start """" ""{toolPath}"" D");
                 }
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(reFile) { WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden });
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(batchFile) { WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden });
                 // Shuts down right after launching the batch file, so the tool can replace this
                 // program's files.
                 Application.Current.Shutdown();
