@@ -36,8 +36,7 @@ namespace RALNOVIA.UpdateAssistant.Services.M3
             // Runs on the device shell, so the grep output comes back in Data. Success means only
             // that adb reported no error. If the package is absent, Data can be empty while Code
             // is still Succeed.
-            var result = await this.SendCmd($"shell \"dumpsys package com.yf.cyw|grep versionName\"");
-            return result;
+            return await this.SendCmd($"shell \"dumpsys package com.yf.cyw|grep versionName\"");
         }
         /// <summary>
         /// 读取序列号
@@ -54,11 +53,11 @@ namespace RALNOVIA.UpdateAssistant.Services.M3
             if (info.Code == CmdErrCode.Succeed)
             {
                 // Splitting on tab as well as newlines keeps the serial apart from its state word.
-                string[] strArr = info.Data.Split(new char[] { '\n', '\r', '\t' }, StringSplitOptions.RemoveEmptyEntries);
-                if (strArr.Length > 1)
+                string[] tokens = info.Data.Split(new char[] { '\n', '\r', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                if (tokens.Length > 1)
                 {
                     // When several devices are attached, only the first listed one is used.
-                    result = strArr[1].ToUpper();
+                    result = tokens[1].ToUpper();
                 }
             }
             return result;
@@ -72,8 +71,7 @@ namespace RALNOVIA.UpdateAssistant.Services.M3
         public async Task<CmdResult> Install(string path)
         {
             LogHelper.Instance.LogInfo("[M3][安装APP]");
-            var result = await this.SendCmd($"install \"{path}\"");
-            return result;
+            return await this.SendCmd($"install \"{path}\"");
         }
 
         /// <summary>
@@ -86,8 +84,7 @@ namespace RALNOVIA.UpdateAssistant.Services.M3
             LogHelper.Instance.LogInfo("[M3][查询文件名]" + devicePath);
             // The path is single-quoted for the device shell, so a name with spaces stays one
             // argument. SafeDevicePath strips shell separators and escapes single quotes.
-            var result = await this.SendCmd($"shell \"ls '{this.basePath}{SafeDevicePath(devicePath)}'\"");
-            return result;
+            return await this.SendCmd($"shell \"ls '{this.basePath}{SafeDevicePath(devicePath)}'\"");
         }
 
         /// <summary>
@@ -100,8 +97,7 @@ namespace RALNOVIA.UpdateAssistant.Services.M3
             LogHelper.Instance.LogInfo("[M3][删除文件]" + path);
             // rm -rf on basePath plus the path. An empty or null path removes everything under
             // basePath, and "../" segments are not stripped.
-            var result = await this.SendCmd($"shell \"rm -rf '{this.basePath}{SafeDevicePath(path)}'\" ");
-            return result;
+            return await this.SendCmd($"shell \"rm -rf '{this.basePath}{SafeDevicePath(path)}'\" ");
         }
 
         /// <summary>
@@ -115,8 +111,7 @@ namespace RALNOVIA.UpdateAssistant.Services.M3
             LogHelper.Instance.LogInfo("[M3][下载文件]" + devicePath);
             // Pull and Push quote the path and skip SafeDevicePath, because they are handled by
             // adb on the host, not by the device shell.
-            var result = await this.SendCmd($"pull \"{this.basePath}{devicePath}\" \"{localPath}\"");
-            return result;
+            return await this.SendCmd($"pull \"{this.basePath}{devicePath}\" \"{localPath}\"");
         }
 
         /// <summary>
@@ -128,8 +123,7 @@ namespace RALNOVIA.UpdateAssistant.Services.M3
         public async Task<CmdResult> Push(string localPath, string devicePath)
         {
             LogHelper.Instance.LogInfo("[M3][上传文件]" + devicePath);
-            var result = await this.SendCmd($"push \"{localPath}\" \"{this.basePath}{devicePath}\" ");
-            return result;
+            return await this.SendCmd($"push \"{localPath}\" \"{this.basePath}{devicePath}\" ");
         }
 
         /// <summary>
@@ -139,8 +133,7 @@ namespace RALNOVIA.UpdateAssistant.Services.M3
         public async Task<CmdResult> Clear()
         {
             LogHelper.Instance.LogInfo("[M3][清除app缓存]");
-            var result = await this.SendCmd($"shell pm clear com.yf.cyw");
-            return result;
+            return await this.SendCmd($"shell pm clear com.yf.cyw");
         }
 
         /// <summary>
@@ -150,8 +143,7 @@ namespace RALNOVIA.UpdateAssistant.Services.M3
         public async Task<CmdResult> Sync()
         {
             LogHelper.Instance.LogInfo("[M3][同步]");
-            var result = await this.SendCmd($"shell sync");
-            return result;
+            return await this.SendCmd($"shell sync");
         }
 
         /// <summary>
@@ -161,8 +153,7 @@ namespace RALNOVIA.UpdateAssistant.Services.M3
         public async Task<CmdResult> Reboot()
         {
             LogHelper.Instance.LogInfo("[M3][重启安卓系统]");
-            var result = await this.SendCmd($"reboot");
-            return result;
+            return await this.SendCmd($"reboot");
         }
 
         /// <summary>
@@ -174,8 +165,7 @@ namespace RALNOVIA.UpdateAssistant.Services.M3
             LogHelper.Instance.LogInfo("[M3][切换至loader模式]");
             // "reboot loader" moves the device out of Android into the mode where
             // M3BurnerApiService (upgrade_tool) can reach it.
-            var result = await this.SendCmd($"reboot loader");
-            return result;
+            return await this.SendCmd($"reboot loader");
         }
         #endregion
 
@@ -208,7 +198,7 @@ namespace RALNOVIA.UpdateAssistant.Services.M3
         /// </summary>
         private async Task<CmdResult> SendCmd(string arguments)
         {
-            var result = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 try
                 {
@@ -228,18 +218,18 @@ namespace RALNOVIA.UpdateAssistant.Services.M3
                     // stderr is read alongside stdout, so a full stderr pipe cannot block adb
                     // while stdout is still open.
                     var errorTask = proc.StandardError.ReadToEndAsync();
-                    var info = proc.StandardOutput.ReadToEnd();
+                    var output = proc.StandardOutput.ReadToEnd();
                     var error = errorTask.Result;
                     proc.Close();
 
                     CmdErrCode code = CmdErrCode.Succeed;
                     // Any stderr output counts as failure, even a warning. Some adb errors appear
                     // only on stdout, hence the prefix check.
-                    if (!string.IsNullOrEmpty(error) || info.StartsWith("adb: error: "))
+                    if (!string.IsNullOrEmpty(error) || output.StartsWith("adb: error: "))
                     {
                         code = CmdErrCode.Failed;
                     }
-                    return new CmdResult(code, info, error);
+                    return new CmdResult(code, output, error);
 
                 }
                 catch (Exception ex)
@@ -247,7 +237,6 @@ namespace RALNOVIA.UpdateAssistant.Services.M3
                     return new CmdResult(CmdErrCode.Error, "", ex.Message);
                 }
             });
-            return result;
         }
         #endregion
     }

@@ -31,8 +31,7 @@ namespace RALNOVIA.UpdateAssistant.Services.M3
             LogHelper.Instance.LogInfo("[M3][烧录loader文件不重启设备]" + filePath);
             // -noreset keeps the device in its current mode, so WriteImg calls can follow without
             // it rebooting.
-            var result = await this.SendCmd($"ul \"{filePath}\" -noreset");
-            return result;
+            return await this.SendCmd($"ul \"{filePath}\" -noreset");
         }
 
         /// <summary>
@@ -46,8 +45,7 @@ namespace RALNOVIA.UpdateAssistant.Services.M3
             LogHelper.Instance.LogInfo("[M3][烧录boot分区镜像]" + filePath);
             // areaName is placed straight after "-" in the arguments, so it must be the bare value
             // with no leading dash, as in the parameter doc.
-            var result = await this.SendCmd($"di -{areaName} \"{filePath}\"");
-            return result;
+            return await this.SendCmd($"di -{areaName} \"{filePath}\"");
         }
 
         /// <summary>
@@ -57,8 +55,7 @@ namespace RALNOVIA.UpdateAssistant.Services.M3
         public async Task<CmdResult> QueryDevice()
         {
             LogHelper.Instance.LogInfo("[M3][查询设备模式]");
-            var result = await this.SendCmd($"ld");
-            return result;
+            return await this.SendCmd($"ld");
         }
 
         /// <summary>
@@ -68,8 +65,7 @@ namespace RALNOVIA.UpdateAssistant.Services.M3
         public async Task<CmdResult> ResetDevice()
         {
             LogHelper.Instance.LogInfo("[M3][loader切换到maskrom]");
-            var result = await this.SendCmd($"rd");
-            return result;
+            return await this.SendCmd($"rd");
         }
         #endregion
 
@@ -80,7 +76,7 @@ namespace RALNOVIA.UpdateAssistant.Services.M3
         /// </summary>
         private async Task<CmdResult> SendCmd(string arguments)
         {
-            var result = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 try
                 {
@@ -104,7 +100,7 @@ namespace RALNOVIA.UpdateAssistant.Services.M3
                     // As in M3AdbApiService, stderr is read alongside stdout, so a full stderr
                     // pipe cannot block the tool while stdout is still open.
                     var errorTask = proc.StandardError.ReadToEndAsync();
-                    var info = proc.StandardOutput.ReadToEnd();
+                    var output = proc.StandardOutput.ReadToEnd();
                     var error = errorTask.Result;
                     proc.Close();
 
@@ -113,14 +109,13 @@ namespace RALNOVIA.UpdateAssistant.Services.M3
                     {
                         code = CmdErrCode.Failed;
                     }
-                    return new CmdResult(code, info, error);
+                    return new CmdResult(code, output, error);
                 }
                 catch (Exception ex)
                 {
                     return new CmdResult(CmdErrCode.Error, "", ex.Message);
                 }
             });
-            return result;
         }
         #endregion
     }

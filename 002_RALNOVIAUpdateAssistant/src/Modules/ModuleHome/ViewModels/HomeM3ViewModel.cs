@@ -13,6 +13,7 @@ using System.Windows.Controls;
 using System.Windows.Forms;
 using System.Windows.Input;
 using RALNOVIA.UpdateAssistant.Base;
+using RALNOVIA.UpdateAssistant.Base.Api;
 using RALNOVIA.UpdateAssistant.Base.Events;
 using RALNOVIA.UpdateAssistant.Helpers;
 using RALNOVIA.UpdateAssistant.Modules.ModuleHome.Models;
@@ -211,7 +212,7 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleHome.ViewModels
         {
             //0 default
             var isRestore = $"{obj}" == "0";
-            var isRes = _dialogService.Show(isRestore ? LanguageHelper.FindLangValue("Lan_Home_M3_TipsRestorePictureVideo") : LanguageHelper.FindLangValue("Lan_Home_M3_TipsUpgradePictureVideo"), "", "", "", false, 1);
+            var isRes = _dialogService.Show(isRestore ? LanguageHelper.FindLangValue("Lan_Home_M3_TipsRestorePictureVideo") : LanguageHelper.FindLangValue("Lan_Home_M3_TipsUpgradePictureVideo"), "", "", "", false, (int)ClientDialogEnum.Tips);
             if (!isRes) return;
             isRes = await CheckUpdateFile();
             if (isRes)
@@ -305,9 +306,9 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleHome.ViewModels
                 AllProgressValue = 100;
                 // The wait gives up after 10 seconds whether or not the device has come back, and
                 // the step still reports success.
-                manualResetEvent.Reset();
+                deviceArrivedEvent.Reset();
                 //等待设备重启完成
-                manualResetEvent.WaitOne(10000);
+                deviceArrivedEvent.WaitOne(10000);
                 LogHelper.Instance.LogInfo($"[M3][一键还原完成]");
                 return true;
             });
@@ -372,9 +373,9 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleHome.ViewModels
                     return false;
                 }
                 AllProgressValue = 100;
-                manualResetEvent.Reset();
+                deviceArrivedEvent.Reset();
                 //等待设备重启完成
-                manualResetEvent.WaitOne(10000);
+                deviceArrivedEvent.WaitOne(10000);
                 LogHelper.Instance.LogInfo($"[M3][自定义更新视频/图片完成]");
                 return true;
             });
@@ -387,7 +388,7 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleHome.ViewModels
 
         private async void OnUpgradeSys(object obj)
         {
-            var isRes = _dialogService.Show(LanguageHelper.FindLangValue("LanTipsIsUpdateM3FW"), "", "", "", false, 1);
+            var isRes = _dialogService.Show(LanguageHelper.FindLangValue("LanTipsIsUpdateM3FW"), "", "", "", false, (int)ClientDialogEnum.Tips);
             if (!isRes) return;
             try
             {
@@ -499,8 +500,8 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleHome.ViewModels
                             if (!File.Exists(localFile) || HashHelper.GetFileMD5(localFile) != item.ETag)
                             {
                                 if (File.Exists(localFile)) File.Delete(localFile);
-                                result = await _ossService.DownloadFileAsync(item.Key, localFile, bucketName, d => {
-                                    ProgressMsg = $"{LanguageHelper.FindLangValue("Lan_Home_Downloading")} [{Count}:{index}] {item.Key} {d.ToString("P")}";
+                                result = await _ossService.DownloadFileAsync(item.Key, localFile, bucketName, progress => {
+                                    ProgressMsg = $"{LanguageHelper.FindLangValue("Lan_Home_Downloading")} [{Count}:{index}] {item.Key} {progress.ToString("P")}";
                                 });
                                 if (!result)
                                 {
@@ -575,19 +576,19 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleHome.ViewModels
                 }
                 var Count = fileList.Count;
                 var index = 0;
-                foreach (var item in fileList)
+                foreach (var bmpFile in fileList)
                 {
-                    ProgressMsg = $"{LanguageHelper.FindLangValue("Lan_Home_Checking")} [{Count}:{index}] {item}";
+                    ProgressMsg = $"{LanguageHelper.FindLangValue("Lan_Home_Checking")} [{Count}:{index}] {bmpFile}";
                     // The device path begins at the first "PIC" found in the full local path, with
                     // backslashes turned into '/'. For example "...\M3\PIC\a\b.bmp" becomes
                     // "PIC/a/b.bmp". A "PIC" earlier in the save path would be found first.
-                    var strindex = item.IndexOf("PIC");
-                    var deviceBmpPath = item.Substring(strindex, item.Length - strindex).Replace("\\", "/");
+                    var picIndex = bmpFile.IndexOf("PIC");
+                    var deviceBmpPath = bmpFile.Substring(picIndex, bmpFile.Length - picIndex).Replace("\\", "/");
                     //判断重复
                     res = await _m3AdbApiService.Query(deviceBmpPath);
                     if (res.Code != CmdErrCode.Succeed)
                     {
-                        res = await _m3AdbApiService.Push(item, deviceBmpPath);
+                        res = await _m3AdbApiService.Push(bmpFile, deviceBmpPath);
                         if (res.Code != CmdErrCode.Succeed)
                         {
                             LogHelper.Instance.LogInfo($"[M3][更新PIC失败]");
@@ -685,9 +686,9 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleHome.ViewModels
                     return false;
                 }
                 AllProgressValue = 100;
-                manualResetEvent.Reset();
+                deviceArrivedEvent.Reset();
                 //等待设备重启完成
-                manualResetEvent.WaitOne(10000);
+                deviceArrivedEvent.WaitOne(10000);
                 return true;
             });
         }
@@ -701,19 +702,19 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleHome.ViewModels
         {
             var dict = new Dictionary<string, List<string>>();
             if (!File.Exists(path)) return dict;
-            var file = File.ReadAllLines(path);
-            if (file.Length == 0) return dict;
-            foreach (var item in file)
+            var lines = File.ReadAllLines(path);
+            if (lines.Length == 0) return dict;
+            foreach (var line in lines)
             {
-                if (string.IsNullOrEmpty(item)) continue;
-                if (item.StartsWith("#")) continue;
-                if (item.StartsWith("info")) continue;
-                var arr = item.Split('=');
-                if (arr.Length == 2)
+                if (string.IsNullOrEmpty(line)) continue;
+                if (line.StartsWith("#")) continue;
+                if (line.StartsWith("info")) continue;
+                var parts = line.Split('=');
+                if (parts.Length == 2)
                 {
-                    var key = arr[0].Trim();
+                    var key = parts[0].Trim();
                     if (!dict.ContainsKey(key)) dict.Add(key, new List<string>());
-                    dict[key].Add(arr[1].Trim());
+                    dict[key].Add(parts[1].Trim());
                 }
             }
             return dict;
@@ -758,7 +759,7 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleHome.ViewModels
 
         private async void OnUpgradeOta(object obj)
         {
-            var isRes = _dialogService.Show(LanguageHelper.FindLangValue("Lan_Home_M3_TipsUpgradeOTA"), "", "", "", false, 1);
+            var isRes = _dialogService.Show(LanguageHelper.FindLangValue("Lan_Home_M3_TipsUpgradeOTA"), "", "", "", false, (int)ClientDialogEnum.Tips);
             if (!isRes) return;
             isRes = await CheckUpdateFile();
             if (isRes)
@@ -798,9 +799,9 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleHome.ViewModels
                     LogHelper.Instance.LogInfo($"[M3][切换至loader模式失败]");
                     return false;
                 }
-                manualResetEvent.Reset();
+                deviceArrivedEvent.Reset();
                 //等待设备loader模式
-                manualResetEvent.WaitOne(10000);
+                deviceArrivedEvent.WaitOne(10000);
 
                 //2 检查是否为loader模式
                 AllProgressValue = 40;
@@ -865,9 +866,9 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleHome.ViewModels
                     return false;
                 }
                 AllProgressValue = 100;
-                manualResetEvent.Reset();
+                deviceArrivedEvent.Reset();
                 //等待设备重启完成
-                manualResetEvent.WaitOne(10000);
+                deviceArrivedEvent.WaitOne(10000);
                 return true;
             });
         }
@@ -935,29 +936,29 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleHome.ViewModels
                 OTASourceList.Clear();
                 var path = Path.Combine(Global.BurnFileSavePath, "M3", "OTA");
                 if (!Directory.Exists(path)) return;
-                var ds = Directory.GetDirectories(path);
-                if (ds.Length == 0) return;
-                for (int i = 0; i < ds.Length; i++)
+                var otaDirs = Directory.GetDirectories(path);
+                if (otaDirs.Length == 0) return;
+                for (int i = 0; i < otaDirs.Length; i++)
                 {
-                    var m = new OTAModel();
-                    m.DirName = Path.GetFileName(ds[i]);
+                    var otaModel = new OTAModel();
+                    otaModel.DirName = Path.GetFileName(otaDirs[i]);
                     // A folder with no UpdateLog.txt is listed with an empty log.
-                    var logFile = Path.Combine(ds[i], "UpdateLog.txt");
-                    m.LogMsg = File.Exists(logFile) ? File.ReadAllText(logFile) : "";
-                    var fs = Directory.GetFiles(ds[i]);
-                    foreach (var f in fs)
+                    var logFile = Path.Combine(otaDirs[i], "UpdateLog.txt");
+                    otaModel.LogMsg = File.Exists(logFile) ? File.ReadAllText(logFile) : "";
+                    var files = Directory.GetFiles(otaDirs[i]);
+                    foreach (var file in files)
                     {
-                        var ext = Path.GetExtension(f);
+                        var ext = Path.GetExtension(file);
                         if (ext == ".bin")
                         {
-                            m.BinFilePath = f;
+                            otaModel.BinFilePath = file;
                         }
                         else if (ext == ".img")
                         {
-                            m.ImgFilePathList.Add(f);
+                            otaModel.ImgFilePathList.Add(file);
                         }
                     }
-                    OTASourceList.Add(m);
+                    OTASourceList.Add(otaModel);
                 }
                 CurrentOTAModel = OTASourceList.FirstOrDefault();
             }
@@ -975,9 +976,9 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleHome.ViewModels
             {
                 var processes = Process.GetProcessesByName("adb");
                 if (processes.Length == 0) return;
-                foreach (var item in processes)
+                foreach (var process in processes)
                 {
-                    item.Kill();
+                    process.Kill();
                 }
             }
             catch (Exception)
@@ -987,16 +988,16 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleHome.ViewModels
         }
 
         /// <summary>
-        /// Despite its name this is an AutoResetEvent. Set releases one WaitOne and then resets
+        /// This is an AutoResetEvent. Set releases one WaitOne and then resets
         /// itself. Each step that waits calls Reset first, so an earlier USB arrival cannot satisfy
         /// a later wait.
         /// </summary>
-        AutoResetEvent manualResetEvent;
+        AutoResetEvent deviceArrivedEvent;
         public void OnNavigatedTo(NavigationContext navigationContext)
         {
             // A new event is made on every navigation. Any wait still running keeps the old
             // instance and is only ended by its 10 second timeout.
-            manualResetEvent = new AutoResetEvent(false);
+            deviceArrivedEvent = new AutoResetEvent(false);
             DeviceStatus = 0;
             // This is paired with the unsubscribe in OnNavigatedFrom. Without that, each visit to
             // the page would add one more handler.
@@ -1007,14 +1008,14 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleHome.ViewModels
         /// An M3 arriving on USB after a reboot or a mode switch wakes the step that is waiting for
         /// it. Other devices, and removals, are ignored.
         /// </summary>
-        private void OnUSBChanged(UsbDeviceInfo obj)
+        private void OnUSBChanged(UsbDeviceInfo deviceInfo)
         {
-            var deviceType = obj.DeviceType;
-            var isConnected = obj.IsConnected;
+            var deviceType = deviceInfo.DeviceType;
+            var isConnected = deviceInfo.IsConnected;
             if (deviceType == DeviceType.M3 && isConnected)
             {
                 //切换系统或boot成功后收到设备插入信息
-                manualResetEvent.Set();
+                deviceArrivedEvent.Set();
             }
         }
 
