@@ -10,6 +10,7 @@ using System.Linq;
 using System.Windows.Controls;
 using System.Windows.Input;
 using RALNOVIA.UpdateAssistant.Base;
+using RALNOVIA.UpdateAssistant.Base.Api;
 using RALNOVIA.UpdateAssistant.Helpers;
 using RALNOVIA.UpdateAssistant.Modules.ModuleFeedback.Models;
 using RALNOVIA.UpdateAssistant.Services;
@@ -62,22 +63,22 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleFeedback.ViewModels
             get
             {
                 // Empty while CountryList is empty, e.g. when the address request failed.
-                string text3 = CountryList.ElementAtOrDefault(CountryIndex)?.Title ?? "";
+                string country = CountryList.ElementAtOrDefault(CountryIndex)?.Title ?? "";
 
-                string text2 = AreaList.Any() ? "-" + AreaList[AreaIndex].Title : "";
-                string text = CityList.Any() ? "-" + CityList[CityIndex].Title : "";
+                string area = AreaList.Any() ? "-" + AreaList[AreaIndex].Title : "";
+                string city = CityList.Any() ? "-" + CityList[CityIndex].Title : "";
 
                 // Strips the "--" placeholder: "-" + "--" is all dashes, so a country with no
                 // areas yields just the country title, e.g. "X" instead of "X---".
-                if (text2.All(p => p == '-'))
+                if (area.All(p => p == '-'))
                 {
-                    text2 = "";
+                    area = "";
                 }
-                if (text.All(p => p == '-'))
+                if (city.All(p => p == '-'))
                 {
-                    text = "";
+                    city = "";
                 }
-                return text3 + text2 + text;
+                return country + area + city;
             }
         }
 
@@ -164,8 +165,8 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleFeedback.ViewModels
         #region LoadedCommand
         public ICommand LoadedCommand => new DelegateCommand<object>(OnLoaded);
 
-        private List<AddressModel> AreaSource = new List<AddressModel>();
-        private List<AddressModel> CitySource = new List<AddressModel>();
+        private List<AddressModel> _areaSource = new List<AddressModel>();
+        private List<AddressModel> _citySource = new List<AddressModel>();
         private async void OnLoaded(object obj)
         {
             FeedbackName = Global.UserName;
@@ -178,8 +179,8 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleFeedback.ViewModels
             }
             JObject jobject = JObject.Parse(result.data);
             CountryList.Clear();
-            AreaSource.Clear();
-            CitySource.Clear();
+            _areaSource.Clear();
+            _citySource.Clear();
             foreach (var item in jobject)
             {
                 AddressModel countryItem = new AddressModel();
@@ -196,37 +197,37 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleFeedback.ViewModels
                 if (item.Value == null || item.Value.Count() == 0)
                 {
                     AddressModel areaItem = new AddressModel();
-                    areaItem.Id = AreaSource.Count;
+                    areaItem.Id = _areaSource.Count;
                     areaItem.Title = "--";
                     areaItem.ParentId = countryItem.Id;
-                    AreaSource.Add(areaItem);
+                    _areaSource.Add(areaItem);
 
                     AddressModel cityItem = new AddressModel();
-                    cityItem.Id = CitySource.Count;
+                    cityItem.Id = _citySource.Count;
                     cityItem.Title = "--";
                     cityItem.ParentId = areaItem.Id;
-                    CitySource.Add(cityItem);
+                    _citySource.Add(cityItem);
                 }
                 else
                 {
-                    foreach (var item1 in item.Value)
+                    foreach (var areaToken in item.Value)
                     {
                         AddressModel areaItem = new AddressModel();
-                        areaItem.Id = AreaSource.Count;
+                        areaItem.Id = _areaSource.Count;
                         // Each area is a property of the country object, named after the area.
-                        areaItem.Title = ((JProperty)item1).Name;
+                        areaItem.Title = ((JProperty)areaToken).Name;
                         areaItem.ParentId = countryItem.Id;
-                        AreaSource.Add(areaItem);
+                        _areaSource.Add(areaItem);
 
-                        if (item1.Values().Count() != 0)
+                        if (areaToken.Values().Count() != 0)
                         {
-                            foreach (var item2 in item1.Values())
+                            foreach (var cityToken in areaToken.Values())
                             {
                                 AddressModel cityItem = new AddressModel();
-                                cityItem.Id = CitySource.Count;
-                                cityItem.Title = item2.ToString();
+                                cityItem.Id = _citySource.Count;
+                                cityItem.Title = cityToken.ToString();
                                 cityItem.ParentId = areaItem.Id;
-                                CitySource.Add(cityItem);
+                                _citySource.Add(cityItem);
                             }
                         }
                     }
@@ -240,19 +241,19 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleFeedback.ViewModels
             AddressModel addressModel;
             // Selection runs country, then area, then city, because each index setter rebuilds the
             // lists below it and resets their index to 0.
-            addressModel = CountryList.FirstOrDefault(C => Global.LocalAddress.Contains(C.Title));
+            addressModel = CountryList.FirstOrDefault(country => Global.LocalAddress.Contains(country.Title));
             if (addressModel != null)
             {
                 CountryIndex = CountryList.IndexOf(addressModel);
             }
 
-            addressModel = AreaList.FirstOrDefault(C => Global.LocalAddress.Contains(C.Title));
+            addressModel = AreaList.FirstOrDefault(area => Global.LocalAddress.Contains(area.Title));
             if (addressModel != null)
             {
                 AreaIndex = AreaList.IndexOf(addressModel);
             }
 
-            addressModel = CityList.FirstOrDefault(C => Global.LocalAddress.Contains(C.Title));
+            addressModel = CityList.FirstOrDefault(city => Global.LocalAddress.Contains(city.Title));
             if (addressModel != null)
             {
                 CityIndex = CityList.IndexOf(addressModel);
@@ -268,15 +269,15 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleFeedback.ViewModels
                 if (type == 0)
                 {
                     this.AreaList.Clear();
-                    int ParentId = this.CountryList[this.CountryIndex].Id;
-                    // Ids equal the position in AreaSource and CitySource, so ParentId matching
+                    int countryId = this.CountryList[this.CountryIndex].Id;
+                    // Ids equal the position in _areaSource and _citySource, so ParentId matching
                     // relies on Ids being assigned from Count before each Add.
-                    var lstAreaList = new List<AddressModel>(this.AreaSource).FindAll(p => p.ParentId == ParentId);
-                    if (lstAreaList == null)
+                    var areas = new List<AddressModel>(this._areaSource).FindAll(p => p.ParentId == countryId);
+                    if (areas == null)
                     {
                         return;
                     }
-                    foreach (var item in lstAreaList)
+                    foreach (var item in areas)
                     {
                         this.AreaList.Add(item);
                     }
@@ -291,12 +292,12 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleFeedback.ViewModels
                     this.CityList.Clear();
                     // Reads AreaList[AreaIndex], so an empty AreaList throws here and the catch
                     // below leaves CityList cleared.
-                    var lstCityList = new List<AddressModel>(this.CitySource).FindAll(p => p.ParentId == AreaList[AreaIndex].Id);
-                    if (lstCityList == null)
+                    var cities = new List<AddressModel>(this._citySource).FindAll(p => p.ParentId == AreaList[AreaIndex].Id);
+                    if (cities == null)
                     {
                         return;
                     }
-                    foreach (var item in lstCityList)
+                    foreach (var item in cities)
                     {
                         this.CityList.Add(item);
                     }
@@ -413,7 +414,7 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleFeedback.ViewModels
             }
             catch (Exception ex)
             {
-                _dialogService.Show(LanguageHelper.FindLangValue("LanTipsSubmitFail") + "：" + ex.Message, "", "", "", false, 3);
+                _dialogService.Show(LanguageHelper.FindLangValue("LanTipsSubmitFail") + "：" + ex.Message, "", "", "", false, (int)ClientDialogEnum.Error);
                 LogHelper.Instance.LogError("提交反馈", ex);
             }
         }

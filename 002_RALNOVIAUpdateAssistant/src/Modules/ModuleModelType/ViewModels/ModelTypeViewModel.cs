@@ -58,13 +58,13 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleModelType.ViewModels
                 {
                     // The same index-to-list mapping as SelectedModelIndex, which must stay in
                     // step with it.
-                    var viewModel = SelectedModelIndex == 0 ? M3DataItems : SelectedModelIndex == 1 ? M8DataItems : M9DataItems;
+                    var dataItems = SelectedModelIndex == 0 ? M3DataItems : SelectedModelIndex == 1 ? M8DataItems : M9DataItems;
                     // Out-of-range values, including the -1 default, are stored but leave the
                     // shown table and header unchanged.
-                    if (value >= 0 && value < viewModel.Count)
+                    if (value >= 0 && value < dataItems.Count)
                     {
-                        FlatCableData = new ObservableCollection<ProductModelRow>(viewModel[value].Rows);
-                        Header = viewModel[value].Header;
+                        FlatCableData = new ObservableCollection<ProductModelRow>(dataItems[value].Rows);
+                        Header = dataItems[value].Header;
                         RaisePropertyChanged(nameof(MachineModel));
                         RaisePropertyChanged(nameof(ModelBackground));
                     }
@@ -81,12 +81,12 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleModelType.ViewModels
         {
             get
             {
-                var viewModel = SelectedModelIndex == 0 ? M3DataItems : SelectedModelIndex == 1 ? M8DataItems : M9DataItems;
+                var dataItems = SelectedModelIndex == 0 ? M3DataItems : SelectedModelIndex == 1 ? M8DataItems : M9DataItems;
                 // ModelIndex is assumed to be valid here whenever the list has entries, because it
                 // is not range-checked.
-                if (viewModel.Any())
+                if (dataItems.Any())
                 {
-                    return LanguageHelper.IsChinese ? viewModel[ModelIndex].Name : viewModel[ModelIndex].NameEN;
+                    return LanguageHelper.IsChinese ? dataItems[ModelIndex].Name : dataItems[ModelIndex].NameEN;
                 }
                 return string.Empty;
             }
@@ -96,10 +96,10 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleModelType.ViewModels
         {
             get
             {
-                var viewModel = SelectedModelIndex == 0 ? M3DataItems : SelectedModelIndex == 1 ? M8DataItems : M9DataItems;
-                if (viewModel.Any())
+                var dataItems = SelectedModelIndex == 0 ? M3DataItems : SelectedModelIndex == 1 ? M8DataItems : M9DataItems;
+                if (dataItems.Any())
                 {
-                    return viewModel[ModelIndex].Background;
+                    return dataItems[ModelIndex].Background;
                 }
                 return "#FFFFFF";
             }
@@ -119,9 +119,9 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleModelType.ViewModels
                 {
                     // Switching machine type rebuilds the brand list and jumps back to the first
                     // brand.
-                    var viewModel = value switch { 1 => M8DataItems, 0 => M3DataItems, _ => M9DataItems };
+                    var dataItems = value switch { 1 => M8DataItems, 0 => M3DataItems, _ => M9DataItems };
                     ModelList.Clear();
-                    foreach (var item in viewModel)
+                    foreach (var item in dataItems)
                     {
                         ModelList.Add(new MachineFlatCableModel() { Name = LanguageHelper.IsChinese ? item.Name : item.NameEN  });
                     }
@@ -163,10 +163,10 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleModelType.ViewModels
                 M9DataItems[i].Title = LanguageHelper.IsChinese ? M9DataItems[i].Name : M9DataItems[i].NameEN;
                 M9DataItems[i].Background = M9DataItems[i].Background;
             }
-            var viewModel = SelectedModelIndex == 0 ? M3DataItems : SelectedModelIndex == 1 ? M8DataItems : M9DataItems;
-            for (int i = 0; i < ModelList.Count && i < viewModel.Count; i++)
+            var dataItems = SelectedModelIndex == 0 ? M3DataItems : SelectedModelIndex == 1 ? M8DataItems : M9DataItems;
+            for (int i = 0; i < ModelList.Count && i < dataItems.Count; i++)
             {
-                ModelList[i].Name = viewModel[i].Title;
+                ModelList[i].Name = dataItems[i].Title;
             }
             RaisePropertyChanged(nameof(MachineModel));
         }
@@ -184,9 +184,9 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleModelType.ViewModels
                 // The newest .xlsx object whose key contains the machine code is used, with case
                 // ignored. If none matches, the Key access below throws; the continuation logs it
                 // and clears IsLoad so a later load can try again.
-                var latestM3Data = list.OrderByDescending(d => d.LastModified).FirstOrDefault(C => C.Key.ToLower().Contains(".xlsx") && C.Key.ToLower().Contains("m3"));
-                var latestM8Data = list.OrderByDescending(d => d.LastModified).FirstOrDefault(C => C.Key.ToLower().Contains(".xlsx") && C.Key.ToLower().Contains("m8"));
-                var latestM9Data = list.OrderByDescending(d => d.LastModified).FirstOrDefault(C => C.Key.ToLower().Contains(".xlsx") && C.Key.ToLower().Contains("m9"));
+                var latestM3Data = list.OrderByDescending(d => d.LastModified).FirstOrDefault(d => d.Key.ToLower().Contains(".xlsx") && d.Key.ToLower().Contains("m3"));
+                var latestM8Data = list.OrderByDescending(d => d.LastModified).FirstOrDefault(d => d.Key.ToLower().Contains(".xlsx") && d.Key.ToLower().Contains("m8"));
+                var latestM9Data = list.OrderByDescending(d => d.LastModified).FirstOrDefault(d => d.Key.ToLower().Contains(".xlsx") && d.Key.ToLower().Contains("m9"));
                 var localM3FilePath = Path.Combine(Global.DataFilePath, Path.GetFileName(latestM3Data.Key));
                 var localM8FilePath = Path.Combine(Global.DataFilePath, Path.GetFileName(latestM8Data.Key));
                 var localM9FilePath = Path.Combine(Global.DataFilePath, Path.GetFileName(latestM9Data.Key));
@@ -196,17 +196,17 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleModelType.ViewModels
                 {
                     // Clearing forces the list to be rebuilt from the new file below.
                     M3DataItems.Clear();
-                    var result = await _ossService.DownloadFileAsync(latestM3Data.Key, localM3FilePath, "mx-cn-sz");
+                    await _ossService.DownloadFileAsync(latestM3Data.Key, localM3FilePath, "mx-cn-sz");
                 }
                 if (!File.Exists(localM8FilePath))
                 {
                     M8DataItems.Clear();
-                    var result = await _ossService.DownloadFileAsync(latestM8Data.Key, localM8FilePath, "mx-cn-sz");
+                    await _ossService.DownloadFileAsync(latestM8Data.Key, localM8FilePath, "mx-cn-sz");
                 }
                 if (!File.Exists(localM9FilePath))
                 {
                     M9DataItems.Clear();
-                    var result = await _ossService.DownloadFileAsync(latestM9Data.Key, localM9FilePath, "mx-cn-sz");
+                    await _ossService.DownloadFileAsync(latestM9Data.Key, localM9FilePath, "mx-cn-sz");
                 }
 
                 if (!M3DataItems.Any())
@@ -246,7 +246,7 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleModelType.ViewModels
         /// </summary>
         internal List<ProductModelItem> GetProductModelListNew(string fileName)
         {
-            List<ProductModelItem> Items = [];
+            List<ProductModelItem> items = [];
             try
             {
                 // The file type is decided by "m3" appearing anywhere in the full path, directory
@@ -254,18 +254,18 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleModelType.ViewModels
                 var isM3File = fileName.ToLower().Contains("m3");
                 var directoryPath = Path.GetDirectoryName(fileName);
                 var fileNameWithoutExtension = Path.GetFileNameWithoutExtension(fileName);
-                // Despite the variable name, this is the path of the JSON cache, for example
+                // The JSON cache sits next to the spreadsheet, for example
                 // "data/M8_v2.xlsx" becomes "data/M8_v2.json".
-                directoryPath = Path.Combine(directoryPath, $"{fileNameWithoutExtension}.json");
-                if(File.Exists(directoryPath))
+                var jsonCachePath = Path.Combine(directoryPath, $"{fileNameWithoutExtension}.json");
+                if(File.Exists(jsonCachePath))
                 {
-                    var content = File.ReadAllText(directoryPath);
-                    Items = JsonConvert.DeserializeObject<List<ProductModelItem>>(content);
-                    return Items;
+                    var content = File.ReadAllText(jsonCachePath);
+                    items = JsonConvert.DeserializeObject<List<ProductModelItem>>(content);
+                    return items;
                 }
                 using (IWorkbook workbook = new XSSFWorkbook(new FileStream(fileName, FileMode.Open), false))
                 {
-                    List<ProductModelRow> rowViewModels = [];
+                    List<ProductModelRow> rowModels = [];
                     ISheet sheet = workbook.GetSheetAt(0);
                     // Rows run up to the last row number; a missing (blank) row has no row object
                     // and is skipped.
@@ -276,7 +276,7 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleModelType.ViewModels
                         {
                             continue;
                         }
-                        var viewModel = new ProductModelRow { Cells = [] };
+                        var rowModel = new ProductModelRow { Cells = [] };
                         int previousIndex = 0;
                         foreach (ICell cell in row.Cells)
                         {
@@ -286,7 +286,7 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleModelType.ViewModels
                             {
                                 for (int j = 0;j < cell.ColumnIndex - previousIndex; j++ )
                                 {
-                                    viewModel.Cells.Add(null);
+                                    rowModel.Cells.Add(null);
                                 }
                             }
                             // Column 21 on M3 sheets and column 30 on the others is dropped: the
@@ -367,24 +367,24 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleModelType.ViewModels
                                     }
                                     break;
                             }
-                            viewModel.Cells.Add(cellModel);
+                            rowModel.Cells.Add(cellModel);
                             previousIndex = cell.ColumnIndex + 1;
                         }
-                        rowViewModels.Add(viewModel);
+                        rowModels.Add(rowModel);
                     }
                     // The first row sets the width. Every three columns form one brand block, for
                     // example 30 cells give 10 brands.
-                    for (int i = 0; i < rowViewModels[0].Cells.Count; i += 3)
+                    for (int i = 0; i < rowModels[0].Cells.Count; i += 3)
                     {
-                        var item = new List<ProductModelRow>();
+                        var blockRows = new List<ProductModelRow>();
                         ProductModelRow itemRow = new();
-                        for (int j = 0; j < rowViewModels.Count; j++)
+                        for (int j = 0; j < rowModels.Count; j++)
                         {
                             try
                             {
                                 itemRow = new ProductModelRow();
                                 itemRow.Cells = [];
-                                var itemRowCell = rowViewModels[j].Cells[i];
+                                var itemRowCell = rowModels[j].Cells[i];
                                 // Rows with an empty first cell in the block are skipped. Index
                                 // errors from short rows are swallowed, so those rows drop out
                                 // too.
@@ -394,18 +394,18 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleModelType.ViewModels
                                 }
                                 for (int k = 0; k < 3; k++)
                                 {
-                                    itemRow.Cells.Add(rowViewModels[j].Cells[i + k]);
+                                    itemRow.Cells.Add(rowModels[j].Cells[i + k]);
                                 }
-                                item.Add(itemRow);
+                                blockRows.Add(itemRow);
                             }
                             catch (Exception)
                             {
                             }
                         }
-                        Items.Add(new ProductModelItem() { Rows = item });
+                        items.Add(new ProductModelItem() { Rows = blockRows });
                     }
                 }
-                for (int i = 0; i < Items.Count; i++)
+                for (int i = 0; i < items.Count; i++)
                 {
                     if (isM3File)
                     {
@@ -413,38 +413,38 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleModelType.ViewModels
                         // place of MOTO and Transsion.
                         if (i == 6)
                         {
-                            ModlData(Items[i],11);
+                            SetBrandData(items[i],11);
                         }
                         else if (i == 7)
                         {
-                            ModlData(Items[i],10);
+                            SetBrandData(items[i],10);
                         }
                         else
                         {
-                            ModlData(Items[i],i); 
+                            SetBrandData(items[i],i); 
                         }
                     }
                     else
                     {
-                        ModlData(Items[i], i);
+                        SetBrandData(items[i], i);
                     }
                 }
 
-                var json = JsonConvert.SerializeObject(Items);
-                File.WriteAllText(directoryPath, json);
+                var json = JsonConvert.SerializeObject(items);
+                File.WriteAllText(jsonCachePath, json);
             }
             catch (Exception ex)
             {
                 LogHelper.Instance.LogError("序列化型号列表异常",ex);
             }
-            return Items;
+            return items;
         }
        /// <summary>
        /// The first row of each block becomes its header and is removed from the data rows (a block
        /// without rows gets no header), then the name and colour come from the index. Indexes above
        /// 11 keep empty names.
        /// </summary>
-       void ModlData(ProductModelItem item,int index)
+       void SetBrandData(ProductModelItem item,int index)
         {
             var header = item.Rows.FirstOrDefault();
             item.Header = header;

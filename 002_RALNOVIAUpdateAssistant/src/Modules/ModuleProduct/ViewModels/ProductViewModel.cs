@@ -33,8 +33,7 @@ namespace RALNOVIA.UpdateAssistant.Modules.ModuleProduct.ViewModels
                 var code = LanguageHelper.IsChinese ? "zh" : "en";
                 // Pictures are numbered from 1 while ImgIndex is zero-based: index 0 loads "1.png"
                 // under the "zh" or "en" folder.
-                var bitmap = new BitmapImage(new Uri($"/Styles/Images/Product/{code}/{ImgIndex + 1}.png", UriKind.Relative));
-                return bitmap;
+                return new BitmapImage(new Uri($"/Styles/Images/Product/{code}/{ImgIndex + 1}.png", UriKind.Relative));
             }
         }
 
