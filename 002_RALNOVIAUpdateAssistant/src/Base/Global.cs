@@ -1,6 +1,6 @@
 using System.Diagnostics;
 using RALNOVIA.UpdateAssistant.Helpers;
-using WpfStyle = RALNOVIA.UpdateAssistant.Styles.Langs.LanguageHelper;
+using RALNOVIA.UpdateAssistant.Styles.Langs;
 using RALNOVIA.UpdateAssistant.Services;
 using System.IO;
 
@@ -41,7 +41,7 @@ namespace RALNOVIA.UpdateAssistant.Base
                 // Any index other than 0 is stored as English. Setting it also switches the UI
                 // language at once and saves the settings.
                 string culture = value == 0 ? "zh-CN" : "en-US";
-                WpfStyle.SetLanguage(culture);
+                LanguageHelper.SetLanguage(culture);
                 Properties.Settings.Default.Language = culture;
                 Properties.Settings.Default.Save();
             }

@@ -18,7 +18,7 @@ namespace RALNOVIA.UpdateAssistant.Services
     /// <summary>
     /// 登录接口返回数据
     /// </summary>
-    public class LogingApiResult
+    public class LoginApiResult
     {
         public string token { get; set; }
     }

@@ -41,9 +41,9 @@ namespace RALNOVIA.UpdateAssistant.Services
       return address;
     }
 
-    public async Task<ApiResult<LogingApiResult>> Login(string username,string password)
+    public async Task<ApiResult<LoginApiResult>> Login(string username,string password)
     {
-      ApiResult<LogingApiResult> res = new ApiResult<LogingApiResult>();
+      ApiResult<LoginApiResult> res = new ApiResult<LoginApiResult>();
       try
       {
         var data = new { username, password };
@@ -52,7 +52,7 @@ namespace RALNOVIA.UpdateAssistant.Services
         string response = await HttpHelper.PostWebRequestAsync(url, json, null);
         // On success the default result built above is replaced by the server's reply (kept for an
         // empty reply); on failure only its Message is set.
-        res = JsonConvert.DeserializeObject<ApiResult<LogingApiResult>>(response) ?? res;
+        res = JsonConvert.DeserializeObject<ApiResult<LoginApiResult>>(response) ?? res;
       }
       catch (Exception ex)
       {
@@ -78,8 +78,7 @@ namespace RALNOVIA.UpdateAssistant.Services
       }
       // Callers receive an anonymous object; isSuccess is true whenever the request completed,
       // even if the body is an error reply.
-      var result = new { status = isSuccess, data = tip };
-      return result;
+      return new { status = isSuccess, data = tip };
     }
 
     public async Task<bool> SubmitFeedback(string json, string token)

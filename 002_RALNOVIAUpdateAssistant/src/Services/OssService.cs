@@ -59,7 +59,7 @@ namespace RALNOVIA.UpdateAssistant.Services
                 //使用流控制进度
                 var ossObject = _ossClient.GetObject(bucketName, objectName);
 
-                using (var requestStream = ossObject.Content)
+                using (var contentStream = ossObject.Content)
                 {
                     using (FileStream fs = File.Open(downloadFilename, FileMode.Create))
                     {
@@ -72,7 +72,7 @@ namespace RALNOVIA.UpdateAssistant.Services
                             progress?.Invoke((double)fs.Position / ossObject.ContentLength);
                             // A read of 0 bytes ends the loop. The Write that follows it writes
                             // nothing.
-                            length = await requestStream.ReadAsync(buf, 0, length);
+                            length = await contentStream.ReadAsync(buf, 0, length);
                             fs.Write(buf, 0, length);
                         } while (length != 0);
                     }
@@ -137,10 +137,10 @@ namespace RALNOVIA.UpdateAssistant.Services
             {
                 try
                 {
-                    var listObjectsRequest = _ossClient.ListObjects(bucketName, objectName);
-                    if (listObjectsRequest.ObjectSummaries.Count() > 0)
+                    var listing = _ossClient.ListObjects(bucketName, objectName);
+                    if (listing.ObjectSummaries.Count() > 0)
                     {
-                        result = listObjectsRequest.ObjectSummaries.First();
+                        result = listing.ObjectSummaries.First();
                     }
                 }
                 catch (Exception ex)

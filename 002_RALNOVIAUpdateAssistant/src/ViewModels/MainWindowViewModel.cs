@@ -15,6 +15,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using RALNOVIA.UpdateAssistant.Base;
+using RALNOVIA.UpdateAssistant.Base.Api;
 using RALNOVIA.UpdateAssistant.Base.Events;
 using RALNOVIA.UpdateAssistant.Helpers;
 using RALNOVIA.UpdateAssistant.Services;
@@ -167,9 +168,9 @@ namespace RALNOVIA.UpdateAssistant.ViewModels
         /// The download button is visible only while the published event reports a connected
         /// device.
         /// </summary>
-        private void OnDeviceConnect(bool obj)
+        private void OnDeviceConnect(bool isConnected)
         {
-            IsBtnDownloadShow = obj;
+            IsBtnDownloadShow = isConnected;
         }
 
         public ICommand LoadedCommand
@@ -220,23 +221,23 @@ namespace RALNOVIA.UpdateAssistant.ViewModels
             {
                 #region 获取M8固件版本信息
                 string fileName = "Update.json";
-                string clientJsonPath = Path.Combine(Global.DataFilePath, fileName);
-                var ossUrl = await _ossService.FindObjectAsync("mx-cn-sz", fileName);
-                if (ossUrl != null)
+                string localFilePath = Path.Combine(Global.DataFilePath, fileName);
+                var ossObject = await _ossService.FindObjectAsync("mx-cn-sz", fileName);
+                if (ossObject != null)
                 {
                     // The comparison only matches when the ETag is the plain MD5 of the content,
                     // so a mismatch just forces a fresh download.
-                    if (!File.Exists(clientJsonPath) || HashHelper.GetFileMD5(clientJsonPath) != ossUrl.ETag)
+                    if (!File.Exists(localFilePath) || HashHelper.GetFileMD5(localFilePath) != ossObject.ETag)
                     {
-                        if (File.Exists(clientJsonPath))
+                        if (File.Exists(localFilePath))
                         {
-                            File.Delete(clientJsonPath);
+                            File.Delete(localFilePath);
                         }
-                        var result = await _ossService.DownloadFileAsync(ossUrl.Key, clientJsonPath, "mx-cn-sz");
+                        await _ossService.DownloadFileAsync(ossObject.Key, localFilePath, "mx-cn-sz");
                     }
                     // If the object was not found, this block is skipped and the M8/M9 versions
                     // stay empty.
-                    string content = File.ReadAllText(clientJsonPath);
+                    string content = File.ReadAllText(localFilePath);
                     dynamic json = JsonConvert.DeserializeObject(content);
 
                     M8FwVersion = json.SystemVer.Version;
@@ -246,27 +247,27 @@ namespace RALNOVIA.UpdateAssistant.ViewModels
 
                 #region 获取M3固件版本信息
                 fileName = "firmware/M3.config";
-                clientJsonPath = Path.Combine(Global.DataFilePath, "M3.config");
-                ossUrl = await _ossService.FindObjectAsync("m3-cn-sz", fileName);
-                if (ossUrl != null)
+                localFilePath = Path.Combine(Global.DataFilePath, "M3.config");
+                ossObject = await _ossService.FindObjectAsync("m3-cn-sz", fileName);
+                if (ossObject != null)
                 {
-                    if (!File.Exists(clientJsonPath) || HashHelper.GetFileMD5(clientJsonPath) != ossUrl.ETag)
+                    if (!File.Exists(localFilePath) || HashHelper.GetFileMD5(localFilePath) != ossObject.ETag)
                     {
-                        if (File.Exists(clientJsonPath))
+                        if (File.Exists(localFilePath))
                         {
-                            File.Delete(clientJsonPath);
+                            File.Delete(localFilePath);
                         }
-                        var result = await _ossService.DownloadFileAsync(ossUrl.Key, clientJsonPath, "m3-cn-sz");
+                        await _ossService.DownloadFileAsync(ossObject.Key, localFilePath, "m3-cn-sz");
                     }
-                    string[] lines = File.ReadAllLines(clientJsonPath);
+                    string[] lines = File.ReadAllLines(localFilePath);
                     foreach (var line in lines)
                     {
                         // Takes the text after the first '=' on the first line containing
                         // ConfigVersion, e.g. "ConfigVersion = 1.2" gives "1.2".
                         if (line.Contains("ConfigVersion"))
                         {
-                            string[] arr = line.Split('=');
-                            M3FwVersion = arr[1].Trim();
+                            string[] parts = line.Split('=');
+                            M3FwVersion = parts[1].Trim();
                             break;
                         }
                     }
@@ -358,7 +359,7 @@ namespace RALNOVIA.UpdateAssistant.ViewModels
                         }
                     }
 
-                    string fileCrcPath = "";
+                    string localFilePath = "";
                     var Count = crcModel.FileData.Count;
                     var index = 0;
                     foreach (var item in crcModel.FileData)
@@ -368,28 +369,28 @@ namespace RALNOVIA.UpdateAssistant.ViewModels
                         // CRC keys use backslashes and begin with a separator, e.g. "\\a\\b.bin"
                         // becomes "firmware/m8/a/b.bin".
                         string osskey = ossFwPath + item.Key.Replace("\\", "/");
-                        var oss = list.FirstOrDefault(x => x.Key == osskey);
-                        if (oss != null)
+                        var ossObject = list.FirstOrDefault(x => x.Key == osskey);
+                        if (ossObject != null)
                         {
-                            fileCrcPath = fileCrcPath = Path.Combine(Global.BurnFileSavePath, "M8" + item.Key);
+                            localFilePath = Path.Combine(Global.BurnFileSavePath, "M8" + item.Key);
                             // Keys containing ".." or rooted paths could resolve outside the M8
                             // folder; such an entry stops the whole sync with a false result.
-                            if (!IsInsideFolder(localPath, fileCrcPath))
+                            if (!IsInsideFolder(localPath, localFilePath))
                             {
                                 LogHelper.Instance.LogInfo($"[M8][文件路径无效]{item.Key}");
                                 result = false;
                                 break;
                             }
                             result = true;
-                            if (!File.Exists(fileCrcPath) || HashHelper.GetFileMD5(fileCrcPath) != oss.ETag)
+                            if (!File.Exists(localFilePath) || HashHelper.GetFileMD5(localFilePath) != ossObject.ETag)
                             {
-                                if (File.Exists(fileCrcPath))
+                                if (File.Exists(localFilePath))
                                 {
-                                    File.Delete(fileCrcPath);
+                                    File.Delete(localFilePath);
                                 }
-                                result = await _ossService.DownloadFileAsync(osskey, fileCrcPath, bucketName, d =>
+                                result = await _ossService.DownloadFileAsync(osskey, localFilePath, bucketName, progress =>
                                  {
-                                     ProgressMsg = $"{LanguageHelper.FindLangValue("Lan_Home_Downloading")} [{Count}:{index}] {item.Key} {d.ToString("P")}";
+                                     ProgressMsg = $"{LanguageHelper.FindLangValue("Lan_Home_Downloading")} [{Count}:{index}] {item.Key} {progress.ToString("P")}";
                                  });
                                 if (!result)
                                 {
@@ -407,7 +408,7 @@ namespace RALNOVIA.UpdateAssistant.ViewModels
                         }
                         // Progress is a percentage of CRC entries processed, e.g. 3 of 12 gives
                         // 25.
-                        CurrentProgressValue = (double)index / (double)Count * 100;
+                        CurrentProgressValue = (double)index / Count * 100;
                         // A short yield so the progress text and bar can repaint between files.
                         await Task.Delay(1);
                     }
@@ -464,7 +465,7 @@ namespace RALNOVIA.UpdateAssistant.ViewModels
             CancelEventArgs e = obj as CancelEventArgs;
             if (e != null)
             {
-                bool answer = _dialogService.Show(LanguageHelper.FindLangValue("LanTipsCloseApp"), "", "", "", false, 1);
+                bool answer = _dialogService.Show(LanguageHelper.FindLangValue("LanTipsCloseApp"), "", "", "", false, (int)ClientDialogEnum.Tips);
                 if (!answer)
                 {
                     e.Cancel = true;

@@ -33,24 +33,24 @@ namespace RALNOVIA.UpdateAssistant.Styles.Attacheds
                 return;
             }
 
-            var newStr = e.NewValue as List<RALNOVIA.UpdateAssistant.Modules.ModuleModelType.Entities.ProductModelCellText>;
+            var cellTexts = e.NewValue as List<RALNOVIA.UpdateAssistant.Modules.ModuleModelType.Entities.ProductModelCellText>;
             // Null, empty or other value types leave the existing inlines untouched rather than
             // clearing them.
-            if (newStr == null || newStr.Count==0)
+            if (cellTexts == null || cellTexts.Count==0)
             {
                 return;
             }
 
             textBlock.Inlines.Clear();
-            foreach (var obj in newStr)
+            foreach (var cellText in cellTexts)
             {
                 Run run = new Run();
-                run.Text = obj.Text;
-                if (!string.IsNullOrEmpty(obj.Foreground))
+                run.Text = cellText.Text;
+                if (!string.IsNullOrEmpty(cellText.Foreground))
                 {
                     // The colour string must be in a form ColorConverter accepts, such as
                     // "#FF0000" or "Red"; otherwise conversion throws.
-                    run.Foreground = new SolidColorBrush((Color)(ColorConverter.ConvertFromString(obj.Foreground)));
+                    run.Foreground = new SolidColorBrush((Color)(ColorConverter.ConvertFromString(cellText.Foreground)));
                 }
                 textBlock.Inlines.Add(run);
             }

@@ -13,19 +13,19 @@ namespace RALNOVIA.UpdateAssistant.Styles.Converters
     {
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            string[] arr = parameter.ToString().Split(':');
+            string[] fields = parameter.ToString().Split(':');
             string backStr = "";
-            if (string.Format("{0}", value).ToLower() == arr[0].ToLower())
+            if (string.Format("{0}", value).ToLower() == fields[0].ToLower())
             {
-                backStr = arr[1];
+                backStr = fields[1];
             }
             else
             {
-                backStr = arr[2];
+                backStr = fields[2];
             }
             object result = null;
             // An unknown type name returns null.
-            switch (arr[3].ToLower())
+            switch (fields[3].ToLower())
             {
                 case "int":
                     result = int.Parse(backStr);
@@ -46,12 +46,12 @@ namespace RALNOVIA.UpdateAssistant.Styles.Converters
         /// </summary>
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            string[] arr = parameter.ToString().Split(':');
-            if (string.Format("{0}", value).ToLower() == arr[1].ToLower())
+            string[] fields = parameter.ToString().Split(':');
+            if (string.Format("{0}", value).ToLower() == fields[1].ToLower())
             {
-                return arr[0];
+                return fields[0];
             }
-            return arr[2];
+            return fields[2];
         }
     }
 }

@@ -5,6 +5,7 @@ using System.Windows.Input;
 using Prism.Commands;
 using Prism.Services.Dialogs;
 using RALNOVIA.UpdateAssistant.Base;
+using RALNOVIA.UpdateAssistant.Base.Api;
 using RALNOVIA.UpdateAssistant.Helpers;
 using RALNOVIA.UpdateAssistant.Properties;
 using RALNOVIA.UpdateAssistant.Services;
@@ -95,21 +96,21 @@ internal class LoginDialogViewModel : RALNOVIAViewBase, IDialogAware
                 //请求更新固件
                 Global.LocalAddress = await _apiService.GetLocalAddress();
                 string ossFile = "client/APP/client.json";
-                string appPath = Path.Combine(Global.DataFilePath, "client.json");
+                string localPath = Path.Combine(Global.DataFilePath, "client.json");
                 var ossObjectSummary = await _ossService.FindObjectAsync("update-files-bucket", ossFile);
                 if (ossObjectSummary != null)
                 {
                     //如果文件存在，则删除
-                    if (File.Exists(appPath))
+                    if (File.Exists(localPath))
                     {
-                        File.Delete(appPath);
+                        File.Delete(localPath);
                     }
-                    bool issuccess = await _ossService.DownloadFileAsync(ossObjectSummary.Key, appPath, "update-files-bucket");
-                    string contentstr = File.ReadAllText(appPath);
+                    bool issuccess = await _ossService.DownloadFileAsync(ossObjectSummary.Key, localPath, "update-files-bucket");
+                    string contentstr = File.ReadAllText(localPath);
                     JObject jObject = JObject.Parse(contentstr);
                     string? serverVersionstr = $"{jObject["version"]}";
-                    string[] arr = serverVersionstr.Split('.');
-                    serverVersionstr = $"{arr[0]}{int.Parse(arr[1]).ToString("00")}{int.Parse(arr[2]).ToString("00")}";
+                    string[] versionParts = serverVersionstr.Split('.');
+                    serverVersionstr = $"{versionParts[0]}{int.Parse(versionParts[1]).ToString("00")}{int.Parse(versionParts[2]).ToString("00")}";
                     int serverVersion = int.Parse(serverVersionstr);
                     var assembly = System.Reflection.Assembly.GetExecutingAssembly();
                     var versionInfo = FileVersionInfo.GetVersionInfo(assembly.Location);
@@ -118,16 +119,16 @@ internal class LoginDialogViewModel : RALNOVIAViewBase, IDialogAware
                     if (serverVersion > localVersion)
                     {
                         ossFile = $"client/APP/{Global.UpdateToolExeName}";
-                        appPath = Path.Combine(Global.AppPath, Global.UpdateToolExeName);
-                        var ossObjectSummary2 = await _ossService.FindObjectAsync("update-files-bucket", ossFile);
+                        localPath = Path.Combine(Global.AppPath, Global.UpdateToolExeName);
+                        var updateToolSummary = await _ossService.FindObjectAsync("update-files-bucket", ossFile);
                         //如果文件存在，则删除
-                        if (File.Exists(appPath))
+                        if (File.Exists(localPath))
                         {
-                            File.Delete(appPath);
+                            File.Delete(localPath);
                         }
                         //下载成功且MD5与ETag一致才运行更新工具
-                        issuccess = ossObjectSummary2 != null && await _ossService.DownloadFileAsync(ossObjectSummary2.Key, appPath, "update-files-bucket")
-                            && HashHelper.GetFileMD5(appPath) == ossObjectSummary2.ETag;
+                        issuccess = updateToolSummary != null && await _ossService.DownloadFileAsync(updateToolSummary.Key, localPath, "update-files-bucket")
+                            && HashHelper.GetFileMD5(localPath) == updateToolSummary.ETag;
                         if (issuccess) Application.Current.Dispatcher.Invoke(() =>
                         {
                             issuccess = _dialogService.Show($"内容：{jObject["updateLogs"]}", "更新", "更新", "", false);
@@ -141,8 +142,8 @@ internal class LoginDialogViewModel : RALNOVIAViewBase, IDialogAware
                                 }
                                 using (StreamWriter writer = new StreamWriter(batfile))
                                 {
-                                    appPath = Path.Combine(Global.AppPath, Global.UpdateToolExeName);
-                                    writer.WriteLine("start \"\" \"" + appPath + "\" U");
+                                    localPath = Path.Combine(Global.AppPath, Global.UpdateToolExeName);
+                                    writer.WriteLine("start \"\" \"" + localPath + "\" U");
                                 }
                                 Process.Start(new ProcessStartInfo(batfile) { WindowStyle = ProcessWindowStyle.Hidden });
                                 Application.Current.Shutdown();
@@ -223,7 +224,7 @@ internal class LoginDialogViewModel : RALNOVIAViewBase, IDialogAware
         try
         {
             //登录
-            ApiResult<LogingApiResult?> result = await _apiService.Login(Settings.Default.ApiUserName, Settings.Default.ApiPassWord);
+            ApiResult<LoginApiResult?> result = await _apiService.Login(Settings.Default.ApiUserName, Settings.Default.ApiPassWord);
             if (result.Success)
             {
                 _ossService.Init();
@@ -238,7 +239,7 @@ internal class LoginDialogViewModel : RALNOVIAViewBase, IDialogAware
         }
         catch (Exception ce)
         {
-            _dialogService.Show(ce.Message, "提示", "确定", "", false, 3);
+            _dialogService.Show(ce.Message, "提示", "确定", "", false, (int)ClientDialogEnum.Error);
         }
     }
 

@@ -5,6 +5,7 @@ using Prism.Services.Dialogs;
 using System.Windows.Forms;
 using RALNOVIA.UpdateAssistant.Services;
 using RALNOVIA.UpdateAssistant.Base;
+using RALNOVIA.UpdateAssistant.Base.Api;
 using RALNOVIA.UpdateAssistant.Helpers;
 using System.IO;
 
@@ -62,7 +63,7 @@ internal class SetConfigDialogViewModel : RALNOVIAViewBase, IDialogAware
             }
             catch (Exception exception)
             {
-                _clientDialogService.Show(exception.Message, "错误", "确定", "", false, 3);
+                _clientDialogService.Show(exception.Message, "错误", "确定", "", false, (int)ClientDialogEnum.Error);
                 return;
             }
         }
@@ -71,11 +72,11 @@ internal class SetConfigDialogViewModel : RALNOVIAViewBase, IDialogAware
         //拷贝我老目录的数据
         try
         {
-            var dires = Directory.GetDirectories(Global.BurnFileSavePath);
+            var directories = Directory.GetDirectories(Global.BurnFileSavePath);
             //目录未变时不移动
-            if (dires.Length > 0 && !string.Equals(Path.GetFullPath(FileName).TrimEnd(Path.DirectorySeparatorChar), Path.GetFullPath(Global.BurnFileSavePath).TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
+            if (directories.Length > 0 && !string.Equals(Path.GetFullPath(FileName).TrimEnd(Path.DirectorySeparatorChar), Path.GetFullPath(Global.BurnFileSavePath).TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
             {
-                foreach (string dir in dires)
+                foreach (string dir in directories)
                 {
                     Directory.Move(dir, Path.Combine(FileName, Path.GetFileName(dir)!));
                 }
@@ -89,7 +90,7 @@ internal class SetConfigDialogViewModel : RALNOVIAViewBase, IDialogAware
         catch (Exception exception)
         {
             //移动失败，提示用户
-            _clientDialogService.Show(exception.Message, "错误", "确定", "", false, 3);
+            _clientDialogService.Show(exception.Message, "错误", "确定", "", false, (int)ClientDialogEnum.Error);
         }
         Global.BurnFileSavePath = FileName;
         RequestClose?.Invoke(new Prism.Services.Dialogs.DialogResult(ButtonResult.OK));
