@@ -53,7 +53,7 @@ namespace RALNOVIA.SelfUpdateTool
         private void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
             Exception exception = (Exception)e.ExceptionObject;
-            string message = "线程异常：" + ((Exception)e.ExceptionObject).Message + Environment.NewLine + exception.StackTrace;
+            string message = "线程异常：" + exception.Message + Environment.NewLine + exception.StackTrace;
             // 非UI线程的异常，弹窗须回到UI线程
             Dispatcher.Invoke(() => _dialogService.Show("异常：" + exception.Message,isShowCancel:false, boxImage:3));
         }

@@ -63,25 +63,25 @@ namespace RALNOVIA.SelfUpdateTool.ViewModels
                 }
                 else if (command.ToUpper() == "U")
                 {
-                    OnInstallAPP(isNone: false);
+                    OnInstallAPP(isFullInstall: false);
                     return;
                 }
             }
             else
             {
-                OnInstallAPP(isNone: true);
+                OnInstallAPP(isFullInstall: true);
             }
         }
         #endregion
 
 
-        private void OnInstallAPP(bool isNone)
+        private void OnInstallAPP(bool isFullInstall)
         {
             Task.Run(async () =>
             {
                 string zipPath = string.Empty;
                 bool isFileDowload = false;
-                if (isNone)
+                if (isFullInstall)
                 {
                     string filepath = "client/APP/AllClient.zip";
                     zipPath = Path.Combine(Global.DataFilePath, "AllClient.zip");
@@ -89,13 +89,13 @@ namespace RALNOVIA.SelfUpdateTool.ViewModels
                     if (appZip != null)
                     {
                         if (File.Exists(zipPath)) File.Delete(zipPath);
-                        int index = 0;
-                        isFileDowload = await _ossService.DownloadFileAsync(appZip.Key, zipPath, "mx-cn-sz", (i) =>
+                        int loggedPercent = 0;
+                        isFileDowload = await _ossService.DownloadFileAsync(appZip.Key, zipPath, "mx-cn-sz", (progress) =>
                         {
-                            if (index != (int)(i * 100))
+                            if (loggedPercent != (int)(progress * 100))
                             {
-                                index++;
-                                _logService.Info("正在下载 Client.zip " + i.ToString("P"));
+                                loggedPercent++;
+                                _logService.Info("正在下载 Client.zip " + progress.ToString("P"));
                             }
                         });
                     }
@@ -152,21 +152,21 @@ namespace RALNOVIA.SelfUpdateTool.ViewModels
                         }
                     }
                     string content = File.ReadAllText(UpdateInfoPath);
-                    JObject jsons = JObject.Parse(content);
-                    string filepath = $"{jsons["filepath"]}";
+                    JObject updateInfo = JObject.Parse(content);
+                    string filepath = $"{updateInfo["filepath"]}";
                     OssObjectSummary app = await _ossService.FindObjectAsync("mx-cn-sz", filepath);
                     zipPath = Path.Combine(Global.DataFilePath, "client.zip");
                     if (File.Exists(zipPath)) File.Delete(zipPath);
                     isFileDowload = false;
                     if (app != null)
                     {
-                        int index = 0;
-                        isFileDowload = await _ossService.DownloadFileAsync(app.Key, zipPath, "mx-cn-sz", (i) =>
+                        int loggedPercent = 0;
+                        isFileDowload = await _ossService.DownloadFileAsync(app.Key, zipPath, "mx-cn-sz", (progress) =>
                         {
-                            if (index != (int)(i * 100))
+                            if (loggedPercent != (int)(progress * 100))
                             {
-                                index++;
-                                _logService.Info("正在下载 Client.zip " + i.ToString("P"));
+                                loggedPercent++;
+                                _logService.Info("正在下载 Client.zip " + progress.ToString("P"));
                             }
                         });
                     }
@@ -220,7 +220,7 @@ namespace RALNOVIA.SelfUpdateTool.ViewModels
                             File.Delete(batchFilePath);
                         }
                         StringBuilder sbBat = new StringBuilder();
-                        if (isNone)
+                        if (isFullInstall)
                         {
                             //Client
                             sbBat.Append($"ping 1.1.1.1 -n 1 -w 1000 > Nul \n");
@@ -271,8 +271,8 @@ namespace RALNOVIA.SelfUpdateTool.ViewModels
             {
                 try
                 {
-                    bool flag1 = await RuntimeHelper.InstallDeviceDrive(_logService);
-                    if (flag1)
+                    bool isInstalled = await RuntimeHelper.InstallDeviceDrive(_logService);
+                    if (isInstalled)
                     {
                         IsNeetReboot = true;
                         Application.Current.Dispatcher.Invoke(() =>
@@ -307,8 +307,8 @@ namespace RALNOVIA.SelfUpdateTool.ViewModels
 
         private void OnReboot(object obj)
         {
-            bool flag = _dialogService.Show("是否现在重启电脑？", boxImage: 1);
-            if (flag)
+            bool isConfirmed = _dialogService.Show("是否现在重启电脑？", boxImage: 1);
+            if (isConfirmed)
             {
                 Process.Start("shutdown", "/r /t 0");
             }
@@ -344,8 +344,8 @@ namespace RALNOVIA.SelfUpdateTool.ViewModels
         {
             if (obj is System.ComponentModel.CancelEventArgs arg)
             {
-                bool flag = _dialogService.Show(LanguageHelper.FindLangValue("LanTipsCloseApp"), boxImage: 1);
-                if (!flag) { arg.Cancel = true; }
+                bool isConfirmed = _dialogService.Show(LanguageHelper.FindLangValue("LanTipsCloseApp"), boxImage: 1);
+                if (!isConfirmed) { arg.Cancel = true; }
             }
         }
 

@@ -24,8 +24,8 @@ namespace RALNOVIA.SelfUpdateTool.Views
                 if (index >= 0)
                 {
                     //为了动态滚动
-                    object obj = listBox.Items.GetItemAt(index);
-                    listBox.ScrollIntoView(obj);
+                    object item = listBox.Items.GetItemAt(index);
+                    listBox.ScrollIntoView(item);
                 }
             }
         }

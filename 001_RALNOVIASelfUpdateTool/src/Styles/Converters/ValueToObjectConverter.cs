@@ -15,7 +15,7 @@ namespace RALNOVIA.SelfUpdateTool.Styles.Converters
                 valStr = paras[1];
             else
                 valStr = paras[2];
-            var val = (object)null;
+            object val = null;
             switch (paras[3].ToLower())
             {
                 case "int":
